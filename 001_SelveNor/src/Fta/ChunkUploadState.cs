@@ -1,0 +1,23 @@
+namespace SelveNor.Fta
+{
+    /// <summary>
+    /// Describes chunk upload status
+    /// </summary>
+    public enum ChunkUploadState
+    {
+        /// <summary>
+        /// Not yet uploaded
+        /// </summary>
+        NotUploaded = 0,
+
+        /// <summary>
+        /// Uploading pending
+        /// </summary>
+        Uploading = 1,
+
+        /// <summary>
+        /// Uploaded
+        /// </summary>
+        Uploaded = 2
+    }
+}

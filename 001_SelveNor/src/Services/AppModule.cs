@@ -1,0 +1,23 @@
+namespace SelveNor.Services
+{
+    /// <summary>
+    /// describes applications that proccess SelveNor functionality
+    /// </summary>
+    public enum AppModule
+    {
+        /// <summary>
+        /// uninformed application
+        /// </summary>
+        Unknown,
+
+        /// <summary>
+        /// AddIn for MSOutlook Email Client
+        /// </summary>
+        OutlookAddin,
+
+        /// <summary>
+        /// WAUploader used as manual attachments proccess and as MS Outlook automation agent.
+        /// </summary>
+        WindowsExternalUploaderAgent
+    }
+}

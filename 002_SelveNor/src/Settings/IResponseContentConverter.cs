@@ -1,0 +1,10 @@
+namespace SelveNor.Settings
+{
+    public interface IResponseContentConverter
+    {
+        /// <summary>
+        /// Returns a settings provider built from a server response.
+        /// </summary>
+        ISharedSettingsValueProvider GetSettingsProvider();
+    }
+}

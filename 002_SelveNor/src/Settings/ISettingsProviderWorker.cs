@@ -1,0 +1,10 @@
+namespace SelveNor.Settings
+{
+    public interface ISettingsProviderWorker
+    {
+        /// <summary>
+        /// Applies its changes to the given settings instance.
+        /// </summary>
+        void Update(SharedSettings settings);
+    }
+}
