@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using SelveNor.Wcf;
 using System.Linq;
-using HanselCS;
 
 namespace SelveNor
 {

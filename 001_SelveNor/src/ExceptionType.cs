@@ -14,5 +14,8 @@ namespace SelveNor
         /// Kind of exception for errors reported by the server.
         /// </summary>
         ServerException = 1,
+        // Names the other parts use for these values
+        GeneralError = TransparentException,
+        ServerReportedException = ServerException,
     }
 }

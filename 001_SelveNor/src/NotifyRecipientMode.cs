@@ -22,5 +22,9 @@ namespace SelveNor
         /// Send secure message that could be viewed in SelveNor messaging portal
         /// </summary>
         SendSecureMessage = 2,
+        // Names the other parts use for these values
+        NoNotify = DoNotSend,
+        None = DoNotSend,
+        Always = SendMessage,
     }
 }

@@ -34,5 +34,21 @@ namespace SelveNor
         /// Upload to public folder, restricted by an ACL containing “EVE, OWNER, recipients, /Domain_X/Group_Y/username”
         /// </summary>
         SpecifiedAndDomainUsers = 4,
+        // Names the other parts use for these values
+        LinkAllowForward = Anyone,
+        Guests = Anyone,
+        AnyoneWithAuthentication = AnyAuthenticated,
+        LimitedAnyoneWithoutAuthentication = AnyAuthenticated,
+        AnyOneMightNotAuthenticate = AnyAuthenticated,
+        RequireUserAccount = AnyAuthenticated,
+        SpecifiedRecipientsAndLocal = SpecifiedAndLocal,
+        OnlySpecifiedWithAuthentication = SpecifiedAndLocal,
+        TryDomainAccess = SpecifiedAndLocal,
+        SpecifiedRecipientsOnly = SpecifiedOnly,
+        OnlySpecified = SpecifiedOnly,
+        Selected = SpecifiedOnly,
+        SpecifiedRecipientsAndDomains = SpecifiedAndDomainUsers,
+        LocalDomain = SpecifiedAndDomainUsers,
+        DomainAccessOnly = SpecifiedAndDomainUsers,
     }
 }

@@ -253,7 +253,7 @@ namespace SelveNor
         /// Run an array of actions. The methods swallow any exceptions.
         /// </summary>
         /// <param name="actions">An array with all the actions.</param>
-        public static void ExecuteAndLogError(IEnumerable<Action> actions)
+        public static void ExecuteAndLogError(this IEnumerable<Action> actions)
         {
             // A null sequence is a no-op.
             if (actions == null)
@@ -352,6 +352,16 @@ namespace SelveNor
                 }
                 retryCount++;
             }
+        }
+
+        /// <summary>
+        /// Executes the specified function and swallow possible exceptions, returning the default of T if one happens.
+        /// </summary>
+        public static T ExecuteAndLogError<T>(Func<T> action)
+        {
+            T value = default(T);
+            ExecuteAndLogError((Action)(() => value = action()));
+            return value;
         }
 
         /// <summary>
@@ -1373,6 +1383,7 @@ namespace SelveNor
         #endregion
     }
 
+#if SELVENOR_002_CACHEUTILS // repeats 001_SelveNor/src/CacheUtils.cs, which is built
     /// <summary>
     /// Cache of common classes that should be used in the SelveNor solution
     /// </summary>
@@ -1404,4 +1415,5 @@ namespace SelveNor
             return regExp;
         }
     }
+#endif
 }

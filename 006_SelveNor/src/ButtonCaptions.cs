@@ -42,6 +42,12 @@ namespace SelveNor
 
 		public static string LabelAccessRestriction => GetCaption(SkinCaption.LabelAccessRestriction);
 
+		public static string LabelSenderAlias => GetCaption(SkinCaption.LabelSenderAlias);
+
+		public static string TreatAsDefaultOptionCaption => GetCaption(SkinCaption.TreatAsDefaultOptionCaption);
+
+		public static string TreatAsDefaultOptionTooltip => GetCaption(SkinCaption.TreatAsDefaultOptionTooltip);
+
 		public static string OptionsLauncherCaption => GetCaption(SkinCaption.OptionsLauncherCaption);
 
 		public static string OptionsLauncherScreenTip => GetCaption(SkinCaption.OptionsLauncherScreenTip);

@@ -4,8 +4,13 @@ using System.Runtime.InteropServices;
 namespace SelveNor
 {
     [ComVisible(false)]
-    struct WINDOWPLACEMENT
+    public struct WINDOWPLACEMENT
     {
+        /// <summary>
+        /// A placement with length set to the struct size, ready to pass to GetWindowPlacement.
+        /// </summary>
+        public static WINDOWPLACEMENT Default => new WINDOWPLACEMENT { length = Marshal.SizeOf(typeof(WINDOWPLACEMENT)) };
+
         /// <summary>
         /// Native callers expect length to hold the struct size in bytes.
         /// </summary>
@@ -14,6 +19,8 @@ namespace SelveNor
         public int showCmd;
         public Point ptMinPosition;
         public Point ptMaxPosition;
-        public Rectangle rcNormalPosition;
+        // Was System.Drawing.Rectangle, whose Width/Height would hold the native right/bottom edges;
+        // RECT keeps the native layout and gives the Width, Height and ToRectangle() the callers use.
+        public RECT rcNormalPosition;
     }
 }

@@ -18,6 +18,8 @@ namespace SelveNor.Fta
         /// <summary>
         /// Uploaded
         /// </summary>
-        Uploaded = 2
+        Uploaded = 2,
+        // Names the other parts use for these values
+        Success = Uploaded,
     }
 }

@@ -19,5 +19,7 @@ namespace SelveNor.Fta
         /// Any status is accepted
         /// </summary>
         NoVerification = 999,
+        // Names the other parts use for these values
+        NotFoundAllowed = AllowHttp404,
     }
 }

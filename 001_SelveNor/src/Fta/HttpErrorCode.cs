@@ -26,5 +26,12 @@ namespace SelveNor.Fta
         /// Initial code in GetDetailsFromErrorResponse before any specific code is found.
         /// </summary>
         UnknownError = 7,
+        // Names the other parts use for these values
+        Http_Unauthorized = NoApiKey,
+        Forbidden = InvalidApiKey,
+        AuthenticationError = InvalidPassword,
+        Http_Internal_Error = UnknownError,
+        WcfUnauthorized = 8,
+        SERVER_SERVICE_UNAVAILABLE = 9,
     }
 }

@@ -20,6 +20,17 @@ namespace SelveNor.HttpHelpers
         TryConnectAttempt = 3,
 
         TryConnectLastAttempt = 4,
+        // Names the other parts use for these values
+        Unspecified = NormalRequest,
+        GetOnly = NormalRequest,
+        Upload = UploadAttachments,
+        BinaryUpload = UploadAttachments,
+        Download = DownloadFile,
+        SwitchUrl = TryConnectAttempt,
+        ForceSwitchUrl = TryConnectLastAttempt,
+        OpenForReadAndWrite = 5,
+        JaldeTroBasicInfo = 6,
+        GetSendHashBasedOnMeta = 7,
     }
 
     ///<summary>
@@ -30,5 +41,7 @@ namespace SelveNor.HttpHelpers
         Plaintext = 0,
 
         Html = 1,
+        // Names the other parts use for these values
+        Text = Plaintext,
     }
 }

@@ -18,6 +18,8 @@ namespace SelveNor.Services
         /// <summary>
         /// WAUploader used as manual attachments proccess and as MS Outlook automation agent.
         /// </summary>
-        WindowsExternalUploaderAgent
+        WindowsExternalUploaderAgent,
+        // Names the other parts use for these values
+        UploadingOutlook = OutlookAddin,
     }
 }

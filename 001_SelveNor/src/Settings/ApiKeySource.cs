@@ -35,6 +35,9 @@ namespace SelveNor.Settings
         /// User session username
         /// </summary>
         [XmlEnum]
-        Session = 4
+        Session = 4,
+        // Names the other parts use for these values
+        PersistAsSamlSession = SAML,
+        PersistAsApiSession = Session,
     }
 }

@@ -30,5 +30,9 @@ namespace SelveNor.Settings
         /// </summary>
         [XmlEnum]
         RequireAtLeastOneValidRecipient = 2,
+        // Names the other parts use for these values
+        Size = None,
+        AllowAlways = AutoUploadWhenNoRecipients,
+        DisableAlways = RequireAtLeastOneValidRecipient,
     }
 }

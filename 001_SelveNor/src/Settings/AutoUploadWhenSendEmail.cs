@@ -24,5 +24,13 @@ namespace SelveNor.Settings
         ///</summary>
         [XmlEnum]
         AllowAutoUpload = 2,
+        // Names the other parts use for these values
+        AlwaysDeny = NoAction,
+        AskUpload = AllowDisplayForm,
+        AllowUpload = AllowAutoUpload,
+        None = AllowDisplayForm,
+        AllAttachments = AllowAutoUpload,
+        AutoUploadLargeFiles = AllowDisplayForm,
+        AutoUploadAll = AllowAutoUpload,
     }
 }

@@ -13,6 +13,11 @@ namespace SelveNor.Settings
         /// <summary>
         /// check for uri and api key information
         /// </summary>
-        UriAndKey = 1
+        UriAndKey = 1,
+        // Names the other parts use for these values
+        Personal = UriAndKey,
+        Full = UriAndKey,
+        Authenticated = UriAndKey,
+        CheckSession = UriAndKey,
     }
 }

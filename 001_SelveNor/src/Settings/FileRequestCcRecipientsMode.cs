@@ -40,5 +40,7 @@ namespace SelveNor.Settings
         /// </summary>
         [XmlEnum]
         Error = 3,
+        // Names the other parts use for these values
+        Abort = Error,
     }
 }

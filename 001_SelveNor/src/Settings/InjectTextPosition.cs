@@ -19,6 +19,11 @@ namespace SelveNor.Settings
         [XmlEnum]
         AfterSignature,
         [XmlEnum]
-        BeforeSignature
+        BeforeSignature,
+        // Names the other parts use for these values
+        Top = StartOfBody,
+        Bottom = EndOfBody,
+        AtBegin = StartOfBody,
+        AtEnd = EndOfBody,
     }
 }

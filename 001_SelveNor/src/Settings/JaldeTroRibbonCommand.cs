@@ -21,6 +21,10 @@ namespace SelveNor.Settings
         [XmlEnum]
         FileRequest,
         [XmlEnum]
-        Options
+        Options,
+        // Names the other parts use for these values
+        InsertFileRequest = FileRequest,
+        ShowSetup = Options,
+        PrivateMessage = SecureSend,
     }
 }

@@ -7,6 +7,9 @@ namespace SelveNor.Settings
     {
         UniformUploadUrl,
         FileDrop,
-        RequireChunks
+        RequireChunks,
+        // Names the other parts use for these values
+        ChunkUpload,
+        JsRestV1,
     }
 }

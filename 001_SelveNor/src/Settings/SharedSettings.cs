@@ -9,7 +9,7 @@ namespace SelveNor.Settings
 	using System.Linq;
 	using System.Text.RegularExpressions;
 	using System.Xml.Serialization;
-	using SelveNor.Http;
+
 	using static System.FormattableString;
 
     /// <summary>

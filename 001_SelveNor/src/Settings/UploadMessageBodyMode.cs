@@ -8,5 +8,9 @@ namespace SelveNor.Settings
         AttemptHtml,
         DisableHtml,
         NoText,
+        // Names the other parts use for these values
+        BodyAsHtmlFile = AttemptHtml,
+        BodyAsPlainFile = DisableHtml,
+        DoNotUploadBody = NoText,
     }
 }

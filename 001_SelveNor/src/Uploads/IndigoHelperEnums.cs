@@ -14,7 +14,9 @@ namespace SelveNor.Uploads
 
         MatchOk,
 
-        DifferentContent
+        DifferentContent,
+        // Names the other parts use for these values
+        OutdatedRetry,
     }
 
     public enum UploadingState
@@ -30,7 +32,24 @@ namespace SelveNor.Uploads
         /// <summary>
         /// Listed after Canceled; adding members before it would shift its value.
         /// </summary>
-        Zipped
+        Zipped,
+        // Names the other parts use for these values
+        ReadyToStart = NotUploaded,
+        Pending = NotUploaded,
+        Queued = NotUploaded,
+        Busy = InProgress,
+        Uploading = InProgress,
+        FinishedSuccessfully = Uploaded,
+        Succeeded = Uploaded,
+        Done = Uploaded,
+        Completed = Uploaded,
+        UploadFinished = Uploaded,
+        FinishedInError = 5,
+        Error = FinishedInError,
+        FinishedWithFallback,
+        ZipPending,
+        UploadaedAndWaitingForResponse,
+        UploadaedOkWithWarning,
     }
 }
 
@@ -43,14 +62,25 @@ namespace SelveNor.Wcf
 
     public enum DialogAfterUpload
     {
-        NoDialog, SendEmail, CreateFileLink
+        NoDialog, SendEmail, CreateFileLink,
+        // Names the other parts use for these values
+        NeverShow = NoDialog,
+        Always = 3,
+        No = NoDialog,
+        Yes = Always,
+        IfErrors = 4,
     }
 
     public enum AttachmentRequestSource
     {
         SecureAttachCommand,
         InterceptedUiAttachCommand,
-        SendRoutine
+        SendRoutine,
+        // Names the other parts use for these values
+        OutlookAttachFile = InterceptedUiAttachCommand,
+        OutlookSendOrAppointment = SendRoutine,
+        Unknown,
+        Service,
     }
 
     /// <summary>
@@ -61,7 +91,10 @@ namespace SelveNor.Wcf
     {
         None,
         All,
-        ThresholdExceeded
+        ThresholdExceeded,
+        // Names the other parts use for these values
+        AttachOnly = None,
+        AttachAndUpload = All,
     }
     
     /// <summary>
@@ -72,13 +105,19 @@ namespace SelveNor.Wcf
         NoSendInfo,
         HasSendInfo,
         BatchSent,
-        BatchError
+        BatchError,
+        // Names the other parts use for these values
+        Initial = NoSendInfo,
+        Completed = BatchSent,
     }
 
     public enum CustomizePreferencesSource
     {
         Undefined,
         DownloadCount,
-        ExpirationDate
+        ExpirationDate,
+        // Names the other parts use for these values
+        PasteFiles,
+        DragAndDrop,
     }
 }

@@ -1,4 +1,3 @@
-using SelveNor.Serialization;
 using System;
 using System.IO;
 using System.Runtime.Serialization;

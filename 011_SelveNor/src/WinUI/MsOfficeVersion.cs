@@ -22,6 +22,17 @@ namespace SelveNor.WinUI
         Office2002 = 10,
 
         /// <summary>MS Office/Outlook version 2000.</summary>
-        Office2000 = 9
+        Office2000 = 9,
+
+        // Other spellings of the same versions, used by the skins (012).
+        No = None,
+        MsOffice90 = Office2000,
+        MsOffice100 = Office2002,
+        MsOffice110 = Office2003,
+        MsOffice120 = Office2007,
+        MsOffice140 = Office2010,
+        Office12 = Office2007,
+        Office14 = Office2010,
+        Office15 = Office2013
     }
 }

@@ -20,8 +20,10 @@ namespace SelveNor.FileSystem.FTAWrappers
         /// </summary>
         public override async Task<RemoteFileChangesInfo> GetChangesSinceAsync(string anchor)
         {
-            var shareInfo = await RemoteDisk.GetShareInfoAsync(RemoteDisk.ShareId);
-            var files = await CollectFilesByFolderRecursiveAsync(shareInfo.RootFolder.Id);
+            // Mended: FileShareInfo.RootFolder is read through RemoteFolderInfo's data contract (Moniker),
+            // so the reply's root_folder/id never reached RootFolder.Id; the root is read as the parser reads it.
+            var rootFolder = await RemoteDisk.GetRootFolderInfoAsync();
+            var files = await CollectFilesByFolderRecursiveAsync(rootFolder.Id);
             var changes = new RemoteFileChangesInfo
             {
                 BatchChanges = files,

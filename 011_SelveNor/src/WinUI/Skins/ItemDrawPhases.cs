@@ -13,6 +13,12 @@ namespace SelveNor.WinUI.Skins
         Border = 1,
 
         /// <summary>Background has just been drawn.</summary>
-        Background = 2
+        Background = 2,
+
+        // The phases as the skins (012) name them: after the item was drawn, after its back colour
+        // was set, and before its focus rectangle is drawn.
+        AfterDraw = Border,
+        AfterSetBackColor = Background,
+        BeforeFocus = 4
     }
 }
