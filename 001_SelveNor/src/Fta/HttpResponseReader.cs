@@ -195,11 +195,13 @@ namespace SelveNor.Fta
                                 break;
                             }
 
-                            if (Regex.IsMatch(error, Resources.CaptureRegexInvalidApiKeyServerResponse, RegexOptions.IgnoreCase))
+                            // Mended: the patterns were read from the Resources capture texts, which never
+                            // match an error line; the constants in Properties.Settings are the ones meant.
+                            if (Regex.IsMatch(error, Properties.Settings.CaptureInvalidApiKeyServerResponse, RegexOptions.IgnoreCase))
                             {
                                 errorCode = HttpErrorCode.InvalidApiKey;
                             }
-                            else if (Regex.IsMatch(error, Resources.CaptureRegexInvalidPasswordServerResponse, RegexOptions.IgnoreCase))
+                            else if (Regex.IsMatch(error, Properties.Settings.CaptureInvalidPasswordServerResponse, RegexOptions.IgnoreCase))
                             {
                                 errorCode = HttpErrorCode.InvalidPassword;
                             }

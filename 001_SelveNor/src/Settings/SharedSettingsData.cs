@@ -49,10 +49,10 @@ namespace SelveNor.Settings {
 		public DateTime? ApiKeyExpiresUtc {
 			get {
 				DateTime utcDateTime;
-				// The pattern uses "hh", a 12-hour clock, so a value with an hour after 12 fails
-				// to parse and gives null, which then counts as no expiry.
+				// Mended: the pattern had "hh", a 12-hour clock, so an afternoon expiry failed to
+				// parse (no expiry) and 12:xx read as 00:xx; the server sends a 24-hour time.
 				if (!string.IsNullOrEmpty(ApiKeyExpiresData)
-				    && DateTime.TryParseExact(ApiKeyExpiresData, "yyyy-MM-dd hh:mm:ss", CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out utcDateTime)) {
+				    && DateTime.TryParseExact(ApiKeyExpiresData, "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out utcDateTime)) {
 					// AssumeUniversal alone gives a local-kind result, so ToUniversalTime turns it
 					// back into UTC.
 					return utcDateTime.ToUniversalTime();
