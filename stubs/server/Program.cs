@@ -26,7 +26,9 @@ sealed class Reply
     public string FilePath, FileName;
     public Dictionary<string, string> Headers = new();
 
-    public static Reply Json(JsonNode node, int status = 200) => new() { Status = status, Body = Encoding.UTF8.GetBytes(node.ToJsonString()) };
+    static readonly System.Text.Json.JsonSerializerOptions plain = new() { Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
+
+    public static Reply Json(JsonNode node, int status = 200) => new() { Status = status, Body = Encoding.UTF8.GetBytes(node.ToJsonString(plain)) };
 
     public static Reply Text(string text, string type = "text/plain; charset=utf-8", int status = 200) =>
         new() { Status = status, ContentType = type, Body = Encoding.UTF8.GetBytes(text) };
@@ -182,7 +184,7 @@ static class Program
             lock (Store.Lock)
             {
                 reply = Route(rq);
-                if (rq.Method != "GET")
+                if (rq.Method != "GET" || Store.Dirty)
                     Store.Save();
             }
         }
@@ -237,6 +239,7 @@ static class Program
         catch (Exception ex) when (ex is HttpListenerException or IOException or ObjectDisposedException)
         {
             Console.Error.WriteLine("send failed: " + ex.Message);
+            response.Abort();
         }
     }
 

@@ -60,7 +60,7 @@ sealed class Share
 sealed class Node
 {
     public string Id, ShareId, Path, Sha256, Crc32;
-    public bool IsDir;
+    public bool IsDir, Infected;
     public long Size;
     public DateTime CreatedAt, Stamp;
 }
@@ -93,8 +93,10 @@ static class Store
     public static string Root;
     public static List<User> Users = new();
     public static TimeSpan KeyLifetime = TimeSpan.FromDays(14);
+    /// <summary>Set when a GET changed a record (a download count, a newly seen file), so the request saves too.</summary>
+    public static bool Dirty;
 
-    static readonly JsonSerializerOptions options = new() { IncludeFields = true, WriteIndented = true };
+    static readonly JsonSerializerOptions options = new() { IncludeFields = true, WriteIndented = true, Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
 
     static string DbFile => System.IO.Path.Combine(Root, "db.json");
 
@@ -118,6 +120,32 @@ static class Store
         var tmp = DbFile + ".tmp";
         File.WriteAllText(tmp, JsonSerializer.Serialize(Db, options));
         File.Move(tmp, DbFile, true);
+        Dirty = false;
+    }
+
+    /// <summary>Files one chunk of a chunked upload under key; returns the assembled file once all chunks are in.</summary>
+    public static string AddChunk(string key, string owner, string name, string fileName, int chunks, int chunk, string source, out Pending pending)
+    {
+        if (Db.Pending.TryGetValue(key, out pending) && (pending.Chunks != chunks || !Directory.Exists(pending.ChunkDir)))
+        {
+            if (Directory.Exists(pending.ChunkDir))
+                Directory.Delete(pending.ChunkDir, true);
+            pending = null;
+        }
+        if (pending == null)
+            Db.Pending[key] = pending = new Pending { Owner = owner, Name = name, FileName = fileName, Chunks = chunks, ChunkDir = Dir("chunks", NewId()) };
+        File.Move(source, System.IO.Path.Combine(pending.ChunkDir, chunk.ToString(System.Globalization.CultureInfo.InvariantCulture)), true);
+        var parts = Directory.GetFiles(pending.ChunkDir).OrderBy(f => int.Parse(System.IO.Path.GetFileName(f))).ToArray();
+        if (parts.Length < chunks)
+            return null;
+        var whole = System.IO.Path.Combine(Dir("tmp"), NewId());
+        using (var output = File.Create(whole))
+            foreach (var part in parts)
+                using (var input = File.OpenRead(part))
+                    input.CopyTo(output);
+        Directory.Delete(pending.ChunkDir, true);
+        Db.Pending.Remove(key);
+        return whole;
     }
 
     public static string NewId() => Convert.ToHexString(RandomNumberGenerator.GetBytes(8)).ToLowerInvariant();
