@@ -30,6 +30,11 @@ namespace Infragistics.Win.Misc
             button.TextImageRelation = TextImageRelation.ImageBeforeText;
         }
 
+        protected override System.Drawing.Size DefaultSize
+        {
+            get { return new System.Drawing.Size(75, 23); }
+        }
+
         public override string Text
         {
             get { return button.Text; }

@@ -22,6 +22,11 @@ namespace Infragistics.Win.UltraWinEditors
             combo.SelectedIndexChanged += (s, e) => OnValueChanged(e);
         }
 
+        protected override System.Drawing.Size DefaultSize
+        {
+            get { return new System.Drawing.Size(121, 21); }
+        }
+
         public ComboBox.ObjectCollection Items
         {
             get { return combo.Items; }

@@ -22,6 +22,11 @@ namespace Infragistics.Win.UltraWinEditors
             picker.ValueChanged += (s, e) => OnValueChanged(e);
         }
 
+        protected override System.Drawing.Size DefaultSize
+        {
+            get { return new System.Drawing.Size(121, 21); }
+        }
+
         public bool Nullable { get; set; }
 
         public DateTime DateTime

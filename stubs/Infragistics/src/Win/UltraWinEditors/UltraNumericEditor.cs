@@ -27,6 +27,11 @@ namespace Infragistics.Win.UltraWinEditors
             spin.ValueChanged += (s, e) => OnValueChanged(e);
         }
 
+        protected override System.Drawing.Size DefaultSize
+        {
+            get { return new System.Drawing.Size(120, 21); }
+        }
+
         public object Value
         {
             get { return spin.IsNull ? null : (object)(int)spin.Value; }

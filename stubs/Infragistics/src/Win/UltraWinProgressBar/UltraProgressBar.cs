@@ -21,6 +21,11 @@ namespace Infragistics.Win.UltraWinProgressBar
             Controls.Add(label);
         }
 
+        protected override System.Drawing.Size DefaultSize
+        {
+            get { return new System.Drawing.Size(100, 23); }
+        }
+
         public int Minimum
         {
             get { return bar.Minimum; }
