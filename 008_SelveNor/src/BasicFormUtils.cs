@@ -489,7 +489,7 @@ namespace SelveNor
         /// dialog returns means the user closed it, which surfaces as a cancel exception. A faulted
         /// task returns normally unless rethrowException is set.
         /// </summary>
-        public static void ExecuteTaskAndWait(Task task, IWin32Window parentWindow, bool rethrowException)
+        public static void ExecuteTaskAndWait(this Task task, IWin32Window parentWindow, bool rethrowException)
         {
             if (task == null)
                 throw new ArgumentNullException("task");
