@@ -153,11 +153,13 @@ public static class Program
         RemoteFileInfo target = file.RemoteState.CloneWithName(file.FileInfo.FileName);
         target.FolderId = folderId;
         IRemoteFileHandler handler = await scanner.StartUploadAsync(target);
-        int chunks = (int)Math.Max(1, (file.FileInfo.FileSize + ChunkSize - 1) / ChunkSize);
+        long size = file.FileInfo.FileSize;
+        int chunks = (int)Math.Max(1, (size + ChunkSize - 1) / ChunkSize);
         RemoteFileInfo uploaded = null;
         for (int chunk = 0; chunk < chunks; chunk++)
         {
-            using (Stream stream = worker.OpenStream(chunk * ChunkSize, ChunkSize))
+            // LimitedReadStream keeps positions absolute: its length is the chunk's end offset in the file.
+            using (Stream stream = worker.OpenStream(chunk * ChunkSize, Math.Min(size, (chunk + 1) * ChunkSize)))
             {
                 uploaded = await handler.WriteToRemoteAsync(new UploadChunkInfo { ChunkSize = ChunkSize, ChunkNumber = chunk, ChunksCount = chunks }, stream);
             }
