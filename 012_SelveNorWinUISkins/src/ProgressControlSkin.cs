@@ -8,9 +8,6 @@ using System.Windows.Forms;
 using Infragistics.Win;
 using Infragistics.Win.UltraWinEditors;
 using Infragistics.Win.Misc;
-using SelveNor.WinUI.Skins.Controls;
-using SelveNor.WinUI.Skins.Extensions;
-using SelveNor.WinUI.Localization;
 using System.Diagnostics;
 
 namespace SelveNor.WinUI.Skins {

@@ -1,6 +1,5 @@
 using System;
 using System.Windows.Forms;
-using SelveNor.WinUI.Base;
 using Infragistics.Win.Misc;
 using Infragistics.Shared;
 using Infragistics.Win;

@@ -223,7 +223,7 @@ static class Store
     public static string Mime(string name) =>
         mimeTypes.TryGetValue(System.IO.Path.GetExtension(name ?? ""), out var type) ? type : "application/octet-stream";
 
-    public static string Iso(DateTime utc) => utc.ToUniversalTime().ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", System.Globalization.CultureInfo.InvariantCulture);
+    public static string Iso(DateTime utc) => utc.ToUniversalTime().ToString("yyyy-MM-dd'T'HH:mm:ss.fffffff'Z'", System.Globalization.CultureInfo.InvariantCulture);
 
     /// <summary>Dates the client sends as "yyyy-MM-dd": valid to the end of that day (UTC).</summary>
     public static DateTime? ParseDay(string value) =>
