@@ -176,6 +176,17 @@ namespace SelveNor
             // Exceptions from Dispose are logged, never passed to the caller.
             ExecuteAndLogError(service.Dispose);
         }
+
+        /// <summary>
+        /// Disposes each object of the sequence as <see cref="SafeDispose(IDisposable)"/> does.
+        /// </summary>
+        public static void SafeDispose(IEnumerable<IDisposable> services)
+        {
+            foreach (var service in services ?? Enumerable.Empty<IDisposable>())
+            {
+                SafeDispose(service);
+            }
+        }
         #endregion
 
         #region ExecuteAndLogError
@@ -407,6 +418,57 @@ namespace SelveNor
         }
 
         /// <summary>
+        /// Traces the start of an action at verbose level, and its end when the returned object is disposed
+        /// (the add-in's using-scoped form of <see cref="ExecuteAndTraceVerbose"/>).
+        /// </summary>
+        public static IDisposable VerboseActionLogger(IFormattable log)
+        {
+            TraceVerbose($"Start: {log}");
+            return new EndTraceScope(() => TraceVerbose($"End: {log}"));
+        }
+
+        /// <summary>
+        /// As <see cref="VerboseActionLogger"/>, traced at information level.
+        /// </summary>
+        public static IDisposable VerboseInfoActionLogger(string log)
+        {
+            TraceInformation($"Start: {log}");
+            return new EndTraceScope(() => TraceInformation($"End: {log}"));
+        }
+
+        /// <summary>
+        /// Runs a COM call that reports an HRESULT; an exception is logged and its HRESULT returned.
+        /// </summary>
+        public static int ExecuteAndLogComError(Func<int> comCall)
+        {
+            try
+            {
+                return comCall();
+            }
+            catch (Exception e)
+            {
+                LogError(e);
+                return e.HResult;
+            }
+        }
+
+        private sealed class EndTraceScope : IDisposable
+        {
+            private Action _end;
+
+            public EndTraceScope(Action end)
+            {
+                _end = end;
+            }
+
+            public void Dispose()
+            {
+                _end?.Invoke();
+                _end = null;
+            }
+        }
+
+        /// <summary>
         /// Executes the specified task nd swallow possible exceptions.
         /// </summary>
         /// <param name="task">The task to execute.</param>
@@ -453,6 +515,34 @@ namespace SelveNor
         {
             // Returns null on success; the exception is logged and returned, never thrown.
             return ExecuteAndLogError(action, false);
+        }
+
+        /// <summary>
+        /// Executes the action and returns any error that occurs; the error is logged only when <paramref name="logError"/> is set.
+        /// </summary>
+        public static Exception ExecuteAndReturnError(Action action, bool logError)
+        {
+            return ExecuteAndReturnError(action, e => logError);
+        }
+
+        /// <summary>
+        /// Executes the action and returns any error that occurs; the error is logged only when <paramref name="logError"/> says so.
+        /// </summary>
+        public static Exception ExecuteAndReturnError(Action action, Func<Exception, bool> logError)
+        {
+            try
+            {
+                action?.Invoke();
+                return null;
+            }
+            catch (Exception e)
+            {
+                if (logError == null || logError(e))
+                {
+                    LogError(e);
+                }
+                return e;
+            }
         }
 
         /// <summary>
@@ -838,6 +928,22 @@ namespace SelveNor
         public static void TraceInformation(string message)
         {
             ResolveTracer?.TraceInformation(message);
+        }
+
+        /// <summary>
+        /// Traces the specified warning message.
+        /// </summary>
+        public static void TraceWarning(string message)
+        {
+            ResolveTracer?.TraceWarning(message);
+        }
+
+        /// <summary>
+        /// Traces the specified warning message, formatted with the invariant culture.
+        /// </summary>
+        public static void TraceWarning(IFormattable formattableString)
+        {
+            TraceWarning(formattableString?.FormatInvariant());
         }
 
         /// <summary>

@@ -1,4 +1,5 @@
 using System.Collections;
+using System.Resources; // ResXResourceReader (System.Windows.Forms)
 using SelveNor.Localization;
 using SelveNor.Settings;
 

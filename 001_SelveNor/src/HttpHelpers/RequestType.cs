@@ -31,6 +31,10 @@ namespace SelveNor.HttpHelpers
         OpenForReadAndWrite = 5,
         JaldeTroBasicInfo = 6,
         GetSendHashBasedOnMeta = 7,
+        // 009's names for the same timeout classes (24 h, 10 s, 30 s)
+        EmailUpload = UploadAttachments,
+        QuickPoll = JaldeTroBasicInfo,
+        Poll = GetSendHashBasedOnMeta,
     }
 
     ///<summary>

@@ -1043,6 +1043,10 @@ namespace SelveNor.Settings
                     // less. In practice the result depends only on the 30500 threshold.
                     return this.ServerVersionSequenceNumber >= 30500
                            || !(this.ServerVersionSequenceNumber > 0);
+                case ServerFeature.ChunkUpload:
+                case ServerFeature.JsRestV1:
+                    // No server version announces these API variants (003's callers): a policy of the same name turns one on.
+                    return this.Settings != null && (this.GetBoolPolicySetting(feature.ToString()) ?? false);
                 default:
                     throw new NotSupportedException("feature");
             }

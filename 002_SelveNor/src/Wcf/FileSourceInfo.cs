@@ -33,6 +33,15 @@ namespace SelveNor.Wcf
             : this(fileInfo, null)
         { }
 
+        /// <summary>
+        /// The file an upload status describes, under its element id and file name (the add-in sends these).
+        /// </summary>
+        public FileSourceInfo(SelveNor.Uploads.UploadStatusFile file)
+            : this(file.SourcePath, file.ElementId)
+        {
+            _alias = file.FileName;
+        }
+
         internal FileSourceInfo(ILocalFileInfo fileInfo, Guid? id)
             : this(fileInfo, fileInfo.FilePath, id)
         { }

@@ -1,5 +1,6 @@
 using System;
 using System.Runtime.Serialization;
+using SelveNor.Uploads;
 
 namespace SelveNor.Wcf
 {

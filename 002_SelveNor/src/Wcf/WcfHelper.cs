@@ -69,6 +69,11 @@ namespace SelveNor.Wcf
         }
 
         /// <summary>
+        /// How often ExecuteAction tries again with a new connection after a communication failure.
+        /// </summary>
+        public int RetryConnectAttempts { get; set; } = 1;
+
+        /// <summary>
         /// If set to true prevents <see cref="ExecuteAction"/> from obtaining a new 
         /// WCF connection in the event of an error
         /// </summary>
@@ -166,7 +171,7 @@ namespace SelveNor.Wcf
             Exception exception = null;
             // Runs at most twice, the second time with a service obtained again. The last
             // exception is rethrown.
-            for (int i = 0; i < 2; i++)
+            for (int i = 0; i <= RetryConnectAttempts; i++)
             {
                 exception = TryExecuteActionInner(action);
                 if (exception == null)

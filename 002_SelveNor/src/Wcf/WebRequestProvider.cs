@@ -48,5 +48,8 @@ namespace SelveNor.Wcf {
 
         [DataMember]
         public int ExpiresInDays { get; set; }
+
+        [DataMember]
+        public string Sender { get; set; }
     }
 }

@@ -9,6 +9,13 @@ namespace SelveNor.Fta
 
         Supported,
 
-        Required
+        Required,
+
+        // the names the login controller (010) uses for the same values: 0 NO, 1 AUTO, 2 FORCE
+        DISABLED = Unsupported,
+
+        ENABLED = Supported,
+
+        FORCE = Required
     }
 }

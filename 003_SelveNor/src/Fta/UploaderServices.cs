@@ -104,7 +104,7 @@ namespace SelveNor.Fta
 
         public HttpErrorCode? GetUploadErrorCode(Exception ex) => exceptionFactory.GetUploadErrorCode(ex);
 
-        public Exception CreateUploadException(ErrorInfo info, Exception? ex) => exceptionFactory.CreateUploadException(info, ex);
+        public Exception CreateUploadException(ErrorInfo info, Exception? ex = null) => exceptionFactory.CreateUploadException(info, ex);
 
         public Exception CreateUnexpectedResponseException(HttpResponseData response)
         {
@@ -113,7 +113,7 @@ namespace SelveNor.Fta
 
         public Exception CreateServerException(string message, HttpResponseData response) => exceptionFactory.CreateServerException(message, response);
 
-        public Exception CreateUnexpectedResponseException(HttpResponseData response, string? comment, Exception? innerException)
+        public Exception CreateUnexpectedResponseException(HttpResponseData response, string? comment, Exception? innerException = null)
         {
             if (string.IsNullOrWhiteSpace(comment))
             {
@@ -289,7 +289,7 @@ namespace SelveNor.Fta
                 // The cached factory is dropped when the request settings no longer match the ones
                 // it was created for. uploadStateCache is always set together with
                 // uploadStateFactory, so it is non-null here.
-                if (uploadStateFactory != null && !uploadStateCache!.IsSameAs(set))
+                if (uploadStateFactory != null && !uploadStateCache!.Value.IsSameAs(set))
                 {
                     uploadStateFactory = null;
                 }

@@ -566,8 +566,7 @@ namespace SelveNor.Fta
             if (string.IsNullOrEmpty(uploadSession.SourceFilePath))
             {
                 throw new InvalidOperationException(
-                    FormattableString.Invariant($"{nameof(uploadSession)}." +
-                    $"{nameof(uploadSession.SourceFilePath)} is null"));
+                    FormattableString.Invariant($"{nameof(uploadSession)}.{nameof(uploadSession.SourceFilePath)} is null"));
             }
 
             await _uploader.Services.ReadSettingsOnceAsync();

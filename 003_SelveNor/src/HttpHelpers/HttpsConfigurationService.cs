@@ -116,7 +116,7 @@ class HttpsConfigurationService : IHttpsConfigurationService
             {
                 PickValidUrl(
                     settingsProvider?.CurrentSettings?.DefaultBaseUrl,
-                    SettingsHelper.GetStringPolicySetting(sharedSettings, nameof(SharedSettings.BaseUrl)),
+                    SettingsHelper.GetStringPolicySetting(sharedSettings, "BaseUrl"), // the policy name of SharedSettingsData.DefaultBaseUrl
                     SettingsHelper.GetStringPolicySetting(sharedSettings, "ClientSecurityProtocolValidateUri"),
                     "https://localhost");
             }

@@ -12,6 +12,16 @@ namespace SelveNor.Uploads
         Sending,
         Sent,
         NotRequired,
-        Error
+        Error,
+        // Names the other parts use for these values (010 SessionElement, 007 rows)
+        WaitingInQueue = Queued,
+        Busy = InProgress,
+        ReadyToStart = Ready,
+        ReadyForUpload = Ready,
+        Done = Ready,
+        SendingMessage = Sending,
+        MessageSent = Sent,
+        FinishedSuccessfully = NotRequired,
+        FinishedInError = Error,
     }
 }

@@ -9,10 +9,9 @@ using SelveNor.Settings.ValueProviders;
 using SelveNor.Wcf;
 using System.Runtime.InteropServices;
 using SelveNor.FileLocalization;
-using SelveNor.Services.NetHttp.HttpRequestService;
+using SelveNor.Services.NetHttp;
+using static SelveNor.Services.NetHttp.HttpRequestService;
 using SelveNor.Services.XmlServices;
-using SelveNor.Settings.Interfaces;
-using SelveNor.Utilities;
 
 namespace SelveNor.Windows
 {
@@ -41,7 +40,8 @@ namespace SelveNor.Windows
 
             factory.Register<IArchiveFileHandler, ZipFileHandler>();
 
-            factory.Register<IClassFactoryObjectBuilder>(builder);
+            // Reregister (009's form): ClassFactory holds a null IClassFactoryObjectBuilder from its constructor, which Register keeps
+            factory.Reregister<IClassFactoryObjectBuilder>(builder);
             factory.Register<IFileDownloader, FileDownloader>(true);
             factory.Register<IFileContentDownloader, LocalFileSystemContentDownloader>();            
             factory.Register<IContentEncodingService>(CreateContentEncoding);
@@ -58,6 +58,10 @@ namespace SelveNor.Windows
                 SharedSettingsCombinedValueProvider.Instance;
             
             factory.Register<IHttpMessageHandlerFactory, HttpClientHandlerFactory>(true);
+            // 009's registrations, and the request factory that UploaderServices, FileDownloader, SettingsValidatorService
+            // and HttpsConfigurationService need and no copy registered
+            factory.Register<IHttpClientFactory, Services.NetHttp.HttpClientFactory>(true);
+            factory.Register<IHttpRequestServiceFactory, HttpRequestFactory>(true);
 
             if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
             {
@@ -71,6 +75,10 @@ namespace SelveNor.Windows
                 // policy values come only from the providers already in the chain.
                 sharedSettingsValueProvider.ChainedProviders.Add(SharedSettingsRegistryValueProvider.RootInstance);
                 factory.Register<IApiKeyStorage, ApiKeyStorageCredentialStore>(true);
+                if (RuntimeInformation.HasWinHttp)
+                {
+                    factory.Register<IHttpMessageHandlerFactory, Http2WindowsHandlerFactory>(true);
+                }
             }
             else
             {
@@ -92,6 +100,7 @@ namespace SelveNor.Windows
             factory.Register<IHttpTracer>(c=>c.CreatePolicy<ITracingModule>());
 
             factory.Register<IUploaderServiceFactory, PassThroughUploaderServiceFactory>();
+            factory.Register<IWcfConnectionParameters, DefaultWcfUploaderConnectionParameters>();
 
 
             // The initializer runs after GenericEnvironmentInformation is created and only fills
@@ -128,6 +137,7 @@ namespace SelveNor.Windows
             // Must run last: Initialize resolves the currently registered IApiKeyStorage as the
             // fallback and then replaces the registration with the policy-driven factory.
             apiKeyService.Initialize(factory);
+            SelveNor.Localization.ComponentResourceManagerLocalization.CurrentUICultureDelegate = () => factory.CreatePolicy<ICultureManager>().CurrentUICulture;
 
         }
 

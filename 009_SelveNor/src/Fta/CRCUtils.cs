@@ -40,6 +40,7 @@ namespace SelveNor.Fta
         }
     }
 
+#if false // duplicate of 003's Fta/ServerCapabilitiesInfo.cs, which is built
     /// <summary>
     /// Server settings from the latest server that we logged into.
     /// </summary>
@@ -85,4 +86,5 @@ namespace SelveNor.Fta
         /// </summary>
         public ServerSAML SAML { get; set; }
     }
+#endif
 }

@@ -10,7 +10,6 @@ using System.Threading;
 using SelveNor.Fta;
 using SelveNor.HttpHelpers;
 using SelveNor.Settings;
-using SelveNor.Utility;
 
 #pragma warning disable 1591
 namespace SelveNor.Services
@@ -659,7 +658,7 @@ namespace SelveNor.Services
                 }
                 catch (Exception ex)
                 {
-                    CoreLogic.UiHelper.UiNotifyError(ex);
+                    CoreLogic.Instance.UiHelper.UiNotifyError(ex);
                 }
                 finally
                 {
@@ -741,7 +740,7 @@ namespace SelveNor.Services
             {
                 var initializationEx = Utils.ExecuteAndReturnError(() => StartTracing(traceHost, cleanHostProcesses, traceHandler));
                 if (initializationEx != null)
-                    Utils.ExecuteAndReturnError(() => CoreLogic.UiHelper.UiNotifyError(initializationEx));
+                    Utils.ExecuteAndReturnError(() => CoreLogic.Instance.UiHelper.UiNotifyError(initializationEx));
             }
             catch
             {

@@ -13,6 +13,7 @@ using SelveNor.Properties;
 using SelveNor.Services;
 using SelveNor.Settings;
 using SettingsHelper = SelveNor.Settings.SettingsHelper;
+using LocalMessages = SelveNor.Properties.Resources;
 #pragma warning disable 1591
 
 namespace SelveNor.Wcf {

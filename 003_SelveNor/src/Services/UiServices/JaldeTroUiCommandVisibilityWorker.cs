@@ -55,7 +55,7 @@ namespace SelveNor.Services.UiServices
 
         private static void TraceVerbose(FormattableString formattableString)
         {
-            formattableString.TraceVerbose();
+            Utils.TraceVerbose(formattableString);
         }
 
         public bool? GetVisibility(JaldeTroUiCommand cmd)

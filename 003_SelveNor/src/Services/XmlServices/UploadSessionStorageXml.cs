@@ -166,7 +166,10 @@ namespace SelveNor.Services.XmlServices
 		UploadAttachmentSession CreateNewSessionInner(string sourceFilePath)
 		{
 			var element = GetElement(sourceFilePath, true);
-			return CreateNewSessionInner(element);
+			var session = CreateNewSessionInner(element);
+			// Mended: a new session had no alias, so the upload sent an empty file name; the file's own name is its alias.
+			session.FileAlias = Path.GetFileName(sourceFilePath);
+			return session;
 		}
 		UploadAttachmentSession CreateNewSessionInner(UploadSessionInProgressInfoElement el)
 		{
@@ -200,7 +203,7 @@ namespace SelveNor.Services.XmlServices
 					var ChunkLength = CurrentChunkLength;
 					foreach (var session in el.AllSessions)
 					{
-						if (session.LastError != null)
+						if (session.LastError.HasValue) // ErrorInfo is a struct: HasValue tells a recorded error
 						{
 							// ignore invalidate session
 						}

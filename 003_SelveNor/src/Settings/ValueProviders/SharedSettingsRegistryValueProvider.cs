@@ -289,7 +289,7 @@ namespace SelveNor.Settings.ValueProviders
                         if (GenerateInitLogs) Trace.TraceInformation (string.Format (CultureInfo.CurrentCulture, "{2} reg key found {0}, querying value {1}", regKeyPath, keyName, keyData.Root.Text));
                         var regKey = keyData.RegKey;
 
-                        object value = regKey?.GetValue(keyName, null);
+                        object value = regKey?.GetValue(name, null); // the name as stored: Mono's registry compares value names by case
                         if (GenerateInitLogs) Trace.TraceInformation (value != null ? string.Format (CultureInfo.CurrentCulture, "Value is {0}", value) : "value not found");
 
                         return new ValueSet<object> (value, GetSourceInfo (regKey, keyName));
