@@ -17,6 +17,7 @@ using SelveNor.PluginActions;
 using SelveNor.Services;
 using SelveNor.Services.UiServices;
 using SelveNor.Settings;
+using stdole;
 using Outlook = Microsoft.Office.Interop.Outlook;
 
 namespace SelveNor

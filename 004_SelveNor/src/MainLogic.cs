@@ -455,7 +455,8 @@ namespace SelveNor
             {
                 SessionHelper.CreateAndDisplayEmail(
                     ActionServices.ItemWrapperFactory,
-                    helper.RunAttachFiles);
+                    // RunAttachFiles returns whether files were attached; the populate callback returns nothing
+                    w => helper.RunAttachFiles(w));
 
             });
         }

@@ -42,7 +42,8 @@ namespace SelveNor
                 return null;
             }
 
-            public IOutlookItemWrapper WrapOutlookComObject(object comObject, bool autoRelease)
+            // autoRelease is optional: the one-argument calls wrap an item their caller keeps
+            public IOutlookItemWrapper WrapOutlookComObject(object comObject, bool autoRelease = false)
             {
                 return Wrap(comObject, autoRelease);
             }

@@ -26,6 +26,9 @@ namespace SelveNor
         /// <summary>
         /// Processing new email when Outlook triggers Send for close to send mail event or manual send.
         /// </summary>
-        FromSendIncludeAll
+        FromSendIncludeAll,
+
+        // Name AgentAttachmentSourceSelector uses for FromSendInitial
+        FromSend = FromSendInitial
     }
 }

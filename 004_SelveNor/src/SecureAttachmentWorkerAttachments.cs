@@ -7,6 +7,7 @@ using System.Linq;
 using System.Runtime.Serialization;
 using System.Runtime.Serialization.Json;
 using SelveNor.Uploads;
+using SelveNor.OutlookModel;
 
 namespace SelveNor
 {

@@ -393,10 +393,11 @@ namespace SelveNor
                var injector = service.CreateSignatureInjector(false);
                newHtml = injector.InjectHtml(strHtml, addHtml);
             }
-            // The bodies are passed as Func, so they are only built when tracing is on.
+            // The bodies are passed as Func, so they are only built when tracing is on. The name is the
+            // trace file's suffix (GetWriteTraceFile takes a prefix and a suffix).
             Action<string, Func<string>> putTraceInformation = TraceHtmlBodyChange
                ? (fileName,
-                  data) => Utils.ExecuteAndLogError(() => TracingModule?.GetWriteTraceFile(fileName)?.WriteTraceContent(data()))
+                  data) => Utils.ExecuteAndLogError(() => TracingModule?.GetWriteTraceFile(null, fileName)?.WriteTraceContent(data()))
                : null;
             putTraceInformation?.Invoke("BeforeInject", () => strHtml);
             if (newHtml != strHtml)

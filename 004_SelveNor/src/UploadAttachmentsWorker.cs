@@ -6,8 +6,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using SelveNor.Uploads;
-using SelveNor.Utils;
-using SelveNor.Utils.Localization;
 using SelveNor.Wcf;
 
 namespace SelveNor
@@ -319,7 +317,8 @@ namespace SelveNor
                         ExpiresAt = DateTime.Today.AddDays(_preferences.ExpiresAfterDays),
                         NotifyRecipientMode = NotifyRecipientMode.NoNotify,
                         PrivateMessage = _preferences.PrivateMessageMode,
-                        SecureOption = _preferences.ResolveSelectedSecureOption()
+                        // UploadOptions names this member SecureOptions
+                        SecureOptions = _preferences.ResolveSelectedSecureOption()
                     }, false));
         }
     }

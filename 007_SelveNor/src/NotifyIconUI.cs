@@ -1,17 +1,12 @@
 using System;
 using System.Windows.Forms;
-using SelveNor.WinUI.Shared.Utilities;
 using Microsoft.Office.Core;
 using Outlook = Microsoft.Office.Interop.Outlook;
 using System.Threading;
 using System.ServiceModel;
-using SelveNor.UiSupport;
 using SelveNor.Wcf;
-using AF = SelveNor.Core.Utils.AssertionFailedChecker;
-using SelveNor.Core.Utils;
 using System.IO.Compression;
 using SelveNor.Settings;
-using Pelnonex.Core;
 
 namespace SelveNor
 {

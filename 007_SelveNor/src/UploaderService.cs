@@ -2,7 +2,6 @@ using System;
 using System.Windows.Forms;
 using SelveNor.Wcf;
 using System.ServiceModel;
-using SelveNor.Upload;
 using System.Linq;
 
 namespace SelveNor

@@ -1,9 +1,7 @@
 using SelveNor.Services.UiServices;
 using SelveNor.Settings;
-using SelveNor.Templates;
 using SelveNor.Uploads;
 using SelveNor.Wcf;
-using SelveNor.Windows.CoreV3;
 using SelveNor.WinUI;
 using System;
 using System.Collections.Generic;
@@ -93,7 +91,9 @@ namespace SelveNor
 
             // The send commands default to hidden, but the file link command is shown when the
             // setting gives no answer.
-            var showPublishCommands = helper.GetVisibility(SelveNor.Services.UiServices.JaldeTroUiCommand.AddMessageOnFileShareServer) ?? true;
+            // Mended (here and below): the agent's commands are named by the add-in commands they match
+            // (AddMessageOnFileShareServer, AddMessageOnGuiSingle/Forler and Setup exist in no JaldeTroUiCommand).
+            var showPublishCommands = helper.GetVisibility(SelveNor.Services.UiServices.JaldeTroUiCommand.FileLink) ?? true;
 
             cmdFileLink.Visible = showPublishCommands;
             
@@ -102,11 +102,11 @@ namespace SelveNor
 
             canAttachSingle =
                 aEnableSendMessages &&
-                (helper.GetVisibility(SelveNor.Services.UiServices.JaldeTroUiCommand.AddMessageOnGuiSingle) ?? defaultValue);
+                (helper.GetVisibility(SelveNor.Services.UiServices.JaldeTroUiCommand.AttachFile) ?? defaultValue);
 
             canAttachFolder =
                 aEnableSendMessages &&
-                (helper.GetVisibility(SelveNor.Services.UiServices.JaldeTroUiCommand.AddMessageOnGuiForler) ?? defaultValue);
+                (helper.GetVisibility(SelveNor.Services.UiServices.JaldeTroUiCommand.AttachFolder) ?? defaultValue);
 
             canResendFiles =
                 aEnableSendMessages &&
@@ -129,7 +129,7 @@ namespace SelveNor
             chkZip.Visible = enableSendMessages;
 
             // Setup stays visible unless the setting hides it explicitly.
-            cmdConfigure.Visible = helper.GetVisibility(SelveNor.Services.UiServices.JaldeTroUiCommand.Setup) ?? defaultValueEnableSend;
+            cmdConfigure.Visible = helper.GetVisibility(SelveNor.Services.UiServices.JaldeTroUiCommand.Options) ?? defaultValueEnableSend;
 
             // Widths are measured here, after ApplyResources has set the captions, because
             // adjustWidth depends on the current text and font.
@@ -353,7 +353,8 @@ namespace SelveNor
                 for (var i = 0; i < sortedItems.Count - 1; i++)
                 {
                     var current = sortedItems[i];
-                    if (current.FileItem.State == UploadingState.UploadaedOkWithWarning ||
+                    // Mended: State is FileItem's (as in the loop above), not FileItemCore's.
+                    if (((FileItem)current.FileItem).State == UploadingState.UploadaedOkWithWarning ||
                         current.BatchState == BatchState.ReadyForUpload)
                     {
                         if (i != priorityItemsLeftSpot)
@@ -614,7 +615,9 @@ namespace SelveNor
 
         private void DoSelectFiles(bool isFolder)
         {
-            var files = fileSelector.SelectFiles(isFolder, this).ToArray();
+            // Mended (here and in DoCreateFileLink): FileSelector.SelectFiles also takes whether the dialog
+            // substitutes the host's own; the agent's buttons open the secure dialog.
+            var files = fileSelector.SelectFiles(isFolder, this, false).ToArray();
             // Nothing is uploaded when no file was selected.
             if (files.Length > 0)
             {
@@ -637,7 +640,7 @@ namespace SelveNor
                 // selected file gets its own file link session.
                 if (MigrationUtils.Instance.CurrentSettings.CanUseFileLinks)
                 {
-                    foreach (var file in fileSelector.SelectFiles(false, this))
+                    foreach (var file in fileSelector.SelectFiles(false, this, false))
                     {
                         Program.UploaderService.CreateFileLinkSession(new[] { new FileSourceInfo(file) }, targetPoint);
                     }

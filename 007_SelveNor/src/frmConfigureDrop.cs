@@ -558,9 +558,12 @@ namespace SelveNor
             this.columnHeaderFileSize});
             resources.ApplyResources(this.listView, "listView");
             this.listView.GridLines = true;
+            // Mended: the two groups were read back from serialized ListViewGroup resources, which Mono's
+            // ListViewGroup cannot deserialize (an empty group keeps a null item list); they are made from
+            // their names and the headers in the resources.
             this.listView.Groups.AddRange(new System.Windows.Forms.ListViewGroup[] {
-            ((System.Windows.Forms.ListViewGroup)(resources.GetObject("listView.Groups"))),
-            ((System.Windows.Forms.ListViewGroup)(resources.GetObject("listView.Groups1")))});
+            new System.Windows.Forms.ListViewGroup("lgUpload", resources.GetString("lgUpload.Header")),
+            new System.Windows.Forms.ListViewGroup("lgDisabled", resources.GetString("lgDisabled.Header"))});
             this.listView.Name = "listView";
             this.listView.OwnerDraw = true;
             this.listView.Sorting = System.Windows.Forms.SortOrder.Ascending;

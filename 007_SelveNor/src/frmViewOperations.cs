@@ -95,7 +95,8 @@ namespace SelveNor
 				localizer.ApplyResources(this.btnClose, "btnClose");
 
 				var uiCommandVisibilityWorker = new JaldeTroUiCommandVisibilityWorker(MigrationUtils.Instance.CurrentSettings);
-				var enabled = uiCommandVisibilityWorker.GetVisibility(JaldeTroUiCommand.ConfigureUi);
+				// Mended: ConfigureUi exists in no JaldeTroUiCommand; the configuration is the Options command.
+				var enabled = uiCommandVisibilityWorker.GetVisibility(JaldeTroUiCommand.Options);
 				if (enabled != null)
 					tsConfigure.Visible = enabled.Value;
 			}

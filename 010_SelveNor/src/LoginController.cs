@@ -4,6 +4,8 @@ using System.ComponentModel;
 using System.Globalization;
 using System.Linq;
 using System.Net;
+using System.Threading.Tasks;
+using System.Windows.Forms;
 using SelveNor.Fta;
 using SelveNor.HttpHelpers;
 using SelveNor.Settings;
@@ -85,6 +87,17 @@ namespace SelveNor
         private bool samlVersionExamined;
         private Dictionary<Tuple<SamlOperation, WebLoginFlowVersion>, Uri> relativeUrls;
 
+        /// <summary>
+        /// The page the sign-in dialog must show (a SAML logout); a reference, so that every copy of this
+        /// struct (e.g. the one frmConfig.Controller returns) shares it.
+        /// </summary>
+        private sealed class WebPageRequest
+        {
+            public Uri Uri;
+        }
+
+        private WebPageRequest webPage;
+
         public string BaseAddress
         {
             get { return baseAddress; }
@@ -122,6 +135,7 @@ namespace SelveNor
             _optionWebLoginPreference = SettingsHelper.GetEnumPolicySetting<WebLoginPreference>(settings, "SamlLoginPreference");
             flowVersionFixed = SettingsHelper.GetEnumPolicySetting<WebLoginFlowVersion>(settings, "WebLoginFlowVersion");
             relativeUrls = new Dictionary<Tuple<SamlOperation, WebLoginFlowVersion>, Uri>();
+            webPage = new WebPageRequest();
 
             // A fixed flow version from policy means no server examination is needed.
             samlVersionExamined = flowVersionFixed.HasValue;
@@ -158,6 +172,10 @@ namespace SelveNor
                 // An element that does not state support counts as supported.
                 EnableSAMLFlow = wOperationResult.SAML.Supported??true;
                 EnableSessionFlow = wOperationResult.Session.Supported??true;
+                // The sign-in and sign-out addresses the server reported were read but never used:
+                // they are kept for ToSamlApi.
+                SetRelativeUrls(WebLoginFlowVersion.Saml, wOperationResult.SAML);
+                SetRelativeUrls(WebLoginFlowVersion.Session, wOperationResult.Session);
                 return wConnectionError;
             }
         }
@@ -519,6 +537,14 @@ namespace SelveNor
             relativeUrls = null;
         }
 
+        private void SetRelativeUrls(WebLoginFlowVersion version, QueryApiResultElement element)
+        {
+            if (!string.IsNullOrEmpty(element.AuthUrl))
+                SetRelativeUrl(version, SamlOperation.Login, new Uri(element.AuthUrl, UriKind.RelativeOrAbsolute));
+            if (!string.IsNullOrEmpty(element.LogoutUrl))
+                SetRelativeUrl(version, SamlOperation.Logout, new Uri(element.LogoutUrl, UriKind.RelativeOrAbsolute));
+        }
+
         public void SetRelativeUrl(WebLoginFlowVersion version, SamlOperation operation, Uri relativeUri)
         {
             if (relativeUrls == null) relativeUrls = new Dictionary<Tuple<SamlOperation, WebLoginFlowVersion>, Uri>();
@@ -568,6 +594,74 @@ namespace SelveNor
                 return null;
 
             return ToSamlApi(samlUri, samlOperation, flowVersion);
+        }
+
+        /// <summary>
+        /// The page the sign-in dialog is asked to show (set by DoSamlLogout), or null.
+        /// </summary>
+        public Uri PendingWebPage => webPage?.Uri;
+
+        /// <summary>
+        /// Signs out of the server's web session of the given flow. A session key is ended by the server's
+        /// API; a SAML sign-out needs the identity provider's page, so it is left to the sign-in dialog
+        /// (PendingWebPage) and true is returned: the caller shows the dialog.
+        /// </summary>
+        public bool DoSamlLogout(IWin32Window owner, Uri baseUri, WebLoginFlowVersion flowVersion)
+        {
+            var logoutUri = ToSamlApi(baseUri, flowVersion, SamlOperation.Logout);
+            if (logoutUri == null)
+                return false;
+            if (flowVersion == WebLoginFlowVersion.Session)
+            {
+                FormUtils.ExecuteAndShowError(() =>
+                {
+                    using (var uploader = new Uploader(ClassFactory.Instance))
+                        Utils.TaskWait(uploader.DeleteSessionAsync());
+                }, owner);
+                return false;
+            }
+            webPage.Uri = logoutUri;
+            return true;
+        }
+
+        /// <summary>
+        /// Signs in with e-mail and password (the server's /login): the server's API key is stored in the
+        /// provider's settings with the address that answered, and the account settings are read.
+        /// </summary>
+        public static async Task LogOnAsync(ISettingsProvider settingsProvider, string serverAddress, string userName, string password)
+        {
+            if (settingsProvider == null) throw new ArgumentNullException("settingsProvider");
+            var request = settingsProvider.CurrentSettings.CloneSerializablePart();
+            request.DefaultBaseUrl = serverAddress;
+            request.UserName = userName;
+            using (var uploader = new Uploader(ClassFactory.Instance, true))
+            {
+                uploader.SettingsProvider = settingsProvider;
+                await uploader.CheckLogOnAsync(request, password);
+            }
+            settingsProvider.CurrentSettings.ApiKeySource = ApiKeySource.Manual;
+            settingsProvider.Save();
+        }
+
+        /// <summary>
+        /// Keeps the API key that a web sign-in of the given flow handed over: the account is read with it
+        /// (which gives the user name), then the key is stored as that flow's session key.
+        /// </summary>
+        public static async Task StoreWebApiKeyAsync(ISettingsProvider settingsProvider, string serverAddress, string apiKey, WebLoginFlowVersion flowVersion)
+        {
+            if (settingsProvider == null) throw new ArgumentNullException("settingsProvider");
+            var settings = settingsProvider.CurrentSettings;
+            settings.DefaultBaseUrl = serverAddress;
+            settings.OnetimeApiKey = apiKey;
+            using (var uploader = new Uploader(ClassFactory.Instance, true))
+            {
+                uploader.SettingsProvider = settingsProvider;
+                await uploader.Services.ReadSettingsAsync(settings);
+            }
+            settings.OnetimeApiKey = null;
+            settings.PersistedApiKey = apiKey;
+            settings.ApiKeySource = flowVersion == WebLoginFlowVersion.Saml ? ApiKeySource.PersistAsSamlSession : ApiKeySource.PersistAsApiSession;
+            settingsProvider.Save();
         }
     }
 }

@@ -65,7 +65,9 @@ namespace SelveNor {
 							session = uploader.UploadStateFactory.CreateNewSession(fileItem.FullFileName);
 						}
 							
-						await helper.UploadAttachmentAsync(session, null, null);
+						// Mended: the returned id was dropped and the file stayed pending, so this loop never ended.
+						fileItem.AttachmentId = await helper.UploadAttachmentAsync(session, null, null);
+						fileItem.State = string.IsNullOrEmpty(fileItem.AttachmentId) ? UploadingState.FinishedInError : UploadingState.FinishedSuccessfully;
 					}
 
 					// _msgInfo can be cleared by a failure elsewhere, so it is checked again after

@@ -18,6 +18,10 @@ namespace SelveNor
     /// <summary>
     ///   Shows login  always.
     /// </summary>
-    ShowLoginOnly = 2
+    ShowLoginOnly = 2,
+
+    // Names the agent uses: its configure commands show the settings when signed in.
+    Default = ShowSettingsWhenLoggedIn,
+    Modal = ShowSettingsWhenLoggedIn
   }
 }

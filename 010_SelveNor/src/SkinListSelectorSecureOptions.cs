@@ -4,7 +4,6 @@ using System.Linq;
 using SelveNor.Settings;
 using SelveNor.Wcf;
 using SelveNor.WinUI.Skins;
-using Utils;
 
 
 namespace SelveNor

@@ -7,6 +7,7 @@ namespace SelveNor
     public static class UIContextHelper
     {
         private static SynchronizationContext _synCtx;
+        private static Thread _uiThread;
 
         /// <summary>
         /// Installs the UI synchronization context once; later calls do nothing after a context is
@@ -30,11 +31,17 @@ namespace SelveNor
                 // Falls back to an existing current context when no provider supplied one.
                 if (_synCtx == null) _synCtx = SynchronizationContext.Current;
                 if (_synCtx != null)
+                {
+                    _uiThread = Thread.CurrentThread;
                     BasicFormUtils.SetSynchronizationContext(_synCtx);
+                }
             }
         }
 
         public static bool IsUiContextInitialized { get { return _synCtx != null; } }
+
+        /// <summary>Whether the caller runs on the thread that installed the UI context; null before Install.</summary>
+        public static bool? IsUiThread { get { return _uiThread == null ? (bool?)null : _uiThread == Thread.CurrentThread; } }
 
         public static void ExecuteOnUiThread(SendOrPostCallback callback, object state)
         {

@@ -4,12 +4,10 @@ using System.Linq;
 using System.ServiceModel;
 using System.Windows.Forms;
 using Infragistics.Win;
-using SelveNor.Api.Wrapper;
 using SelveNor.Fta;
 using SelveNor.Settings;
-using SelveNor.Utils;
 using SelveNor.Wcf;
-using Utils;
+using static SelveNor.Utils;
 using Application = System.Windows.Forms.Application;
 using Control = System.Windows.Forms.Control;
 

@@ -1,10 +1,7 @@
 using Infragistics.Win.UltraWinEditors;
 using SelveNor.Localization;
-using SelveNor.Core;
 using SelveNor.Wcf;
 using SelveNor.WinUI;
-using SelveNor.WinUI.Base;
-using SelveNor.WinUI.Localization;
 using SelveNor.Properties;
 using SelveNor.Uploads;
 using System;
@@ -281,13 +278,13 @@ namespace SelveNor
 					canceled = true;
 					lblFileName.BackColor = Color.Red;
 					lblFileName.Text = Utils.Format(
-						Resources.UnableToUploadFile, _item.Alias, reportedStatus.Error);
+						Properties.Resources.UnableToUploadFile, _item.Alias, reportedStatus.Error);
 				}
 				else if (!string.IsNullOrEmpty(reportedStatus.Error))
 				{
 					lblFileName.BackColor = Color.Yellow;
 					lblFileName.Text = Utils.Format(
-						Resources.ScanFileError, _item.Alias, reportedStatus.Error);
+						Properties.Resources.ScanFileError, _item.Alias, reportedStatus.Error);
 				}
 
 				// Only the final report from a completed worker stores the status and enables link
@@ -341,8 +338,8 @@ namespace SelveNor
 			// A scan error does not block the link; the user must confirm with OK to send anyway.
 			if (!string.IsNullOrEmpty(error)
 				&& MessageBox.Show(this,
-					Utils.Format(Resources.ScanResultUploadedFilesWarning, Utils.Format(
-						Resources.ScanFileError, _item.Alias, error)) + Environment.NewLine + Utils.Messages.DoYouWantToSendAnyway, Text,
+					Utils.Format(Properties.Resources.ScanResultUploadedFilesWarning, Utils.Format(
+						Properties.Resources.ScanFileError, _item.Alias, error)) + Environment.NewLine + Utils.Messages.DoYouWantToSendAnyway, Text,
 					MessageBoxButtons.OKCancel, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button1) != DialogResult.OK)
 				return;
 

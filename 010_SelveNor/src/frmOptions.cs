@@ -474,7 +474,7 @@ namespace SelveNor
         // Fields
 
         private readonly Dictionary<LanguageId, int> cmbLanguageIndexes = new Dictionary<LanguageId, int>();
-        private static readonly ILocalization resourceLocalization = LocalizationFactory.Instance.GetLocalization(typeof(Resources));
+        private static readonly ILocalization resourceLocalization = LocalizationFactory.Instance.GetLocalization(typeof(Properties.Resources));
         private LanguageHolder lh;
 
         // Nested Types

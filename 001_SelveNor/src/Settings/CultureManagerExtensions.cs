@@ -26,9 +26,9 @@ namespace SelveNor.Settings
 			ValidateNotNull(cultureManager);
 
 			// An empty id or an id the manager cannot resolve falls back to the process-wide
-			// default UI culture.
+			// default UI culture (the installed one while no default is set: a thread's culture can't be null).
 			CultureInfo culture = string.IsNullOrEmpty(languageId) ? null : cultureManager.GetCultureInfo(languageId);
-			cultureManager.CurrentUICulture = culture ?? CultureInfo.DefaultThreadCurrentUICulture;
+			cultureManager.CurrentUICulture = culture ?? CultureInfo.DefaultThreadCurrentUICulture ?? CultureInfo.InstalledUICulture;
 		}
 
 		/// <summary>

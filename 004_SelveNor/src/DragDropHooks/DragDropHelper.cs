@@ -8,6 +8,7 @@ using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Security.Permissions;
+using SelveNor.OutlookModel;
 
 namespace SelveNor.DragDropHooks
 {

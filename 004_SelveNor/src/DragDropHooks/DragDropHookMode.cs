@@ -7,6 +7,8 @@ namespace SelveNor.DragDropHooks
     {
         None = 0,
         Legacy,
-        Outlook2019
+        Outlook2019,
+        // Name DragDropHookCache uses for None
+        Disabled = None
     }
 }

@@ -1,3 +1,5 @@
+using SelveNor.OutlookModel;
+
 namespace SelveNor.DragDropHooks
 {
     /// <summary>

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Windows.Forms;
 
 #pragma warning disable 618
+using SelveNor.OutlookModel;
 
 namespace SelveNor.DragDropHooks
 {

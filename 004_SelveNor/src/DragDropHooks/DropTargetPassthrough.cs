@@ -7,6 +7,7 @@ using System.Windows.Forms;
 using IDisposable = System.IDisposable;
 
 #pragma warning disable 618
+using SelveNor.OutlookModel;
 
 namespace SelveNor.DragDropHooks {
     /// <summary>

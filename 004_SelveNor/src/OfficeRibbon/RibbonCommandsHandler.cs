@@ -7,8 +7,6 @@ using _Explorer = Microsoft.Office.Interop.Outlook._Explorer;
 using _Inspector = Microsoft.Office.Interop.Outlook._Inspector;
 
 using SelveNor.ItemContainers;
-using SelveNor.Services.OutlookLinks.MailLogic;
-using SelveNor.Services.OutlookLinks;
 using SelveNor.Settings;
 using SelveNor.Dispatcher;
 

@@ -1,15 +1,6 @@
 using AddinExpress.MSO;
 using SelveNor.ActiveItemProcessing;
-using SelveNor.ApplicationInfo;
-using SelveNor.DataAccessLayer;
-using SelveNor.Folders;
 using SelveNor.ItemContainers;
-using SelveNor.LocalSettings;
-using SelveNor.Logging;
-using SelveNor.OutlookHelpers;
-using SelveNor.RibbonUI;
-using SelveNor.Secure;
-using SelveNor.SoapApi;
 using SelveNor.Wcf;
 using System;
 using System.Collections.Generic;

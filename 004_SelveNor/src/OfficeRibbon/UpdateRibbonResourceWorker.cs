@@ -3,7 +3,6 @@ using SelveNor.Localization;
 using SelveNor.Resources;
 using SelveNor.Services.UiServices;
 using SelveNor.Settings;
-using SelveNor.Utils;
 using AddinExpress.MSO;
 
 namespace SelveNor.OfficeRibbon

@@ -6,7 +6,6 @@ using SelveNor.ActiveItemProcessing;
 using SelveNor.DragDropHooks;
 using Microsoft.Win32;
 using Microsoft.Office.Interop.Outlook;
-using SelveNor.OutlookModel.MailItemInfo;
 
 namespace SelveNor.OutlookModel
 {

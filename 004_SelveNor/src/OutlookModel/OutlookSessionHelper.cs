@@ -1,9 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
-using SelveNor.Business;
 using SelveNor.ActiveItemProcessing;
-using SelveNor.Core.Settings;
 using SelveNor.ItemContainers;
 using Microsoft.Office.Interop.Outlook;
 using _Application = Microsoft.Office.Interop.Outlook._Application;
@@ -190,7 +188,7 @@ namespace SelveNor.OutlookModel
                     // Uploads the files and writes the output into the body before display. A null
                     // sourceFilePaths throws here.
                     ActiveItemAttachmentProcessor.Create(mainLogic)
-                        .UploadFiles(itemWrapper, sourceFilePaths.Select(f => new FileSourceAttachment(new FileInfo(f))), outputItemBody: true);
+                        .UploadFiles(itemWrapper, sourceFilePaths.Select(f => new FileSourceAttachment(new FileInfo(f))), useDirectUpload: true); // named for UploadFiles' parameter (was outputItemBody)
 
                     bool isDisplaying = false;
 

@@ -136,7 +136,8 @@ namespace SelveNor.PluginActions
 		}
 
 		private void DisplayInjectUrl(string link, IWin32Window wnd, Exception lastException) {
-			link.SetClipboardText();
+			// BasicFormUtils.SetClipboardText is a plain static method, not an extension
+			BasicFormUtils.SetClipboardText(link);
 			_actionServices.UploadFileProcessor.ExecuteWithUploader(u => ((IUploaderServiceUI)u).DisplayInjectUrl(new InjectUrlRequest
 			{
 				Exception = WcfErrorInfo.Create(lastException),

@@ -8,7 +8,6 @@ using System.Windows.Forms;
 using SelveNor.OfficeRibbon;
 using SelveNor.OutlookModel;
 using SelveNor.Settings;
-using SelveNor.Views;
 using SelveNor.Wcf;
 using MapiWrapper2;
 using SelveNor.ItemContainers;

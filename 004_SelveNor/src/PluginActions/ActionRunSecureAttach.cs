@@ -2,7 +2,6 @@ using System.Linq;
 using SelveNor.ActiveItemProcessing;
 using SelveNor.ItemContainers;
 using SelveNor.Settings;
-using SelveNor.WinUI.Shared;
 
 namespace SelveNor.PluginActions
 {
@@ -49,7 +48,8 @@ namespace SelveNor.PluginActions
                             // allows a retry. The request-handler path passes the original file
                             // sources on.
                             var filesToUpload = fileUploadPaths.Select(f => new FileSourceAttachment(new System.IO.FileInfo(f.FilePath))).ToArray();
-                            _activeItemAttachmentProcessor.UploadFiles(itemWrapper, filesToUpload, allowRetry: true);
+                            // named for UploadFiles' parameter (was allowRetry)
+                            _activeItemAttachmentProcessor.UploadFiles(itemWrapper, filesToUpload, useDirectUpload: true);
                         }
                         else
                         {

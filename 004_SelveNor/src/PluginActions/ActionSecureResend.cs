@@ -1,7 +1,6 @@
 using System.Linq;
 using SelveNor.ItemContainers;
 using SelveNor.Settings;
-using SelveNor.WinUI.Shared;
 using SelveNor.Wcf;
 using SelveNor.OutlookSignatures;
 using SelveNor.OutlookModel;

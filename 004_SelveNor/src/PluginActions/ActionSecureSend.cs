@@ -3,7 +3,6 @@ using Microsoft.Win32;
 using System.Globalization;
 using SelveNor.ItemContainers;
 using SelveNor.OfficeRibbon;
-using SelveNor.Plugin.Wizard;
 using SelveNor.Settings;
 
 namespace SelveNor.PluginActions

@@ -1,6 +1,7 @@
 using System;
 using SelveNor.ItemContainers;
 using System.Windows.Forms;
+using SelveNor.OutlookModel;
 
 namespace SelveNor.PluginActions
 {

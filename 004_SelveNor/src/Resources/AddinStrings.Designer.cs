@@ -119,6 +119,24 @@ namespace SelveNor.Resources {
             }
         }
         
+        internal static string FailedToInitialize {
+            get {
+                return ResourceManager.GetString("FailedToInitialize", resourceCulture);
+            }
+        }
+        
+        internal static string PleaseConfirm {
+            get {
+                return ResourceManager.GetString("PleaseConfirm", resourceCulture);
+            }
+        }
+        
+        internal static string PleaseEnter {
+            get {
+                return ResourceManager.GetString("PleaseEnter", resourceCulture);
+            }
+        }
+        
         internal static string ItemDoesNotHaveAttachments {
             get {
                 return ResourceManager.GetString("ItemDoesNotHaveAttachments", resourceCulture);

@@ -12,6 +12,16 @@ namespace SelveNor.Services.UiServices
         Resend,
         FileRequest,
         FileLink,
-        Options
+        Options,
+        // Names the add-in (004) uses for these commands
+        SecureAttach = AttachFile,
+        SecureAttachSelect = AttachFile,
+        SecureAttachFolders = AttachFolder,
+        SecureAttachAll = AttachAll,
+        ResendFiles = Resend,
+        SecureResend = Resend,
+        SendFileRequest = FileRequest,
+        OpenOptions = Options,
+        WebAccessGenerator = Options,
     }
 }

@@ -1,0 +1,4 @@
+using System.Runtime.CompilerServices;
+
+// The agent's start-up path (WindowsAgentStartupHelper, UploaderService) is internal; its tests run it.
+[assembly: InternalsVisibleTo("SelveNor.Agent.Tests")]
