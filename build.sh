@@ -18,7 +18,8 @@ runner=$(ls ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.conso
 status=0
 for dll in tests/*/bin/Debug/*.Tests.dll; do
   name=$(basename "$dll" .dll)
-  xvfb-run -a mono "$runner" "$dll" -noshadow -parallel none -xml "$out/$name.xml" || status=1
+  # A runner that outlives its tests (a window or host thread left open) is ended; the results are written by then.
+  xvfb-run -a timeout -k 10 1500 mono "$runner" "$dll" -noshadow -parallel none -xml "$out/$name.xml" || [ -s "$out/$name.xml" ] || status=1
 done
 for proj in tests/*/*.Tests.csproj; do
   grep -q '<TargetFramework>net[0-9]*\.0' "$proj" || continue
@@ -37,5 +38,7 @@ for x in glob.glob(sys.argv[1] + '/*.trx'):
     g = lambda k: int(re.search(k + r'="(\d+)"', c).group(1))
     p += g('passed'); f += g('failed') + g('error')
 print(f"{p} passed, {f} failed")
+sys.exit(1 if f else 0)
 PY
+[ $? -eq 0 ] || status=1
 exit $status

@@ -57,7 +57,9 @@ namespace SelveNor
 
             public void DisposeService(IUploaderService uploaderService)
             {
-                if (!IsDummyService(uploaderService) && uploaderService is IDisposable disposable)
+                // Mended: the connection the remote factory handed out stays open while it is the one its polling
+                // pings (the agent's sign that Outlook still runs, policy CloseAgentOnQuitOutlook).
+                if (!IsDummyService(uploaderService) && !_remote.IsLastKnownService(uploaderService) && uploaderService is IDisposable disposable)
                 {
                     try
                     {

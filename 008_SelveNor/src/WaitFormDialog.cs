@@ -65,7 +65,7 @@ namespace SelveNor
             // Lets ShowEx post boxes from other threads through this UI thread.
             BasicFormUtils.SetSynchronizationContextIfMissing(form);
 
-            _parentWindow = parentWindow ?? BasicFormUtils.WindowFromHandle(NativeMethods.GetForegroundWindow());
+            _parentWindow = parentWindow ?? BasicFormUtils.WindowFromHandle(NativeMethods.GetForegroundWindowOrZero());
 
             if (_parentWindow is Control)
             {
@@ -79,7 +79,7 @@ namespace SelveNor
                 if (parentWindowHandle != IntPtr.Zero)
                 {
                     var wndPlacement = WINDOWPLACEMENT.Default;
-                    if (NativeMethods.GetWindowPlacement(parentWindowHandle, ref wndPlacement))
+                    if (NativeMethods.TryGetWindowPlacement(parentWindowHandle, ref wndPlacement))
                     {
                         form.StartPosition = FormStartPosition.Manual;
                         form.Location = new Point(

@@ -250,7 +250,10 @@ namespace SelveNor
         /// <summary>Keeps in the session only the files with the given element ids.</summary>
         public Task TrimSessionAttachmentsAsync(Guid sessionId, Guid[] elementIds)
         {
-            RemoveFiles(new[] { sessionId }, f => !elementIds.Contains(f.ElementId));
+            // Mended: a session already being sent keeps its files (the add-in trims when it takes the sent files'
+            // placeholders off the mail); trimming it threw UploadStarted back to Outlook.
+            if (GetSession(sessionId, false)?.HasSendInfo != true)
+                RemoveFiles(new[] { sessionId }, f => !elementIds.Contains(f.ElementId));
             return Task.CompletedTask;
         }
 
@@ -356,7 +359,8 @@ namespace SelveNor
         private List<FileItem> RemoveFiles(Guid[] sessionIds, Func<FileItem, bool> match)
         {
             var removed = new List<FileItem>();
-            foreach (var session in Sessions.Where(s => sessionIds == null || sessionIds.Contains(s.SessionInfo.SessionId)))
+            // Mended: only the sessions that hold such a file; a session already sent refuses any removal.
+            foreach (var session in Sessions.Where(s => (sessionIds == null || sessionIds.Contains(s.SessionInfo.SessionId)) && s.ToArray().Any(match)))
             {
                 session.RemoveFiles(f =>
                 {

@@ -28,6 +28,8 @@ namespace SelveNor
             btnSend.Text = ButtonCaptions.ButtonSendCaption;
             btnCancel.Text = ButtonCaptions.ButtonCancelCaption;
             btnSend.Click += btnSend_Click;
+            // Mended: shown modeless after an upload, where a DialogResult alone does not close the form.
+            btnCancel.Click += (s, e) => Close();
 
             var buttons = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.RightToLeft, AutoSize = true };
             buttons.Controls.Add(btnCancel);

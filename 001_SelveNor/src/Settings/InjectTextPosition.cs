@@ -20,9 +20,11 @@ namespace SelveNor.Settings
         AfterSignature,
         [XmlEnum]
         BeforeSignature,
-        // Names the other parts use for these values
-        Top = StartOfBody,
-        Bottom = EndOfBody,
+        // Names the other parts use for these values. 004's OutlookHtmlBlockInjector tells Top/Bottom (found next to
+        // the signature) from StartOfBody/EndOfBody, so they must not share values: Bottom puts the links before the
+        // signature (where the marker goes), Top after it, above the quoted reply.
+        Top = AfterSignature,
+        Bottom = BeforeSignature,
         AtBegin = StartOfBody,
         AtEnd = EndOfBody,
     }

@@ -47,7 +47,8 @@ namespace SelveNor.Uploads
         FinishedInError = 5,
         Error = FinishedInError,
         FinishedWithFallback,
-        ZipPending,
+        // Mended: the main window's name for a file packed into the session's zip (SessionElement sets FinishedWithFallback).
+        ZipPending = FinishedWithFallback,
         UploadaedAndWaitingForResponse,
         UploadaedOkWithWarning,
     }

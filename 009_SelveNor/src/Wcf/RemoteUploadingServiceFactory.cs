@@ -374,6 +374,9 @@ namespace SelveNor.Wcf {
     #region Attaching and waking the service up
     private bool inUploading;
     private volatile IUploaderService lastKnownService;
+
+    /// <summary>Whether the service is the one the polling pings (its owner keeps it open).</summary>
+    public bool IsLastKnownService(IUploaderService service) => ReferenceEquals(lastKnownService, service);
     private Thread pollingThread;
     private AutoResetEvent wh;
 
