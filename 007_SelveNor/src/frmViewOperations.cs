@@ -45,6 +45,10 @@ namespace SelveNor
 				this.notifyIcon.Visible = false;
 			}
 
+			// Mended: the tray icon goes with the window. Mono's NotifyIcon does not join the window's container, so
+			// nothing disposed it and its finalizer (X calls) could hang the end of the process.
+			this.Disposed += ( sender, e ) => this.notifyIcon.Dispose();
+
 			var notificationHelper = new NotifyIconUI( this.notifyIcon, this, this.timerNotify );
 			notificationHelper.AutoHideIcon = autoHideIcon;
 

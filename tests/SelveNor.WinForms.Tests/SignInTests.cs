@@ -30,6 +30,8 @@ namespace SelveNor.WinForms.Tests
             {
                 key.SetValue("DataFolder", DataFolder);
             }
+            // a localization factory of its own: the bootstrapper adds loaders bound to this class factory
+            SelveNor.Localization.LocalizationFactory.Instance = null;
             using (ClassFactory.BootstrapAndConfigure(new WindowsUiBootstrapper()))
             {
             }

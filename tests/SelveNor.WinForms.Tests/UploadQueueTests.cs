@@ -28,6 +28,8 @@ namespace SelveNor.WinForms.Tests
                 key.SetValue("DataFolder", DataFolder);
                 key.SetValue("UploadChunksKB", 1);
             }
+            // a localization factory of its own: the bootstrapper adds loaders bound to this class factory
+            SelveNor.Localization.LocalizationFactory.Instance = null;
             using (ClassFactory.BootstrapAndConfigure(new WindowsUiBootstrapper()))
             {
             }
