@@ -420,11 +420,16 @@ namespace SelveNor
 
                     Utils.TraceVerbose($"childindex: {childIndex}");
                     // Child index and location are only touched when the row's position changed.
-                    // This keeps the child order equal to the display order.
+                    // This keeps the child order equal to the display order. Mended: the location is
+                    // checked on its own, as a row put in front shifts the index of the rows after it
+                    // to their new place while they still stand at the old one (rows drawn on top of each other).
                     if (childIndex != wantedY)
                     {
                         Utils.TraceVerbose($"set childindex: {wantedY}");
                         childControls.SetChildIndex(visual, wantedY);
+                    }
+                    if (visual.Top != 32 * wantedY)
+                    {
                         visual.Location = new Point(0, 32 * wantedY);
                     }
 

@@ -32,7 +32,7 @@ namespace SelveNor.WinForms.Tests
     public sealed class AgentFixture : IDisposable
     {
         private const string PolicyKey = @"Software\SelveNor\SFT";
-        private static readonly string[] Policies = { "DataFolder", "UploadChunksKB", "SelveNorAgentV3EndpointNetPipeUploaderService", "SelveNorAgentV3EndpointHttpUploaderService", "OverrideVisibilityResend", "ValidateRecipients" };
+        private static readonly string[] Policies = { "DataFolder", "UploadChunksKB", "SelveNorAgentV3EndpointNetPipeUploaderService", "SelveNorAgentV3EndpointHttpUploaderService", "OverrideVisibilityResend", "ValidateRecipients", "OverrideVisibilityAttachFile" };
         private static readonly FieldInfo CurrentInstance = typeof(Program).GetField("currentProgramInstance", BindingFlags.NonPublic | BindingFlags.Static);
         private readonly Process server;
         private readonly List<string> serverLog = new List<string>();
@@ -73,6 +73,7 @@ namespace SelveNor.WinForms.Tests
                 key.SetValue(Policies[3], $"http://127.0.0.1:{((IPEndPoint)port.LocalEndpoint).Port}/SelveNor/{{serviceId}}");
                 key.SetValue(Policies[4], 1);
                 key.SetValue(Policies[5], 1);
+                key.SetValue(Policies[6], 1);
             }
             port.Stop();
             // the names of the policies are read once a process; other fixtures of this process set fewer
@@ -194,8 +195,14 @@ namespace SelveNor.WinForms.Tests
             Assert.True(condition(), "timed out waiting for " + what);
         }
 
-        private static T Field<T>(object owner, string name) =>
-            (T)owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(owner);
+        /// <summary>A private field of the object's class or of one it derives from.</summary>
+        private static T Field<T>(object owner, string name)
+        {
+            var type = owner.GetType();
+            while (type.GetField(name, BindingFlags.NonPublic | BindingFlags.Instance) == null)
+                type = type.BaseType;
+            return (T)type.GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(owner);
+        }
 
         /// <summary>A drop of files on the main window, as the shell gives it.</summary>
         private void Drop(params string[] files)
@@ -287,9 +294,44 @@ namespace SelveNor.WinForms.Tests
 
             foreach (string path in new[] { text, pdf })
                 WaitForRow(path, UploadingState.FinishedSuccessfully);
+            // each row in a place of its own, also after rows were put in front of earlier ones
+            var tops = UiThread.Invoke(() => RowsOnUi().Select(r => r.Top).ToArray());
+            Assert.Equal(tops.Length, tops.Distinct().Count());
             Assert.DoesNotContain(UiThread.Invoke(RowsOnUi), r => ((FileItem)r.BatchElement.FileItem).FullFileName == program);
             Assert.Null(fixture.Uploaded(program));
             SendForm(text, null);
+        }
+
+        [Fact]
+        public void SecureAttachUploadsTheFileChosenInTheOpenDialog()
+        {
+            string path = fixture.CreateFile("chosen.docx", 2200);
+            ClickLater(() => fixture.MainForm.Controls.Find("cmdSecureAttach", true).Single());
+            var form = WaitForForm(f => f.GetType().DeclaringType == typeof(CommonDialog), "the open dialog");
+            UiThread.Invoke(() =>
+            {
+                // Mono's dialog form and the file dialog that owns it: the name typed in, then Open
+                var dialog = Field<FileDialog>(form, "owner");
+                Field<ComboBox>(dialog, "fileNameComboBox").Text = path;
+                Field<Button>(dialog, "openSaveButton").PerformClick();
+                return true;
+            });
+            WaitForRow(path, UploadingState.FinishedSuccessfully);
+            Assert.Equal(Sha1(path), (string)fixture.Uploaded(path)["checksum"], ignoreCase: true);
+            SendForm(path, null);
+        }
+
+        [Fact]
+        public void TrayMenuShowsTheWindowAndConfigureOpensTheOptions()
+        {
+            UiThread.Invoke(() => { fixture.MainForm.Hide(); return true; });
+            UiThread.Invoke(() => { Field<ToolStripMenuItem>(fixture.MainForm, "tsShow").PerformClick(); return true; });
+            Assert.True(UiThread.Invoke(() => fixture.MainForm.Visible));
+
+            ClickLater(() => Field<ToolStripMenuItem>(fixture.MainForm, "tsConfigure"));
+            var options = UiThread.OpenForm<frmOptions>();
+            UiThread.Invoke(() => { options.Close(); return true; });
+            UiThread.WaitFor(() => !options.Visible, "the options to close");
         }
 
         [Fact]
