@@ -32,7 +32,7 @@ namespace SelveNor.WinForms.Tests
     public sealed class AgentFixture : IDisposable
     {
         private const string PolicyKey = @"Software\SelveNor\SFT";
-        private static readonly string[] Policies = { "DataFolder", "UploadChunksKB", "SelveNorAgentV3EndpointNetPipeUploaderService", "SelveNorAgentV3EndpointHttpUploaderService", "OverrideVisibilityResend", "ValidateRecipients", "OverrideVisibilityAttachFile" };
+        private static readonly string[] Policies = { "DataFolder", "UploadChunksKB", "SelveNorAgentV3EndpointNetPipeUploaderService", "SelveNorAgentV3EndpointHttpUploaderService", "OverrideVisibilityResend", "ValidateRecipients", "OverrideVisibilityAttachFile", "DefaultBrowseFilesFolder" };
         private static readonly FieldInfo CurrentInstance = typeof(Program).GetField("currentProgramInstance", BindingFlags.NonPublic | BindingFlags.Static);
         private readonly Process server;
         private readonly List<string> serverLog = new List<string>();
@@ -74,6 +74,8 @@ namespace SelveNor.WinForms.Tests
                 key.SetValue(Policies[4], 1);
                 key.SetValue(Policies[5], 1);
                 key.SetValue(Policies[6], 1);
+                // the open dialog starts here, not in the folder Mono's dialog remembers (which may be gone)
+                key.SetValue(Policies[7], Folder);
             }
             port.Stop();
             // the names of the policies are read once a process; other fixtures of this process set fewer
@@ -312,7 +314,7 @@ namespace SelveNor.WinForms.Tests
             {
                 // Mono's dialog form and the file dialog that owns it: the name typed in, then Open
                 var dialog = Field<FileDialog>(form, "owner");
-                Field<ComboBox>(dialog, "fileNameComboBox").Text = path;
+                Field<ComboBox>(dialog, "fileNameComboBox").Text = "\"" + Path.GetFileName(path) + "\"";
                 Field<Button>(dialog, "openSaveButton").PerformClick();
                 return true;
             });
