@@ -49,6 +49,9 @@ namespace SelveNor.WinForms.Tests
             provider.CurrentSettings.Logout(true);
             provider.CurrentSettings.DefaultBaseUrl = Server.BaseUrl;
             provider.Save();
+            // the settings file watcher reloads the file some 100 ms after each write, replacing the settings object:
+            // a sign-in still running then would lose its key to that reload
+            Thread.Sleep(1000);
             return provider;
         }
 
