@@ -57,7 +57,6 @@ namespace SelveNor
         protected override void OnLoad(EventArgs e)
         {
             base.OnLoad(e);
-            lblStatus.Text = Utils.Messages.SELECT_FILE;
             UseWaitCursor = true;
             bgLoad.RunWorkerAsync();
         }
