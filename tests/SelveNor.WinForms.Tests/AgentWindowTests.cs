@@ -32,7 +32,7 @@ namespace SelveNor.WinForms.Tests
     public sealed class AgentFixture : IDisposable
     {
         private const string PolicyKey = @"Software\SelveNor\SFT";
-        private static readonly string[] Policies = { "DataFolder", "UploadChunksKB", "SelveNorAgentV3EndpointNetPipeUploaderService", "SelveNorAgentV3EndpointHttpUploaderService", "OverrideVisibilityResend", "ValidateRecipients", "OverrideVisibilityAttachFile", "DefaultBrowseFilesFolder" };
+        private static readonly string[] Policies = { "DataFolder", "UploadChunksKB", "SelveNorAgentV3EndpointNetPipeUploaderService", "SelveNorAgentV3EndpointHttpUploaderService", "OverrideVisibilityResend", "ValidateRecipients", "OverrideVisibilityAttachFile", "LastSelectedFileFolder" };
         private static readonly FieldInfo CurrentInstance = typeof(Program).GetField("currentProgramInstance", BindingFlags.NonPublic | BindingFlags.Static);
         private readonly Process server;
         private readonly List<string> serverLog = new List<string>();
@@ -74,7 +74,7 @@ namespace SelveNor.WinForms.Tests
                 key.SetValue(Policies[4], 1);
                 key.SetValue(Policies[5], 1);
                 key.SetValue(Policies[6], 1);
-                // the open dialog starts here, not in the folder Mono's dialog remembers (which may be gone)
+                // the open dialog starts in the folder last browsed (kept here), not in an earlier test's, which may be gone
                 key.SetValue(Policies[7], Folder);
             }
             port.Stop();
