@@ -1,5 +1,4 @@
 using System;
-using System.Runtime.InteropServices;
 
 namespace SelveNor
 {
@@ -35,9 +34,9 @@ namespace SelveNor
         {
             var comItem = ComItem;
             ComItem = null;
-            if (_autoRelease && comItem != null && Marshal.IsComObject(comItem))
+            if (_autoRelease)
             {
-                Utils.ExecuteAndLogError(() => Marshal.ReleaseComObject(comItem));
+                WindowsUtilities.SafeReleaseComObject(comItem);
             }
         }
 

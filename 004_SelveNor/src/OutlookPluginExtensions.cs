@@ -16,7 +16,7 @@ namespace SelveNor
         /// </summary>
         public static NativeWindowInfo ToNativeWindowInfo(this IWin32Window window)
         {
-            return window == null ? null : new NativeWindowInfo { Handle = window.Handle.ToInt64() };
+            return window.Wrap();
         }
 
         public static void LogError(this Exception exception)

@@ -19,7 +19,6 @@ namespace SelveNor
 
 		private IServiceHost serviceHost;
 		private IDisposable tracing;
-		private bool firstShown;
 
 		private WindowsAgentStartupHelper()
 		{
@@ -31,9 +30,7 @@ namespace SelveNor
 
 		public static WindowsAgentStartupHelper RunBootstrapper()
 		{
-			using (ClassFactory.BootstrapAndConfigure(new WindowsUiBootstrapper()))
-			{
-			}
+			ClassFactory.Bootstrap(new WindowsUiBootstrapper());
 
 			WindowsFormsSkinFactory.Register();
 			InfragisticsFormSkinFactory.Register();
@@ -107,9 +104,6 @@ namespace SelveNor
 
 		private void Application_Idle(object sender, EventArgs e)
 		{
-			if (this.firstShown)
-				return;
-			this.firstShown = true;
 			Application.Idle -= this.Application_Idle;
 
 			Utils.ExecuteAndLogError(() => this.NotifyWhenFirstShown?.Invoke());

@@ -87,16 +87,8 @@ namespace SelveNor
         private bool samlVersionExamined;
         private Dictionary<Tuple<SamlOperation, WebLoginFlowVersion>, Uri> relativeUrls;
 
-        /// <summary>
-        /// The page the sign-in dialog must show (a SAML logout); a reference, so that every copy of this
-        /// struct (e.g. the one frmConfig.Controller returns) shares it.
-        /// </summary>
-        private sealed class WebPageRequest
-        {
-            public Uri Uri;
-        }
-
-        private WebPageRequest webPage;
+        /// <summary>The page the sign-in dialog must show (a SAML logout).</summary>
+        private Uri pendingWebPage;
 
         public string BaseAddress
         {
@@ -135,7 +127,6 @@ namespace SelveNor
             _optionWebLoginPreference = SettingsHelper.GetEnumPolicySetting<WebLoginPreference>(settings, "SamlLoginPreference");
             flowVersionFixed = SettingsHelper.GetEnumPolicySetting<WebLoginFlowVersion>(settings, "WebLoginFlowVersion");
             relativeUrls = new Dictionary<Tuple<SamlOperation, WebLoginFlowVersion>, Uri>();
-            webPage = new WebPageRequest();
 
             // A fixed flow version from policy means no server examination is needed.
             samlVersionExamined = flowVersionFixed.HasValue;
@@ -599,7 +590,7 @@ namespace SelveNor
         /// <summary>
         /// The page the sign-in dialog is asked to show (set by DoSamlLogout), or null.
         /// </summary>
-        public Uri PendingWebPage => webPage?.Uri;
+        public Uri PendingWebPage => pendingWebPage;
 
         /// <summary>
         /// Signs out of the server's web session of the given flow. A session key is ended by the server's
@@ -620,7 +611,7 @@ namespace SelveNor
                 }, owner);
                 return false;
             }
-            webPage.Uri = logoutUri;
+            pendingWebPage = logoutUri;
             return true;
         }
 

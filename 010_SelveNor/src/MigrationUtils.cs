@@ -54,28 +54,29 @@ namespace SelveNor
         /// </summary>
         public ActionWithLoginResult ExecuteActionWithLogin(Action action, IWin32Window owner, bool forceModal)
         {
-            try
+            if (TryRunAuthorized(action))
             {
-                action();
                 return ActionWithLoginResult.OK;
-            }
-            catch (Exception ex) when (IsUnauthorized(ex))
-            {
-                Utils.Trace(ex);
             }
             if (UiHelper.ShowLogin(owner, SettingsProvider, ShowLoginBehavior.ShowLoginOnly, DisplayConfigRequest.Synchronous, forceModal) != ShowConfigResult.ConfigChanged)
             {
                 return ActionWithLoginResult.InvalidApiKey;
             }
+            return TryRunAuthorized(action) ? ActionWithLoginResult.OK : ActionWithLoginResult.InvalidApiKey;
+        }
+
+        /// <summary>Runs the action; false (traced) when the server refused the API key.</summary>
+        private static bool TryRunAuthorized(Action action)
+        {
             try
             {
                 action();
-                return ActionWithLoginResult.OK;
+                return true;
             }
             catch (Exception ex) when (IsUnauthorized(ex))
             {
                 Utils.Trace(ex);
-                return ActionWithLoginResult.InvalidApiKey;
+                return false;
             }
         }
 
@@ -89,19 +90,6 @@ namespace SelveNor
         {
             var code = ClassFactory.Instance.CreatePolicy<IExceptionFactory>().GetUploadErrorCode(ex);
             return code == HttpErrorCode.Http_Unauthorized || code == HttpErrorCode.WcfUnauthorized;
-        }
-    }
-}
-
-namespace SelveNor
-{
-    public static class UiHelperWinFormExtensions
-    {
-        /// <summary>The sign-in or settings dialog, not forced on top.</summary>
-        public static ShowConfigResult ShowLogin(this UiHelperWinForm helper, IWin32Window ownerWindow, ISettingsProvider settingsProvider,
-            ShowLoginBehavior behavior, DisplayConfigRequest request)
-        {
-            return helper.ShowLogin(ownerWindow, settingsProvider, behavior, request, false);
         }
     }
 }

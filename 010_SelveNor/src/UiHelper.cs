@@ -18,7 +18,7 @@ namespace SelveNor
         public static bool TrackLoginShown { get; set; }
 
         public ShowConfigResult ShowLogin(IWin32Window ownerWindow, ISettingsProvider settingsProvider, ShowLoginBehavior behavior,
-            DisplayConfigRequest request, bool forceModal)
+            DisplayConfigRequest request, bool forceModal = false)
         {
             ShowConfigResult result = ShowConfigResult.ConfigNotChanged;
 

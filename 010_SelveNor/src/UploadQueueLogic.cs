@@ -207,11 +207,7 @@ namespace SelveNor
         /// <summary>Stops the given sessions: their unfinished files are cancelled and the sessions leave the queue.</summary>
         public void CancelSessions(Guid[] sessionIds)
         {
-            foreach (var session in TakeSessions(s => sessionIds.Contains(s.SessionInfo.SessionId)))
-            {
-                ReleaseSession(session);
-            }
-            OnQueueStatusChanged();
+            ReleaseSessions(s => sessionIds.Contains(s.SessionInfo.SessionId));
         }
 
         /// <summary>Asks the server for the account settings (fails on a wrong key) and for the state of processed files.</summary>
@@ -225,11 +221,7 @@ namespace SelveNor
         /// <summary>The session is no longer needed by its caller: it leaves the queue, unfinished files are cancelled.</summary>
         public Task ReleaseAsync(Guid sessionId)
         {
-            foreach (var session in TakeSessions(s => s.SessionInfo.SessionId == sessionId))
-            {
-                ReleaseSession(session);
-            }
-            OnQueueStatusChanged();
+            ReleaseSessions(s => s.SessionInfo.SessionId == sessionId);
             return Task.CompletedTask;
         }
 
@@ -355,6 +347,13 @@ namespace SelveNor
             session.Dispose();
         }
 
+        /// <summary>The matching sessions leave the queue (unfinished files cancelled); the change is announced.</summary>
+        private void ReleaseSessions(Predicate<SessionElement> match)
+        {
+            TakeSessions(match).ForEach(ReleaseSession);
+            OnQueueStatusChanged();
+        }
+
         /// <summary>Cancels and removes the matching files of the given sessions (all when null); returns them.</summary>
         private List<FileItem> RemoveFiles(Guid[] sessionIds, Func<FileItem, bool> match)
         {
@@ -402,8 +401,7 @@ namespace SelveNor
                 }
                 if (session.RemoveAtUtc.HasValue && session.RemoveAtUtc.Value <= DateTime.UtcNow)
                 {
-                    TakeSessions(s => s == session).ForEach(ReleaseSession);
-                    OnQueueStatusChanged();
+                    ReleaseSessions(s => s == session);
                     continue;
                 }
                 FileItem item;

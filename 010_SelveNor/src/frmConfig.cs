@@ -89,7 +89,8 @@ namespace SelveNor
         /// <summary>
         /// The controller of this dialog; a copy that shares the page request with the dialog's own.
         /// </summary>
-        public LoginController Controller => login;
+        /// <summary>The dialog's own controller (a struct: by reference, so that what is asked of it stays with the dialog).</summary>
+        public ref LoginController Controller => ref login;
 
         public void Init(LoginController config)
         {

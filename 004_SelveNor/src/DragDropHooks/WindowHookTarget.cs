@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using SelveNor.OutlookModel;
 
 namespace SelveNor.DragDropHooks
@@ -26,15 +27,15 @@ namespace SelveNor.DragDropHooks
         {
             if (_subWindows == null)
             {
-                _subWindows = FindSubWindows();
+                _subWindows = FindSubWindows(_analyzer.FindAllWindows());
             }
             return _subWindows.TryGetValue(windowType, out var hwnd) ? hwnd : IntPtr.Zero;
         }
 
-        private Dictionary<SubWindowType, IntPtr> FindSubWindows()
+        private static Dictionary<SubWindowType, IntPtr> FindSubWindows(IEnumerable<Tuple<IntPtr, SubWindowType>> windows)
         {
             var found = new Dictionary<SubWindowType, IntPtr>();
-            foreach (var window in _analyzer.FindAllWindows())
+            foreach (var window in windows)
             {
                 if (!found.ContainsKey(window.Item2))
                 {
@@ -50,8 +51,10 @@ namespace SelveNor.DragDropHooks
         /// </summary>
         public void HookChildrenWindows()
         {
-            _subWindows = FindSubWindows();
-            foreach (var window in _analyzer.FindAllWindows())
+            // the window tree is walked once for both
+            var windows = _analyzer.FindAllWindows().ToList();
+            _subWindows = FindSubWindows(windows);
+            foreach (var window in windows)
             {
                 var hwnd = window.Item1;
                 if (hwnd == IntPtr.Zero || _registrations.ContainsKey(hwnd))

@@ -12,7 +12,6 @@ namespace SelveNor.OutlookModel
     /// </summary>
     internal sealed class OutlookActiveItemEventHook : IDisposable
     {
-        private readonly AddinModule _module;
         private readonly ISecureAttachmentMarkWorker _markWorker = ClassFactory.Instance.CreatePolicy<ISecureAttachmentMarkWorker>();
         private ItemEvents_10_Event _events;
         private object _item;
@@ -20,7 +19,6 @@ namespace SelveNor.OutlookModel
 
         public OutlookActiveItemEventHook(AddinModule module, ActiveItemAttachmentProcessor attachmentProcessor)
         {
-            _module = module;
             AttachmentProcessor = attachmentProcessor;
         }
 
