@@ -6,7 +6,6 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
 using System.Threading;
@@ -36,10 +35,7 @@ namespace SelveNor.Agent.Tests
         {
             DataFolder = Path.Combine(Path.GetTempPath(), "selvenor-agent-jobs-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(DataFolder);
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
+            int port = ServerStandIn.FreePort();
             using (RegistryKey key = Registry.CurrentUser.CreateSubKey(PolicyKey))
             {
                 key.SetValue(Policies[0], "");
@@ -62,12 +58,7 @@ namespace SelveNor.Agent.Tests
         public SharedSettings SignIn()
         {
             var settings = MigrationUtils.Instance.CurrentSettings;
-            settings.UserName = ServerStandIn.User;
-            settings.DefaultBaseUrl = Server.BaseUrl;
-            using (var uploader = new Uploader(ClassFactory.Instance))
-            {
-                Utils.TaskWait(uploader.CheckLogOnAsync(settings, ServerStandIn.Password));
-            }
+            Utils.TaskWait(Server.SignInAsync(settings, ClassFactory.Instance));
             return settings;
         }
 
@@ -118,13 +109,7 @@ namespace SelveNor.Agent.Tests
         public void Dispose()
         {
             StartupHelper.Dispose();
-            var credentials = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "SelveNor", "Credentials");
-            var server = new Uri(Server.BaseUrl);
-            if (Directory.Exists(credentials))
-            {
-                foreach (string file in Directory.GetFiles(credentials, "*_" + server.Host + "_" + server.Port + ".cred"))
-                    File.Delete(file);
-            }
+            Server.ForgetCredentials();
             Server.Dispose();
             ClassFactory.Shutdown();
             using (RegistryKey key = Registry.CurrentUser.CreateSubKey(PolicyKey))
@@ -224,6 +209,7 @@ namespace SelveNor.Agent.Tests
                     return true;
                 });
                 WaitFor(() => OnUi(() => Find<Label>(signIn, "lblStatus").Text) == "Incorrect email or password", "the server's error");
+                Assert.True(string.IsNullOrEmpty(MigrationUtils.Instance.CurrentSettings.ResolvedApiKey));
                 OnUi(() =>
                 {
                     Find<TextBox>(signIn, "txtPassword").Text = ServerStandIn.Password;

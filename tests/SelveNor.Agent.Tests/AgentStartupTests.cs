@@ -1,10 +1,9 @@
 using System;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using System.ServiceModel;
 using Microsoft.Win32;
 using SelveNor.Wcf;
+using SelveNor.Windows.Tests;
 using Xunit;
 
 namespace SelveNor.Agent.Tests
@@ -21,7 +20,7 @@ namespace SelveNor.Agent.Tests
         private const string HttpPolicy = "SelveNorAgentV3EndpointHttpUploaderService";
         private const string DataFolderPolicy = "DataFolder";
 
-        private static readonly int Port = FreePort();
+        private static readonly int Port = ServerStandIn.FreePort();
         private readonly string dataFolder = Path.Combine(Path.GetTempPath(), "selvenor-agent-tests-" + Guid.NewGuid().ToString("N"));
         private readonly object[] savedPolicies;
         private readonly WindowsAgentStartupHelper startupHelper;
@@ -37,15 +36,6 @@ namespace SelveNor.Agent.Tests
                 key.SetValue(DataFolderPolicy, dataFolder);
             }
             startupHelper = WindowsAgentStartupHelper.RunBootstrapper();
-        }
-
-        private static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
         }
 
         /// <summary>Program.ProcessArgs' connection to a running agent.</summary>

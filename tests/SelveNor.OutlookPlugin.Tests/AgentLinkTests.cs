@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.IO;
+using SelveNor.Windows.Tests;
 using Xunit;
 
 namespace SelveNor.OutlookPlugin.Tests
@@ -41,7 +42,7 @@ namespace SelveNor.OutlookPlugin.Tests
         public void QuittingOutlookEndsTheAgentByPolicy()
         {
             // an agent program of its own, on a port of its own, for Outlook to end
-            int port = PluginFixture.FreePort();
+            int port = ServerStandIn.FreePort();
             string[] policies = { "CloseAgentOnQuitOutlook", "CloseAgentOnQuitOutlookTimeoutSec", "RemoteUploadingServiceFactory.pollingThreadSleepSeconds" };
             fixture.SetPolicy("SelveNorAgentV3EndpointHttpUploaderService", $"http://127.0.0.1:{port}/SelveNor/{{serviceId}}");
             fixture.SetPolicy(policies[0], 1);

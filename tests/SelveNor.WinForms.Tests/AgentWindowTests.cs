@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -13,7 +12,6 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 using Microsoft.Win32;
 using Newtonsoft.Json.Linq;
-using SelveNor.Fta;
 using SelveNor.Localization;
 using SelveNor.Settings;
 using SelveNor.Settings.ValueProviders;
@@ -34,7 +32,7 @@ namespace SelveNor.WinForms.Tests
         private const string PolicyKey = @"Software\SelveNor\SFT";
         private static readonly string[] Policies = { "DataFolder", "UploadChunksKB", "SelveNorAgentV3EndpointNetPipeUploaderService", "SelveNorAgentV3EndpointHttpUploaderService", "OverrideVisibilityResend", "ValidateRecipients", "OverrideVisibilityAttachFile", "LastSelectedFileFolder" };
         private static readonly FieldInfo CurrentInstance = typeof(Program).GetField("currentProgramInstance", BindingFlags.NonPublic | BindingFlags.Static);
-        private readonly Process server;
+        private readonly ServerStandIn server;
         private readonly List<string> serverLog = new List<string>();
 
         public AgentFixture()
@@ -42,42 +40,26 @@ namespace SelveNor.WinForms.Tests
             Folder = Path.Combine(Path.GetTempPath(), "selvenor-agent-window-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Path.Combine(Folder, "server", "shares", "Team"));
             File.WriteAllText(Path.Combine(Folder, "server", "shares", "Team", "readme.txt"), "from the share");
-            string root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../.."));
-            var listening = new TaskCompletionSource<string>();
-            server = new Process { StartInfo = new ProcessStartInfo("dotnet", $"\"{root}/stubs/server/bin/SelveNor.ServerStandIn.dll\" --port 0 --data \"{Folder}/server\" --user tester@example.com:secret")
-            {
-                UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true,
-            } };
-            server.OutputDataReceived += (s, e) =>
+            server = new ServerStandIn(Path.Combine(Folder, "server"), line =>
             {
                 lock (serverLog)
-                    serverLog.Add(e.Data ?? "");
-                if (e.Data?.StartsWith("Listening on ") == true)
-                    listening.TrySetResult(e.Data.Split(' ')[2]);
-            };
-            server.ErrorDataReceived += (s, e) => { };
-            server.Start();
-            server.BeginOutputReadLine();
-            server.BeginErrorReadLine();
-            Assert.True(listening.Task.Wait(TimeSpan.FromSeconds(30)), "the server stand-in did not start");
-            BaseUrl = listening.Task.Result;
+                    serverLog.Add(line);
+            });
+            BaseUrl = server.BaseUrl;
 
-            var port = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
-            port.Start();
             using (RegistryKey key = Registry.CurrentUser.CreateSubKey(PolicyKey))
             {
                 key.SetValue(Policies[0], Folder);
                 // one-KB chunks keep an upload going long enough to cancel it
                 key.SetValue(Policies[1], 1);
                 key.SetValue(Policies[2], "");
-                key.SetValue(Policies[3], $"http://127.0.0.1:{((IPEndPoint)port.LocalEndpoint).Port}/SelveNor/{{serviceId}}");
+                key.SetValue(Policies[3], $"http://127.0.0.1:{ServerStandIn.FreePort()}/SelveNor/{{serviceId}}");
                 key.SetValue(Policies[4], 1);
                 key.SetValue(Policies[5], 1);
                 key.SetValue(Policies[6], 1);
                 // the open dialog starts in the folder last browsed (kept here), not in an earlier test's, which may be gone
                 key.SetValue(Policies[7], Folder);
             }
-            port.Stop();
             // the names of the policies are read once a process; other fixtures of this process set fewer
             ((IDictionary)typeof(SharedSettingsRegistryValueProvider).GetField("cachedData", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Clear();
 
@@ -85,11 +67,7 @@ namespace SelveNor.WinForms.Tests
             LocalizationFactory.Instance = null;
             Helper = WindowsAgentStartupHelper.RunBootstrapper();
             CurrentInstance.SetValue(null, Helper);
-            var settings = MigrationUtils.Instance.CurrentSettings;
-            settings.UserName = ServerStandIn.User;
-            settings.DefaultBaseUrl = BaseUrl;
-            using (var uploader = new Uploader(ClassFactory.Instance))
-                Utils.TaskWait(uploader.CheckLogOnAsync(settings, ServerStandIn.Password));
+            Utils.TaskWait(server.SignInAsync(MigrationUtils.Instance.CurrentSettings, ClassFactory.Instance));
             Helper.InitializeOnBackgroundThread();
             UiThread.Start();
             MainForm = UiThread.Invoke(() =>
@@ -169,7 +147,6 @@ namespace SelveNor.WinForms.Tests
             CurrentInstance.SetValue(null, null);
             Helper.Dispose();
             ClassFactory.Shutdown();
-            try { server.Kill(); } catch (InvalidOperationException) { }
             server.Dispose();
             using (RegistryKey key = Registry.CurrentUser.CreateSubKey(PolicyKey))
             {

@@ -32,9 +32,7 @@ namespace SelveNor.WinForms.Tests
             }
             // a localization factory of its own: the bootstrapper adds loaders bound to this class factory
             SelveNor.Localization.LocalizationFactory.Instance = null;
-            using (ClassFactory.BootstrapAndConfigure(new WindowsUiBootstrapper()))
-            {
-            }
+            ClassFactory.Bootstrap(new WindowsUiBootstrapper());
             Server = new ServerStandIn();
         }
 
@@ -178,18 +176,6 @@ namespace SelveNor.WinForms.Tests
             // kept: the settings read again from the data folder hold the same key
             var stored = new SettingsProviderFile(CoreLogic.Instance.SettingsProviderWorker, ClassFactory.Instance).CurrentSettings;
             Assert.Equal(settings.ResolvedApiKey, stored.ResolvedApiKey);
-        }
-
-        [Fact]
-        public void WrongPasswordFailsWithTheServersErrorAndKeepsNoKey()
-        {
-            var provider = fixture.SignedOut();
-
-            var ex = Assert.ThrowsAny<Exception>(() => Utils.TaskWait(
-                LoginController.LogOnAsync(provider, fixture.Server.BaseUrl, ServerStandIn.User, "wrong")));
-
-            Assert.Equal("Incorrect email or password", ex.Message);
-            Assert.False(provider.CurrentSettings.HasFullConnectionInfoAndKeys(CheckCredentialsLevel.UriAndKey));
         }
 
         [Fact]

@@ -30,17 +30,9 @@ namespace SelveNor.WinForms.Tests
             }
             // a localization factory of its own: the bootstrapper adds loaders bound to this class factory
             SelveNor.Localization.LocalizationFactory.Instance = null;
-            using (ClassFactory.BootstrapAndConfigure(new WindowsUiBootstrapper()))
-            {
-            }
+            ClassFactory.Bootstrap(new WindowsUiBootstrapper());
             Server = new ServerStandIn();
-            var settings = MigrationUtils.Instance.CurrentSettings;
-            settings.UserName = ServerStandIn.User;
-            settings.DefaultBaseUrl = Server.BaseUrl;
-            using (var uploader = new Fta.Uploader(ClassFactory.Instance))
-            {
-                Utils.TaskWait(uploader.CheckLogOnAsync(settings, ServerStandIn.Password));
-            }
+            Utils.TaskWait(Server.SignInAsync(MigrationUtils.Instance.CurrentSettings, ClassFactory.Instance));
             Service = new UploaderServiceCommonWithUI();
             ClassFactory.Instance.Register<IUploaderServiceFactory>(f => new SingletonUploaderServiceFactory(Service));
             Service.Start();

@@ -29,9 +29,7 @@ namespace SelveNor.Windows.Tests
                 key.SetValue("UploadChunksKB", 1);
                 key.SetValue(WcfHttpPolicy, "http://127.0.0.1:8733/SelveNorTests/{serviceId}");
             }
-            using (ClassFactory.BootstrapAndConfigure(new WindowsBootstrapper()))
-            {
-            }
+            ClassFactory.Bootstrap(new WindowsBootstrapper());
             Server = new ServerStandIn();
         }
 
@@ -49,33 +47,13 @@ namespace SelveNor.Windows.Tests
         {
             lock (this)
             {
-                return login ?? (login = LoginAsync());
-            }
-        }
-
-        private async System.Threading.Tasks.Task LoginAsync()
-        {
-            var settings = CoreLogic.Instance.SettingsProviderFile.CurrentSettings;
-            settings.UserName = ServerStandIn.User;
-            settings.DefaultBaseUrl = Server.BaseUrl;
-            using (var uploader = new Fta.Uploader(Factory))
-            {
-                await uploader.CheckLogOnAsync(settings, ServerStandIn.Password);
+                return login ?? (login = Server.SignInAsync(CoreLogic.Instance.SettingsProviderFile.CurrentSettings, Factory));
             }
         }
 
         public void Dispose()
         {
-            // the credential file store entry of the server's address (Services.CredentialStore.Credential off Windows)
-            var credentials = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "SelveNor", "Credentials");
-            var server = new Uri(Server.BaseUrl);
-            if (Directory.Exists(credentials))
-            {
-                foreach (string file in Directory.GetFiles(credentials, "*_" + server.Host + "_" + server.Port + ".cred"))
-                {
-                    File.Delete(file);
-                }
-            }
+            Server.ForgetCredentials();
             Server.Dispose();
             ClassFactory.Shutdown();
             using (RegistryKey key = Registry.CurrentUser.OpenSubKey(PolicyKey, true))
