@@ -57,7 +57,7 @@ namespace SelveNor
 
             public void DisposeService(IUploaderService uploaderService)
             {
-                // Mended: the connection the remote factory handed out stays open while it is the one its polling
+                // The connection the remote factory handed out stays open while it is the one its polling
                 // pings (the agent's sign that Outlook still runs, policy CloseAgentOnQuitOutlook).
                 if (!IsDummyService(uploaderService) && !_remote.IsLastKnownService(uploaderService) && uploaderService is IDisposable disposable)
                 {

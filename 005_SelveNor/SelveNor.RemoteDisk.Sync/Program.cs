@@ -27,7 +27,8 @@ public static class Program
         }
         var info = new RemoteDiskInfo { BaseUri = new Uri(args[0]), ApiKey = Environment.GetEnvironmentVariable("SELVENOR_API_KEY"), ShareId = args[1] };
         string localPath = Path.GetFullPath(args[2]);
-        mode = args.Length > 3 ? Enum.Parse<SyncMode>(args[3], true) : SyncMode.BiDirectional;
+        string modeArg = args.Skip(3).FirstOrDefault(a => a != "--legacy");
+        mode = modeArg != null ? Enum.Parse<SyncMode>(modeArg, true) : SyncMode.BiDirectional;
 
         var factory = new ClassFactory();
         LocalFolderInfoProvider.Register(factory);

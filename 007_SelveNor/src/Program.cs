@@ -271,11 +271,11 @@ namespace SelveNor
                         mode = ArgProcessMode.File;
                         break;
                     case ArgProcessMode.File:
-                        // Mended: a relative name is made full here, else the running agent (another folder) reads it from its own.
+                        // A relative name is made full here, else the running agent (another folder) reads it from its own.
                         toUpload.Add(new FileSourceInfo(Path.GetFullPath(arg)));
                         break;
                     case ArgProcessMode.OutlookSend:
-                        toOutlook.Add(Path.GetFullPath(arg)); // Mended as above: Outlook's folder is not this one
+                        toOutlook.Add(Path.GetFullPath(arg)); // as above: Outlook's folder is not this one
                         break;
                 }
             }
@@ -324,7 +324,7 @@ namespace SelveNor
                 {
                     using (var oh = new OutlookHelper())
                     {
-                        // Mended: where Outlook's COM object cannot be had (no COM, or a process of another name), starting
+                        // Where Outlook's COM object cannot be had (no COM, or a process of another name), starting
                         // it fails; the running Outlook's service is still called, and an Outlook not running fails there.
                         Utils.ExecuteAndLogError(oh.EnsureOutlookRunning);
                         using (var outlookWcf = new ConnectServiceFactory<IOutlookHostService>(

@@ -195,7 +195,6 @@ namespace SelveNor
                     break;
 
                 case UploadingState.ZipPending:
-                    // Mended: the key was written "Status_Zipped;", which no resource has, so no text was shown.
                     statustext = agentStringsLocalization.GetString("Status_Zipped");
                     break;
 

@@ -91,8 +91,7 @@ namespace SelveNor
 
             // The send commands default to hidden, but the file link command is shown when the
             // setting gives no answer.
-            // Mended (here and below): the agent's commands are named by the add-in commands they match
-            // (AddMessageOnFileShareServer, AddMessageOnGuiSingle/Forler and Setup exist in no JaldeTroUiCommand).
+            // Here and below, each agent command takes the visibility of the add-in command it matches.
             var showPublishCommands = helper.GetVisibility(SelveNor.Services.UiServices.JaldeTroUiCommand.FileLink) ?? true;
 
             cmdFileLink.Visible = showPublishCommands;
@@ -353,7 +352,7 @@ namespace SelveNor
                 for (var i = 0; i < sortedItems.Count - 1; i++)
                 {
                     var current = sortedItems[i];
-                    // Mended: State is FileItem's (as in the loop above), not FileItemCore's.
+                    // State is FileItem's, as in the loop above.
                     if (((FileItem)current.FileItem).State == UploadingState.UploadaedOkWithWarning ||
                         current.BatchState == BatchState.ReadyForUpload)
                     {
@@ -420,9 +419,9 @@ namespace SelveNor
 
                     Utils.TraceVerbose($"childindex: {childIndex}");
                     // Child index and location are only touched when the row's position changed.
-                    // This keeps the child order equal to the display order. Mended: the location is
-                    // checked on its own, as a row put in front shifts the index of the rows after it
-                    // to their new place while they still stand at the old one (rows drawn on top of each other).
+                    // This keeps the child order equal to the display order. The location is checked
+                    // on its own, as a row put in front shifts the index of the rows after it to their
+                    // new place while they still stand at the old one.
                     if (childIndex != wantedY)
                     {
                         Utils.TraceVerbose($"set childindex: {wantedY}");
@@ -620,8 +619,8 @@ namespace SelveNor
 
         private void DoSelectFiles(bool isFolder)
         {
-            // Mended (here and in DoCreateFileLink): FileSelector.SelectFiles also takes whether the dialog
-            // substitutes the host's own; the agent's buttons open the secure dialog.
+            // FileSelector.SelectFiles also takes whether the dialog substitutes the host's own; the agent's
+            // buttons open the secure dialog (here and in DoCreateFileLink).
             var files = fileSelector.SelectFiles(isFolder, this, false).ToArray();
             // Nothing is uploaded when no file was selected.
             if (files.Length > 0)

@@ -558,9 +558,8 @@ namespace SelveNor
             this.columnHeaderFileSize});
             resources.ApplyResources(this.listView, "listView");
             this.listView.GridLines = true;
-            // Mended: the two groups were read back from serialized ListViewGroup resources, which Mono's
-            // ListViewGroup cannot deserialize (an empty group keeps a null item list); they are made from
-            // their names and the headers in the resources.
+            // The two groups are made from their names and the headers in the resources: Mono's ListViewGroup
+            // cannot deserialize a serialized group (an empty group keeps a null item list).
             this.listView.Groups.AddRange(new System.Windows.Forms.ListViewGroup[] {
             new System.Windows.Forms.ListViewGroup("lgUpload", resources.GetString("lgUpload.Header")),
             new System.Windows.Forms.ListViewGroup("lgDisabled", resources.GetString("lgDisabled.Header"))});

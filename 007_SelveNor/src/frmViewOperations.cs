@@ -45,7 +45,7 @@ namespace SelveNor
 				this.notifyIcon.Visible = false;
 			}
 
-			// Mended: the tray icon goes with the window. Mono's NotifyIcon does not join the window's container, so
+			// The tray icon goes with the window. Mono's NotifyIcon does not join the window's container, so
 			// nothing disposed it and its finalizer (X calls) could hang the end of the process.
 			this.Disposed += ( sender, e ) => this.notifyIcon.Dispose();
 
@@ -99,7 +99,7 @@ namespace SelveNor
 				localizer.ApplyResources(this.btnClose, "btnClose");
 
 				var uiCommandVisibilityWorker = new JaldeTroUiCommandVisibilityWorker(MigrationUtils.Instance.CurrentSettings);
-				// Mended: ConfigureUi exists in no JaldeTroUiCommand; the configuration is the Options command.
+				// The configuration is the Options command.
 				var enabled = uiCommandVisibilityWorker.GetVisibility(JaldeTroUiCommand.Options);
 				if (enabled != null)
 					tsConfigure.Visible = enabled.Value;

@@ -65,7 +65,7 @@ namespace SelveNor {
 							session = uploader.UploadStateFactory.CreateNewSession(fileItem.FullFileName);
 						}
 							
-						// Mended: the returned id was dropped and the file stayed pending, so this loop never ended.
+						// The returned id marks the file uploaded (without one, failed), so this loop ends.
 						fileItem.AttachmentId = await helper.UploadAttachmentAsync(session, null, null);
 						fileItem.State = string.IsNullOrEmpty(fileItem.AttachmentId) ? UploadingState.FinishedInError : UploadingState.FinishedSuccessfully;
 					}

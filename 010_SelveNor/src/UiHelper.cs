@@ -321,8 +321,8 @@ namespace SelveNor
         public void TerminateAgent()
         {
             // Outside the stand-alone application this call does nothing.
-            // Mended: on the UI thread (posted, so the call returns), as this class's other UI work; from a WCF
-            // thread the exit never reached the message loop. Posted once more: the loop of a modal dialog that
+            // Posted to the UI thread, as this class's other UI work, so the call returns and the exit reaches the
+            // message loop from a WCF thread too. Posted once more: the loop of a modal dialog that
             // the exit closed (Mono's) takes the first quit for itself, and the main loop would go on.
             if (EnvironmentInfo.IsStandAloneApplication)
                 UiHelperWinFormBase.ExecuteOnForegroundThread(() => { Application.Exit(); UiHelperWinFormBase.ExecuteOnForegroundThread(Application.Exit, false); }, false);

@@ -242,8 +242,8 @@ namespace SelveNor
         /// <summary>Keeps in the session only the files with the given element ids.</summary>
         public Task TrimSessionAttachmentsAsync(Guid sessionId, Guid[] elementIds)
         {
-            // Mended: a session already being sent keeps its files (the add-in trims when it takes the sent files'
-            // placeholders off the mail); trimming it threw UploadStarted back to Outlook.
+            // A session already being sent keeps its files (the add-in trims when it takes the sent files'
+            // placeholders off the mail); trimming it would throw UploadStarted back to Outlook.
             if (GetSession(sessionId, false)?.HasSendInfo != true)
                 RemoveFiles(new[] { sessionId }, f => !elementIds.Contains(f.ElementId));
             return Task.CompletedTask;
@@ -358,7 +358,7 @@ namespace SelveNor
         private List<FileItem> RemoveFiles(Guid[] sessionIds, Func<FileItem, bool> match)
         {
             var removed = new List<FileItem>();
-            // Mended: only the sessions that hold such a file; a session already sent refuses any removal.
+            // Only the sessions that hold such a file; a session already sent refuses any removal.
             foreach (var session in Sessions.Where(s => (sessionIds == null || sessionIds.Contains(s.SessionInfo.SessionId)) && s.ToArray().Any(match)))
             {
                 session.RemoveFiles(f =>

@@ -28,7 +28,7 @@ namespace SelveNor
             btnSend.Text = ButtonCaptions.ButtonSendCaption;
             btnCancel.Text = ButtonCaptions.ButtonCancelCaption;
             btnSend.Click += btnSend_Click;
-            // Mended: shown modeless after an upload, where a DialogResult alone does not close the form.
+            // Cancel closes the form itself: shown modeless after an upload, a DialogResult alone does not close it.
             btnCancel.Click += (s, e) => Close();
 
             var buttons = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.RightToLeft, AutoSize = true };

@@ -19,8 +19,8 @@ namespace SelveNor
         public int showCmd;
         public Point ptMinPosition;
         public Point ptMaxPosition;
-        // Was System.Drawing.Rectangle, whose Width/Height would hold the native right/bottom edges;
-        // RECT keeps the native layout and gives the Width, Height and ToRectangle() the callers use.
+        // RECT keeps the native layout (left, top, right, bottom) and gives the Width, Height and
+        // ToRectangle() the callers use.
         public RECT rcNormalPosition;
     }
 }

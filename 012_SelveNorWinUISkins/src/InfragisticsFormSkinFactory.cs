@@ -22,8 +22,7 @@ namespace SelveNor.WinUI.Skins
         (b, c) => new UltraComboBoxSkin(b, c));
       f.RegisterSkinBuilder<ISkinIntValueEditor, UltraNumericEditor, System.Windows.Forms.Control>(
         (b, c) => new UltraNumericEditorIntValueSkin(b, c));
-      // Mended: the button, list and progress skins were never registered, yet ProgressControlSkin
-      // asks for exactly these pairs.
+      // The button, list and progress skins: ProgressControlSkin asks for exactly these pairs.
       f.RegisterSkinBuilder<ISkinButton, Infragistics.Win.Misc.UltraButton, System.Windows.Forms.Control>(
         (b, c) => new UltraButtonSkin(b, c));
       f.RegisterSkinBuilder<ISkinMultipleSelector, Infragistics.Win.UltraWinListView.UltraListView, System.Windows.Forms.Control>(

@@ -195,8 +195,7 @@ namespace SelveNor.Fta
                                 break;
                             }
 
-                            // Mended: the patterns were read from the Resources capture texts, which never
-                            // match an error line; the constants in Properties.Settings are the ones meant.
+                            // The error line is classified by the capture patterns in Properties.Settings.
                             if (Regex.IsMatch(error, Properties.Settings.CaptureInvalidApiKeyServerResponse, RegexOptions.IgnoreCase))
                             {
                                 errorCode = HttpErrorCode.InvalidApiKey;

@@ -49,8 +49,8 @@ namespace SelveNor.Settings {
 		public DateTime? ApiKeyExpiresUtc {
 			get {
 				DateTime utcDateTime;
-				// Mended: the pattern had "hh", a 12-hour clock, so an afternoon expiry failed to
-				// parse (no expiry) and 12:xx read as 00:xx; the server sends a 24-hour time.
+				// The server sends a 24-hour time ("HH"). A value that does not parse gives null,
+				// which then counts as no expiry.
 				if (!string.IsNullOrEmpty(ApiKeyExpiresData)
 				    && DateTime.TryParseExact(ApiKeyExpiresData, "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out utcDateTime)) {
 					// AssumeUniversal alone gives a local-kind result, so ToUniversalTime turns it

@@ -47,7 +47,7 @@ namespace SelveNor.Uploads
         FinishedInError = 5,
         Error = FinishedInError,
         FinishedWithFallback,
-        // Mended: the main window's name for a file packed into the session's zip (SessionElement sets FinishedWithFallback).
+        // The main window's name for a file packed into the session's zip (SessionElement sets FinishedWithFallback).
         ZipPending = FinishedWithFallback,
         UploadaedAndWaitingForResponse,
         UploadaedOkWithWarning,

@@ -526,8 +526,8 @@ namespace SelveNor.Fta
 
                             // After a cancel, the exception is swallowed and the result is
                             // returned as it stands, with Success false.
-                            // Mended: marked cancelled as after a cancel without an exception (the abort throws),
-                            // else the caller went on sending every remaining chunk.
+                            // It is marked cancelled as after a cancel without an exception (the abort throws),
+                            // so the caller sends no more chunks.
                             result.Cancelled = helper.Canceled;
                             if (! helper.Canceled)
                             {

@@ -188,7 +188,7 @@ namespace SelveNor.OutlookModel
                     // Uploads the files and writes the output into the body before display. A null
                     // sourceFilePaths throws here.
                     ActiveItemAttachmentProcessor.Create(mainLogic)
-                        .UploadFiles(itemWrapper, sourceFilePaths.Select(f => new FileSourceAttachment(new FileInfo(f))), useDirectUpload: true); // named for UploadFiles' parameter (was outputItemBody)
+                        .UploadFiles(itemWrapper, sourceFilePaths.Select(f => new FileSourceAttachment(new FileInfo(f))), useDirectUpload: true);
 
                     bool isDisplaying = false;
 

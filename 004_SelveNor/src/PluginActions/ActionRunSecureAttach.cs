@@ -48,7 +48,6 @@ namespace SelveNor.PluginActions
                             // allows a retry. The request-handler path passes the original file
                             // sources on.
                             var filesToUpload = fileUploadPaths.Select(f => new FileSourceAttachment(new System.IO.FileInfo(f.FilePath))).ToArray();
-                            // named for UploadFiles' parameter (was allowRetry)
                             _activeItemAttachmentProcessor.UploadFiles(itemWrapper, filesToUpload, useDirectUpload: true);
                         }
                         else

@@ -52,14 +52,14 @@ public class RemoteFileInfo : IRemoteFileComparableInfo
 
 	public bool IsAvScanned {
 		get => AvScanned != AvScanStatus.NotScanned;
-		// Setting true on an unscanned file gives Scanned. Setting false gives NotScanned, which
-		// also drops Infected. Setting the current value changes nothing, so IsAvScanned = true
-		// keeps Infected. (Mended: the enum has no Scanned; a scanned, uninfected file is Clean, as the parser maps av_scanned.)
+		// Setting true on an unscanned file gives Clean, as the parser maps av_scanned. Setting false
+		// gives NotScanned, which also drops Infected. Setting the current value changes nothing, so
+		// IsAvScanned = true keeps Infected.
 		set => AvScanned = value != IsAvScanned ? (value ? AvScanStatus.Clean : AvScanStatus.NotScanned) : AvScanned;
 	}
 	public bool IsAvInfected {
 		get => AvScanned == AvScanStatus.Infected;
-		// Clearing infection leaves the file Scanned, not NotScanned.
+		// Clearing infection leaves the file scanned (Clean), not NotScanned.
 		set => AvScanned = (value != IsAvInfected) ? (value ? AvScanStatus.Infected : AvScanStatus.Clean) : AvScanned;
 	}
 

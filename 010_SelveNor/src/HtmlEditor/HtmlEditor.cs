@@ -278,7 +278,7 @@ namespace SelveNor.HtmlEditor
 			{
 				// Named colours pass by name; otherwise Color.Name is eight hex digits (alpha
 				// first), and dropping the first two keeps RRGGBB, e.g. "ff1a2b3c" gives "1a2b3c".
-				ActOnHelper(r => r.ForeColor = colorDialog1.Color.IsNamedColor ? colorDialog1.Color.Name : colorDialog1.Color.Name.Substring(2)); // mended: a parenthesized assignment is no statement
+				ActOnHelper(r => r.ForeColor = colorDialog1.Color.IsNamedColor ? colorDialog1.Color.Name : colorDialog1.Color.Name.Substring(2));
 			}
 		}
 

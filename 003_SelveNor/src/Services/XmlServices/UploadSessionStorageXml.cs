@@ -167,7 +167,7 @@ namespace SelveNor.Services.XmlServices
 		{
 			var element = GetElement(sourceFilePath, true);
 			var session = CreateNewSessionInner(element);
-			// Mended: a new session had no alias, so the upload sent an empty file name; the file's own name is its alias.
+			// The file's own name is the new session's alias, the file name the upload sends.
 			session.FileAlias = Path.GetFileName(sourceFilePath);
 			return session;
 		}

@@ -20,8 +20,8 @@ namespace SelveNor.FileSystem.FTAWrappers
         /// </summary>
         public override async Task<RemoteFileChangesInfo> GetChangesSinceAsync(string anchor)
         {
-            // Mended: FileShareInfo.RootFolder is read through RemoteFolderInfo's data contract (Moniker),
-            // so the reply's root_folder/id never reached RootFolder.Id; the root is read as the parser reads it.
+            // The root is read as the parser reads it (root_folder/id): FileShareInfo.RootFolder goes through
+            // RemoteFolderInfo's data contract (Moniker), which leaves its Id empty.
             var rootFolder = await RemoteDisk.GetRootFolderInfoAsync();
             var files = await CollectFilesByFolderRecursiveAsync(rootFolder.Id);
             var changes = new RemoteFileChangesInfo
