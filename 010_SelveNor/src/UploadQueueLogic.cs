@@ -192,16 +192,13 @@ namespace SelveNor
         #region Changes
 
         /// <summary>
-        /// Takes the given files out of their sessions, stops their upload and deletes what this queue
-        /// already uploaded of them from the server.
+        /// Takes the given files out of their sessions and stops their upload. A finished upload stays on
+        /// the server (its links keep working; unsent, it is listed for Resend).
         /// </summary>
-        public async Task CancelItemsAsync(Guid[] elementIds)
+        public Task CancelItemsAsync(Guid[] elementIds)
         {
-            var removed = RemoveFiles(null, f => elementIds.Contains(f.ElementId));
-            foreach (var file in removed.Where(f => !f.IsResending && !string.IsNullOrEmpty(f.AttachmentId)))
-            {
-                await UploaderWorker.DeleteAttachmentAsync(file.AttachmentId);
-            }
+            RemoveFiles(null, f => elementIds.Contains(f.ElementId));
+            return Task.CompletedTask;
         }
 
         /// <summary>Stops the given sessions: their unfinished files are cancelled and the sessions leave the queue.</summary>
@@ -354,10 +351,9 @@ namespace SelveNor
             OnQueueStatusChanged();
         }
 
-        /// <summary>Cancels and removes the matching files of the given sessions (all when null); returns them.</summary>
-        private List<FileItem> RemoveFiles(Guid[] sessionIds, Func<FileItem, bool> match)
+        /// <summary>Cancels and removes the matching files of the given sessions (all when null).</summary>
+        private void RemoveFiles(Guid[] sessionIds, Func<FileItem, bool> match)
         {
-            var removed = new List<FileItem>();
             // Only the sessions that hold such a file; a session already sent refuses any removal.
             foreach (var session in Sessions.Where(s => (sessionIds == null || sessionIds.Contains(s.SessionInfo.SessionId)) && s.ToArray().Any(match)))
             {
@@ -369,12 +365,10 @@ namespace SelveNor
                     }
                     // A running upload sees the state change through its cancel handler and stops.
                     f.Cancel();
-                    removed.Add(f);
                     return true;
                 });
             }
             OnQueueStatusChanged();
-            return removed;
         }
 
         private void RunQueue()

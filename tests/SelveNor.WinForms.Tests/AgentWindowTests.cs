@@ -344,18 +344,30 @@ namespace SelveNor.WinForms.Tests
             Assert.Contains(Path.GetFileName(earlier), status.Footnote.Value.Plaintext);
         }
 
-        [Fact]
-        public void DeletingTheRowOfAnUploadingFileStopsItsUpload()
+        /// <summary>The row's delete button, answered OK; waits for the row to go.</summary>
+        private void DeleteRow(ViewOperationElement row)
         {
-            string path = fixture.CreateFile("large.bin", 400 * 1024);
-            Drop(path);
-            var row = WaitForRow(f => f.FullFileName == path && f.State == UploadingState.Busy && f.BytesUploaded > 0, "the upload to start");
-
             ClickLater(() => UiThread.Find<Button>(row, "cmdDel"));
             var question = WaitForForm(f => f.Text == AgentUtils.GetResourceString("ConfirmRemoveFile"), "the question");
             UiThread.Invoke(() => question.DialogResult = DialogResult.OK);
-
             UiThread.WaitFor(() => RowsOnUi().All(r => r != row), "the row to go");
+        }
+
+        [Fact]
+        public void DeletingTheRowOfAnUploadingFileStopsItsUploadAndOfALinkedFileKeepsItsLink()
+        {
+            // a finished upload whose file link was given out (files of a second start) stays on the server
+            string linked = fixture.CreateFile("linked.txt", 1800);
+            fixture.Call(s => s.CreateFileLinkSession(new[] { new FileSourceInfo(linked) }, null));
+            string url = FileLinkTests.CreateLink();
+            DeleteRow(WaitForRow(linked, UploadingState.FinishedSuccessfully));
+            using (var client = new WebClient())
+                Assert.Equal(File.ReadAllBytes(linked), client.DownloadData(url));
+
+            string path = fixture.CreateFile("large.bin", 400 * 1024);
+            Drop(path);
+            var row = WaitForRow(f => f.FullFileName == path && f.State == UploadingState.Busy && f.BytesUploaded > 0, "the upload to start");
+            DeleteRow(row);
             Assert.Equal(UploadingState.FinishedInError, ((FileItem)row.BatchElement.FileItem).State);
             Func<int> chunksSent = () => fixture.ServerLog.Count(l => l.Contains("upload?filename=" + Path.GetFileName(path)));
             int sent;
@@ -406,7 +418,7 @@ namespace SelveNor.WinForms.Tests
             }));
             Poll(() => fixture.Call(s => s.QuerySessionStatus(new[] { sessionId })).Single().Files.All(f => f.State == UploadingState.FinishedSuccessfully), "the uploads");
 
-            // the add-in drops an attachment the mail no longer has, and cancels one it uploaded (which the server then drops)
+            // the add-in drops an attachment the mail no longer has, and cancels one it uploaded (which stays on the server)
             fixture.Call(s => { s.TrimSessionAttachments(sessionId, new[] { ids[0] }); return true; });
             var other = Guid.NewGuid();
             Guid[] canceledIds = fixture.Call(s => s.UploadAttachments(new SessionInfo { SessionId = other, ShowDialog = DialogAfterUpload.NeverShow }, new[] { new FileSourceInfo(canceled) }, null));
@@ -415,7 +427,7 @@ namespace SelveNor.WinForms.Tests
             Assert.Empty(fixture.Call(s => s.QuerySessionStatus(new[] { other })).Single().Files ?? new UploadStatusFile[0]);
             fixture.Call(s => { s.CancelSessions(new[] { other }); return true; });
             Assert.Empty(fixture.Call(s => s.QuerySessionStatus(new[] { other })));
-            Assert.Null(fixture.Uploaded(canceled));
+            Assert.NotNull(fixture.Uploaded(canceled));
 
             // the server's verdict on the addresses: the malformed one comes back
             Assert.Contains("not an address", Assert.Single(fixture.Call(s => s.ValidateRecipients(new[] { "bob@example.com", "not an address" }))));

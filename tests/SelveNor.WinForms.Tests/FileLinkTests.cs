@@ -24,6 +24,17 @@ namespace SelveNor.WinForms.Tests
 
             // as the agent's File link command: the file is queued and its link dialog opened on the UI thread
             fixture.Service.CreateFileLinkSession(new[] { new FileSourceInfo(path) }, null);
+            string url = CreateLink();
+
+            using (var client = new WebClient())
+            {
+                Assert.Equal(File.ReadAllBytes(path), client.DownloadData(url));
+            }
+        }
+
+        /// <summary>In the file link dialog that opens: once the file is uploaded, a link for anyone; the dialog is closed.</summary>
+        internal static string CreateLink()
+        {
             var dialog = UiThread.OpenForm<frmFileLink>();
             var create = UiThread.Invoke(() => UiThread.Find<Button>(dialog, "createFileLink"));
             var link = UiThread.Invoke(() => UiThread.Find<TextBox>(dialog, "txtUrl"));
@@ -38,11 +49,7 @@ namespace SelveNor.WinForms.Tests
             UiThread.WaitFor(() => link.Text.Length > 0, "the link");
             string url = UiThread.Invoke(() => link.Text);
             UiThread.Invoke(() => { dialog.Dispose(); return true; });
-
-            using (var client = new WebClient())
-            {
-                Assert.Equal(File.ReadAllBytes(path), client.DownloadData(url));
-            }
+            return url;
         }
     }
 }
