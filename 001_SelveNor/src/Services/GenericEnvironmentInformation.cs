@@ -11,8 +11,8 @@ namespace SelveNor.Services
 
         public GenericEnvironmentInformation()
         {
-            // Both flags default to true unless a caller overrides them.
-            AllowInsecureHttps = true;
+            // Insecure HTTPS defaults to off and stand-alone to on unless a caller overrides them.
+            AllowInsecureHttps = false;
             IsStandAloneApplication = true;
         }
 
