@@ -54,9 +54,10 @@ namespace SelveNor.Settings
 		{
 			// The passed settings object is updated separately, since it may be a different
 			// instance from the loaded one.
+			bool languageChanged = this.Settings.LanguageId != value;
 			if (settings != null) settings.LanguageId = value;
 			// Culture work happens only when the id actually changes.
-			if (this.Settings.LanguageId != value)
+			if (languageChanged)
 			{
 				this.Settings.LanguageId = value;
 				this.SetUiCulture();
