@@ -350,7 +350,7 @@ namespace SelveNor
 					mappedTypes[typeof(T)] = typeof(T);
 				}
 			}
-			else if (!mappedSingletons.ContainsKey(typeof(T)))
+			else if (OverrideExistingServicesWhenRegister || !mappedSingletons.ContainsKey(typeof(T)))
 			{
 				mappedSingletons[typeof(T)] = value;
 
