@@ -7,12 +7,12 @@ namespace SelveNor
 	public sealed class DisposableServices : IDisposable, IDisposableServices
 	{
 		/// <summary>
-		/// These sets are static, so every DisposableServices instance, and so every factory,
-		/// shares one global registry.
+		/// These sets belong to the instance, so every DisposableServices instance, and so every factory,
+		/// keeps its own registry.
 		/// </summary>
-		private static readonly HashSet<IDisposable> disposableServices = new HashSet<IDisposable>();
-		private static readonly HashSet<IDisposable> disposableServicesException = new HashSet<IDisposable>();
-		private static readonly HashSet<Action> disposableCallbacks = new HashSet<Action>();
+		private readonly HashSet<IDisposable> disposableServices = new HashSet<IDisposable>();
+		private readonly HashSet<IDisposable> disposableServicesException = new HashSet<IDisposable>();
+		private readonly HashSet<Action> disposableCallbacks = new HashSet<Action>();
 		/// <summary>
 		/// Registering is refused while a shutdown is in progress, because the sets are being
 		/// walked.
