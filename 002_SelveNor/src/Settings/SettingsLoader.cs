@@ -57,6 +57,7 @@ namespace SelveNor.Settings
         /// <param name="settings"></param>
         public void SetLanguageId(string value, SharedSettings settings)
         {
+            bool languageChanged = this.Settings.LanguageId != value;
             if (settings != null)
             {
                 // The given settings object is updated whether or not it is the current one. The
@@ -64,7 +65,7 @@ namespace SelveNor.Settings
                 settings.LanguageId = value;
             }
 
-            if (this.Settings.LanguageId != value)
+            if (languageChanged)
             {
                 this.Settings.LanguageId = value;
                 SetUiCulture();
