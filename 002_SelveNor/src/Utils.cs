@@ -128,7 +128,7 @@ namespace SelveNor
                     {
                         return null;
                     }
-                    return exceptionWithParentFactory(sb.ToString(), new AggregateException(exceptions));
+                    return exceptionWithParentFactory(sb.ToString(), new AggregateException(exceptions.Where(x => x != null)));
             }
         }
         #endregion
