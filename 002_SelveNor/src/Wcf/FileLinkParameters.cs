@@ -74,7 +74,8 @@ namespace SelveNor.Wcf
         public bool Equals(FileLinkParameters other)
         {
             return RequestDownloadReceipt == other.RequestDownloadReceipt &&
-                   RequireAuthentication == other.RequireAuthentication;
+                   RequireAuthentication == other.RequireAuthentication &&
+                   string.Equals(Password, other.Password);
         }
 
         /// <summary>
