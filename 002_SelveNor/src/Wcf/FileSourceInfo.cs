@@ -68,7 +68,7 @@ namespace SelveNor.Wcf
         {
             try
             {
-                _fileLength = this.localFileInfo.Length;
+                _fileLength = this.FileInfo.Length;
             }
             catch (System.IO.IOException)
             {
