@@ -94,9 +94,12 @@ namespace SelveNor.FileLocalization
                     using (Stream stream = _folder.Open(filePath))
                     {
                         content = new byte[stream.Length];
-                        // One Read call is assumed to fill the whole buffer; the stream must
+                        // Reads repeat until the whole buffer is filled; the stream must
                         // report its Length.
-                        stream.Read(content, 0, content.Length);
+                        int offset = 0;
+                        int read;
+                        while (offset < content.Length && (read = stream.Read(content, offset, content.Length - offset)) > 0)
+                            offset += read;
                     }
 
                     MimeMode? modeFromExtension = GetMimeModeFromExtension(ext.TrimStart('.'));
