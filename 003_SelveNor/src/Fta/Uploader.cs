@@ -407,10 +407,10 @@ namespace SelveNor.Fta
                                     var uri = set.GetUri(requestUri);
                                     if (uri != null)
                                     {
-                                        // A 200 or an unexpected status counts as present. A 206
+                                        // A 200 counts as present. A 206 or an unexpected status
                                         // stops probing, so only the leading run of confirmed
                                         // chunks is reported.
-                                        if ((await DetectChunkExistsAsync(uri)) ?? true)
+                                        if ((await DetectChunkExistsAsync(uri)) ?? false)
                                             confirmedIds.Add(new ChunkInfoElement { Id = checkChunk.Element.Id, Size = checkChunk.Element.Size });
                                         else
                                             break;
@@ -739,9 +739,9 @@ namespace SelveNor.Fta
                     req.ContentType = Services.ContentEncoder.RequestContentType;
                     req.WithRequestWriter(delegate(TextWriter w)
                         {
-                            // data.Tracer is dereferenced here without a null check, while the
-                            // reader creation below does check it.
-                            using (TextWriter convertedWriter = data.Tracer.GetWriter(w))
+                            // data.Tracer may be null, so the plain writer is used in that case,
+                            // as the reader creation below also checks it.
+                            using (TextWriter convertedWriter = data.Tracer == null ? w : data.Tracer.GetWriter(w))
                             {
                                 writer(convertedWriter);
                                 // Flushes before disposal so the whole body reaches the request
