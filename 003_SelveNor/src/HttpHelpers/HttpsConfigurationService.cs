@@ -34,7 +34,9 @@ class HttpsConfigurationService : IHttpsConfigurationService
         using var client = new TcpClient();
 
         var ips = Dns.GetHostAddresses(uri.DnsSafeHost);
-        var ar = client.BeginConnect(ips[0], 443,
+        var connectDone = new ManualResetEventSlim(false);
+        var connected = false;
+        client.BeginConnect(ips[0], 443,
             arx =>
             {
                 try
@@ -43,17 +45,18 @@ class HttpsConfigurationService : IHttpsConfigurationService
                     try
                     {
                         cl.EndConnect(arx);
+                        connected = true;
                     }
                     catch { } // dealing with async continuouation
                     cl.Close();
                 }
                 catch { } // dealing with async continuouation
+                connectDone.Set();
             }, client);
 
-        ar.AsyncWaitHandle.WaitOne(TimeSpan.FromSeconds(5), false);
-        if (!ar.IsCompleted)
+        if (!connectDone.Wait(TimeSpan.FromSeconds(5)))
             return false;
-        return true;
+        return connected;
     }
 
     static protected SecurityProtocolTypePrivate? originalSecurityProtocol { get; private set; }
