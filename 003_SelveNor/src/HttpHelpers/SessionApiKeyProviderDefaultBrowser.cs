@@ -94,6 +94,8 @@ namespace SelveNor.HttpHelpers
 
                             if (!string.IsNullOrEmpty(this.ApiKey))
                             {
+                                ctx.Response.StatusCode = 200;
+                                ctx.Response.OutputStream.Close();
                                 break;
                             }
                         }
