@@ -511,6 +511,13 @@ namespace SelveNor.Services
 				} catch {
 				}
 			}
+
+			public override void WriteLine(string message) {
+				try {
+					base.WriteLine(message);
+				} catch {
+				}
+			}
 		}
 
 
