@@ -121,22 +121,29 @@ namespace SelveNor.Services.NetHttp
             {
                 currentTokenSource = ct;
 
-                var response = await client.SendAsync(request, ct.Token);
-                var dataString = await response.Content.ReadAsStringAsync();
-
-                var data = new HttpResponseData
+                try
                 {
-                    Response = dataString,
-                    ContentType = response.Content.Headers.ContentType.MediaType,
-                    StatusCode = (int)response.StatusCode,
-                    StatusDescription = response.ReasonPhrase
-                };
+                    var response = await client.SendAsync(request, ct.Token);
+                    var dataString = await response.Content.ReadAsStringAsync();
 
-                return new DataWithMessage
+                    var data = new HttpResponseData
+                    {
+                        Response = dataString,
+                        ContentType = response.Content.Headers.ContentType?.MediaType,
+                        StatusCode = (int)response.StatusCode,
+                        StatusDescription = response.ReasonPhrase
+                    };
+
+                    return new DataWithMessage
+                    {
+                        Data = data,
+                        Message = response
+                    };
+                }
+                finally
                 {
-                    Data = data,
-                    Message = response
-                };
+                    currentTokenSource = null;
+                }
             }
         }
 
@@ -387,6 +394,7 @@ namespace SelveNor.Services.NetHttp
         {
             private readonly HttpClientHandlerFactory _baseFactory;
             private static readonly TimeSpan maxTimeout = TimeSpan.FromHours(24);
+            private HttpMessageHandler handler;
 
             public Http2WindowsHandlerFactory(HttpClientHandlerFactory baseFactory)
             {
@@ -403,7 +411,10 @@ namespace SelveNor.Services.NetHttp
                     return _baseFactory.PickMessageHandler(request);
                 }
 
-                // Unlike the base factory, this builds a new handler on every call, and its fixed
+                if (handler != null)
+                    return handler;
+
+                // Like the base factory, this caches the handler it builds, and its fixed
                 // 24-hour timeouts leave the HttpClient timeout in control.
                 var result = new Http2WindowsHandler
                 {
@@ -436,7 +447,7 @@ namespace SelveNor.Services.NetHttp
                     result.Proxy = proxy.ProxyObject;
                 }
 
-                return result;
+                return handler = result;
             }
         }
 
@@ -514,7 +525,7 @@ namespace SelveNor.Services.NetHttp
             {
                 // Starts reading once headers arrive, so large downloads stream to the action
                 // instead of being buffered.
-                var response = await client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead);
+                using var response = await client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead);
 
                 response.EnsureSuccessStatusCode();
 
