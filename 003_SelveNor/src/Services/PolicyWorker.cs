@@ -211,7 +211,7 @@ namespace SelveNor.Services
 
                     if (traceSwitch.TraceInfo)
                     {
-                        this.trace.TraceInformation(this.formatter.Format("Setting value of property '{0}'/ValueKey '{1}' to '{2}', source policy '{3}'", propertyInfo.Name, valueKey, selectedValue.Value, attr.GetType().FullName));
+                        this.trace.TraceInformation(this.formatter.Format("Setting value of property '{0}'/ValueKey '{1}' to '{2}', source policy '{3}'", propertyInfo.Name, valueKey, valueSet, attr.GetType().FullName));
                     }
                 }
             }
