@@ -245,13 +245,15 @@ namespace SelveNor.Settings.ValueProviders
 
         public ValueSet<object> GetValue (ValueKey key)
         {
-            try {
-                return GetValueInternal(key);
-            }
-            finally {
-                // Handles are closed after each lookup unless a BeginInit scope is open, so batch
-                // reads reuse them.
-                CloseKeysInternal ();
+            lock (cacheLock) {
+                try {
+                    return GetValueInternal(key);
+                }
+                finally {
+                    // Handles are closed after each lookup unless a BeginInit scope is open, so batch
+                    // reads reuse them.
+                    CloseKeysInternal ();
+                }
             }
         }
 
@@ -315,6 +317,8 @@ namespace SelveNor.Settings.ValueProviders
 
         private volatile int loadTransactionsCount;
 
+        private static readonly object cacheLock = new object ();
+
         private void CloseKeysInternal ()
         {
             // Extra EndInit calls clamp the count at zero so handles are still released.
@@ -322,8 +326,10 @@ namespace SelveNor.Settings.ValueProviders
                 loadTransactionsCount = 0;
 
             if (loadTransactionsCount == 0) {
-                foreach (var item in cachedData.ToArray())
-                    item.Value.Close ();
+                lock (cacheLock) {
+                    foreach (var item in cachedData.ToArray())
+                        item.Value.Close ();
+                }
             }
         }
 
