@@ -207,7 +207,7 @@ namespace SelveNor.Windows
             settings.SetUiCulture();
 
             LocalizationHelper.RegisterLocalization(factory,
-                GetCoreLogic(factory).SettingsProviderFile);
+                factory.CreatePolicy<ISettingsProvider>());
         }
 
         private static void UpdateGenericEnvironmentInformation(IClassFactory classFactory,
