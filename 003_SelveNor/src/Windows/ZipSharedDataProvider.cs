@@ -68,7 +68,9 @@ namespace SelveNor.Windows
                 cachedInfo.Refresh();
                 if (cachedInfo.Exists)
                 {
-
+                    semaphore.Wait();
+                    try
+                    {
                     if (cachedFile != null)
                     {
                         // Just check if we need to reload the file. 
@@ -82,7 +84,6 @@ namespace SelveNor.Windows
 
                     if (cachedFile == null)
                     {
-                        semaphore.Wait();
                         try
                         {
                             this.fileReadAt = cachedInfo.LastWriteTimeUtc;
@@ -159,10 +160,11 @@ namespace SelveNor.Windows
                             // cachedFile may be null or may be left partly extracted.
                             Utils.Trace(e);
                         }
-                        finally
-                        {
-                            semaphore.Release();
-                        }
+                    }
+                    }
+                    finally
+                    {
+                        semaphore.Release();
                     }
                 }
             }
@@ -215,7 +217,7 @@ namespace SelveNor.Windows
                     
                     Task task = Task.Run(() =>
                     {
-                        return DownloadFileAsync(uri, rootPath);
+                        return DownloadFileAsync(uri, farget);
                     });
                     // When a copy from an earlier run already exists, the download continues in
                     // the background and the existing file is used now; otherwise the caller waits
