@@ -205,6 +205,14 @@ namespace SelveNor
 
             public void Add(string cultureSuffix, CachedResourceSet resourceSet)
             {
+                if (resourceSets.TryGetValue(cultureSuffix, out var existing))
+                {
+                    var merged = new CachedResourceSet();
+                    merged.Import(existing);
+                    merged.Import(resourceSet);
+                    resourceSet = merged;
+                }
+
                 resourceSets[cultureSuffix] = resourceSet;
             }
 
