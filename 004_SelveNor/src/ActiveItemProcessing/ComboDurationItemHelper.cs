@@ -28,6 +28,7 @@ namespace SelveNor.ActiveItemProcessing
                 {
                     nValues.Add(i);
                 }
+                nValues.Add(currentValue);
             }
             else
             {
