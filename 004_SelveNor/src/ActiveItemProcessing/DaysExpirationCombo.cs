@@ -81,7 +81,7 @@ namespace SelveNor.ActiveItemProcessing
 
                 // The range is 1 to MaxDateExpiration, or unbounded when that is unset. The
                 // current value is raised to at least 1 so it falls inside the range.
-                cache.DaysExpirationCombo = new ComboDurationItemHelper(1, cache.Settings.MaxDateExpiration ?? int.MaxValue, Math.Max(1, cache.Preferences.ExpiresAfterDays), MaxItemsCount, 1, 7, 14);
+                cache.DaysExpirationCombo = new ComboDurationItemHelper(1, cache.Settings.MaxDateExpiration ?? int.MaxValue, Math.Max(1, cache.Preferences?.ExpiresAfterDays ?? cache.Settings.DefaultDaysExpiration), MaxItemsCount, 1, 7, 14);
             }
 
             var comboHelper = cache.DaysExpirationCombo;
