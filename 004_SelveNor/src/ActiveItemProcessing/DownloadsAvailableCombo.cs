@@ -78,7 +78,7 @@ namespace SelveNor.ActiveItemProcessing
                 // The minimum is 1 when RequireExpirationDownload is set and 0 otherwise; a
                 // minimum of 1 also drops the 0 anchor. A MaxExpirationDownloadCount of 0 or less
                 // means no upper limit. The current value is added without clamping.
-                cache.DownloadCountCombo = new ComboDurationItemHelper(cache.Settings.RequireExpirationDownload ? 1 : 0, cache.Settings.MaxExpirationDownloadCount > 0 ? cache.Settings.MaxExpirationDownloadCount : int.MaxValue, cache.Preferences.ExpiresAfterDownloads, MaxItemsCount, 0, 1, 3, 5, 10);
+                cache.DownloadCountCombo = new ComboDurationItemHelper(cache.Settings.RequireExpirationDownload ? 1 : 0, cache.Settings.MaxExpirationDownloadCount > 0 ? cache.Settings.MaxExpirationDownloadCount : int.MaxValue, cache.Preferences?.ExpiresAfterDownloads ?? cache.Settings.DefaultExpirationDownloadCountResolved, MaxItemsCount, 0, 1, 3, 5, 10);
             }
 
             var comboHelper = cache.DownloadCountCombo;
