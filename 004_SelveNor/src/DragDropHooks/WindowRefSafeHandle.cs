@@ -11,7 +11,7 @@ namespace SelveNor.DragDropHooks
         /// <summary>
         /// Takes a COM reference on the pointer it wraps.
         /// </summary>
-        public WindowRefSafeHandle(IntPtr handle) : base(false)
+        public WindowRefSafeHandle(IntPtr handle) : base(true)
         {
             SetHandle(handle);
             Marshal.AddRef(handle);
