@@ -70,10 +70,14 @@ namespace SelveNor.ItemContainers {
 							}
 
                             var taskAskForAttachments = _uploadProcessor.ExecuteWithUploader(s => s.DisplayManageAttachments(manageRequest));
+							if (taskAskForAttachments == null) {
+								TakeAction = SecureAttachActionTaken.NoAction;
+								return;
+							}
 							ProcessResult(taskAskForAttachments, () => selector.ProcessResult(taskAskForAttachments.Result));
                             // Runs after ProcessResult, so a cancel in the response overrides
                             // whatever TakeAction that set.
-                            if (taskAskForAttachments?.Result != null && taskAskForAttachments.Result.CancelAction) {
+                            if (taskAskForAttachments.Status == TaskStatus.RanToCompletion && taskAskForAttachments.Result != null && taskAskForAttachments.Result.CancelAction) {
 								TakeAction = SecureAttachActionTaken.Abort;
 							}
 							// Returning inside the using blocks disposes the selector and the
@@ -110,7 +114,10 @@ namespace SelveNor.ItemContainers {
 		void ProcessResult(Task uploadTask, Func<FileSourceInfo[]> useResult) {
 			ExecuteTaskAndWait(uploadTask);
 			result = null;
-			if (uploadTask.Exception != null) {
+			if (uploadTask.IsCanceled) {
+				TakeAction = SecureAttachActionTaken.Abort;
+			}
+			else if (uploadTask.Exception != null) {
 				// A cancellation anywhere among the inner exceptions means Abort. Any other
 				// failure propagates as the AggregateException itself.
 				if (uploadTask.Exception.InnerExceptions.OfType<System.OperationCanceledException>().Any()) {
