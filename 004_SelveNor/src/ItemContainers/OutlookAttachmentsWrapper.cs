@@ -17,9 +17,10 @@ namespace SelveNor.ItemContainers {
 		/// </summary>
 		/// <param name="sourcePath">The file to attach.</param>
 		public IOutlookAttachmentWrapper Add(string sourcePath) {
+			var cache = Attachments;
 			var newItem = new OutlookAttachmentWrapper(this.ComItem.Add(sourcePath, System.Type.Missing, System.Type.Missing, System.Type.Missing));
 			// Added to the cache so the new wrapper is disposed along with the collection.
-			Attachments.Add(newItem);
+			cache.Add(newItem);
 			return newItem;
 		}
         /// <summary>
