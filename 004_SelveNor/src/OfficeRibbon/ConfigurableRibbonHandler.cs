@@ -685,7 +685,7 @@ namespace SelveNor.OfficeRibbon
 		/// <summary>
 		/// Only the split button's first control is examined, and it must be a menu. A settings
 		/// override outranks the file's defaultButton. When neither gives an action, the first
-		/// button wins, or the one whose id equals defaultButton. Otherwise the first visible
+		/// button wins, or the one whose id equals the mapped defaultButton id. Otherwise the first visible
 		/// button is the fallback, else null.
 		/// </summary>
 		public ADXRibbonButton PickActionButton(ADXRibbonSplitButton button)
@@ -717,7 +717,7 @@ namespace SelveNor.OfficeRibbon
 						{
 							if (ribbonAction == RibbonCommandAction.Unknown)
 							{
-								if (string.IsNullOrWhiteSpace(defaultId) || child.Id == defaultId)
+								if (string.IsNullOrWhiteSpace(defaultId) || child.Id == defaultIdTuple.Item2)
 								{
 									return child;
 								}
