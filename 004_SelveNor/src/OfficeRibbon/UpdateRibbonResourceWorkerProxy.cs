@@ -46,9 +46,15 @@ namespace SelveNor.OfficeRibbon
 
 		public void ApplyResourcesToSecuritySelector(ADXRibbonGallery gallery, ADXRibbonCheckBox checkBox)
 		{
-			Worker.ApplyResources(checkBox, SelveNorCheckboxType.RequireAuthentication);
+			foreach (var currentCheckBox in GetAllCopies(checkBox))
+			{
+				Worker.ApplyResources(currentCheckBox, SelveNorCheckboxType.RequireAuthentication);
+			}
 
-			Worker.ApplyResources(gallery, JaldeTroGalleryType.SecuritySelector);
+			foreach (var currentGallery in GetAllCopies(gallery))
+			{
+				Worker.ApplyResources(currentGallery, JaldeTroGalleryType.SecuritySelector);
+			}
 
 			var securitySelectorItemCount = RibbonStructureHandler.GetSecuritySelectorItemCount();
 
