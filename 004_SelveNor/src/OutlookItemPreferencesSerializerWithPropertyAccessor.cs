@@ -242,6 +242,7 @@ namespace SelveNor
                 {
                     ComItem.SetProperty(fullId, value);
                 }
+                propertyUpdated = true;
             }
 
             private string GetPropertyString(string propertyName)
@@ -262,6 +263,7 @@ namespace SelveNor
                 {
                     ComItem.SetProperty(fullId, value);
                 }
+                propertyUpdated = true;
             }
 
             private const string PropertyNameSessionId = "SessionId";
