@@ -257,7 +257,9 @@ namespace SelveNor.OutlookModel
             if (copy == null)
             {
                 // if not, just use hold the reference by AddRef'ing it
-                System.Runtime.InteropServices.Marshal.AddRef(System.Runtime.InteropServices.Marshal.GetIUnknownForObject(itemObject));
+                IntPtr unknown = System.Runtime.InteropServices.Marshal.GetIUnknownForObject(itemObject);
+                System.Runtime.InteropServices.Marshal.AddRef(unknown);
+                System.Runtime.InteropServices.Marshal.Release(unknown);
                 copy = itemObject;
             }
             return copy;
