@@ -226,10 +226,12 @@ namespace SelveNor.OutlookSignatures
             if (mode == InjectTextPosition.EndOfMessage)
             {
                 regexStart = this.FindEndOfBody(strHtml);
+                regexLength = 0;
             }
             else if (mode == InjectTextPosition.TopOfMessage)
             {
                 regexStart = FindStartOfBody(strHtml);
+                regexLength = 0;
             }
             // When the end was found before a quoted "From:" header, the block is wrapped in line
             // breaks instead of a new paragraph.
