@@ -36,7 +36,7 @@ namespace SelveNor.PluginActions
             {
                 if (optKey != null)
                 {
-                    var oKind = optKey.GetValueKind("Check");
+                    var oKind = optKey.GetValue("Check") == null ? RegistryValueKind.Unknown : optKey.GetValueKind("Check");
                     var oCheck = Convert.ToInt32(optKey.GetValue("Check", 0), CultureInfo.InvariantCulture);
                     return oKind == RegistryValueKind.DWord && oCheck != 0;
                 }
