@@ -90,7 +90,7 @@ namespace SelveNor
          {
             if (!useDefault) return null;
             Utils.TraceError("Item preferences are missing, picking cached or default preferences");
-            _preferences = _activeItemProcessor.LastCache?.Preferences;
+            _preferences = _activeItemProcessor.LastCache?.Preferences?.Clone();
             if (_preferences != null)
             {
                Utils.TraceVerbose($@"Using {nameof(_activeItemProcessor.LastCache)} {_preferences}");
