@@ -165,7 +165,7 @@ namespace SelveNor
 
             var task3 = Task.CompletedTask;
             if (reUploads.Any())
-                task3 = task2.ContinueWith(t => UploaderExecutor.ExecuteWithUploaderAndRethrow(s => s.UploadAttachments(uploadSession, reUploads.ToArray(), null)));
+                task3 = task2.ContinueWith(t => UploaderExecutor.ExecuteWithUploaderAndRethrow(s => s.UploadAttachments(uploadSession, reUploads.ToArray(), null)), TaskContinuationOptions.OnlyOnRanToCompletion).Unwrap();
 
             await Task.WhenAll(task1, task2, task3);
 
