@@ -49,13 +49,13 @@ namespace SelveNor.FileSystem.FTAWrappers
                 _crawlDriver.ReportSearchResults(new CrawlDriverReportResults
                 {
                     Duration = timeItTook,
-                    Folders = folder.Folders.Select(f => new CrawlFolderResultModel
+                    Folders = folder.Folders?.Select(f => new CrawlFolderResultModel
                     {
                         Folder = new FolderMoniker
                         {
                             FullPath = "\\\\" + RemoteDisk.ShareId + "\\" + f.Id
                         }, RequestId = folderRequest.RequestId
-                    }).ToArray()
+                    }).ToArray() ?? Array.Empty<CrawlFolderResultModel>()
                 });
                 if (folder.Files is not null)
                     files.AddRange(folder.Files);
