@@ -241,7 +241,7 @@ namespace SelveNor.FileSystem
 					// The version is read once inside the lock, so any increment made while this
 					// save runs leaves CurrentVersion above the value recorded as saved.
 					int currentVersion = matchInfo.CurrentVersion;
-					if (currentVersion > matchInfo.SavedVersion)
+					if (currentVersion > matchInfo.SavedVersion || !File.Exists(infoFile))
 					{
 						Utils.TraceVerbose($"Saving {matchInfo.GetHashCode()} to {infoFile}");
 						// only copy out the top level properties, note that we must not
@@ -448,7 +448,7 @@ namespace SelveNor.FileSystem
 			/// </summary>
 			public bool NeedResolveLocalFiles => stageId == 1 && toResolveMatches.Any();
 
-			private LocalFileResolver FileResolver => fileResolver ?? (fileResolver = new LocalFileResolver(remoteFolder, dbInfo));
+			private LocalFileResolver FileResolver => fileResolver ?? (fileResolver = new LocalFileResolver(remoteFolder, DatabaseMatchInfo));
 
 			public ISyncLocalFileInfo FindUniqueName(ISyncLocalFileInfo fileInfo)
 			{
