@@ -63,10 +63,16 @@ internal sealed class SemaphoreLockHolder : IDisposable, ILockHolder
 		public void Lock(string key)
 		{
 			this.key = key;
-			current = Parent.semaphores.GetOrAdd(key, s => new());
-			// Pending is raised before waiting, so a holder releasing meanwhile sees a waiter and
-			// keeps the entry in the dictionary.
-			Interlocked.Increment(ref current.Pending);
+			while (true) {
+				current = Parent.semaphores.GetOrAdd(key, s => new());
+				// Pending is raised before waiting, so a holder releasing meanwhile sees a waiter and
+				// keeps the entry in the dictionary.
+				lock (current)
+					if (Parent.semaphores.TryGetValue(key, out var mapped) && ReferenceEquals(mapped, current)) {
+						Interlocked.Increment(ref current.Pending);
+						break;
+					}
+			}
 			current.Semaphore.Wait();
 		}
 
@@ -77,11 +83,12 @@ internal sealed class SemaphoreLockHolder : IDisposable, ILockHolder
 					Utils.ExecuteAndLogError(() => current.Semaphore.Release());
 					// The last user removes the entry only if the key still maps to this same
 					// SemaphoreData; a later Lock on the key creates a fresh one.
-					if (Interlocked.Decrement(ref current.Pending) == 0)
-						if (Parent.semaphores.TryRemove(new(key, current))) {
-							current.Dispose();
-							current = null;
-						}
+					lock (current)
+						if (Interlocked.Decrement(ref current.Pending) == 0)
+							if (Parent.semaphores.TryRemove(new(key, current))) {
+								current.Dispose();
+								current = null;
+							}
 				}
 		}
 	}
