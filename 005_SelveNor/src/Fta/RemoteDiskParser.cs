@@ -343,7 +343,7 @@ namespace SelveNor.Fta
                 // ResponseHeadersRead returns as soon as headers arrive, so the body is streamed
                 // to saveFileAction instead of being buffered in memory.
                 var response = await client.GetAsync(
-                    GetRequestUriWithShare($"folders/{folderId}/files/{fileId}/download/{fileName}"),
+                    GetRequestUriWithShare($"folders/{folderId}/files/{fileId}/download/{Uri.EscapeDataString(fileName ?? "")}"),
                     HttpCompletionOption.ResponseHeadersRead)
                 .ConfigureAwait(false);
                 try
@@ -600,6 +600,13 @@ namespace SelveNor.Fta
 
         public Task<RemoteFileInfo> UploadAsync(string folderId, string fileName, Stream data, int chunkNumber, int totalChunks)
         {
+            byte[] dataBytes;
+            using (var buffer = new MemoryStream())
+            {
+                data.CopyTo(buffer);
+                dataBytes = buffer.ToArray();
+            }
+
             return ExecuteWithRetriesAsync(async httpClient =>
             {
                 using (var request = new HttpRequestMessage())
@@ -616,7 +623,7 @@ namespace SelveNor.Fta
                     var uri = GetRequestUriWithShare($"folders/{folderId}/files/{endpoint}?folder_id={Uri.EscapeDataString(folderId)}&folder_name={""}&name={Uri.EscapeDataString(fileName)}&chunk={ chunkNumber}&chunks={ totalChunks}");
                     request.RequestUri = uri;
 
-                    var content = new StreamContent(data);
+                    var content = new ByteArrayContent(dataBytes);
                     content.Headers.ContentType = new MediaTypeHeaderValue("application/json");
                     request.Content = content;
                     var response = await httpClient.PostAsync(uri, content).ConfigureAwait(false);
