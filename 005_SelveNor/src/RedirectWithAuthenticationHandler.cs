@@ -68,9 +68,10 @@ namespace SelveNor
                         newRequest.Method = HttpMethod.Get;
                     }
 
-                    // A relative Location is set as given, so the base address resolves it against
-                    // the client.
-                    newRequest.RequestUri = response.Headers.Location;
+                    // A relative Location is resolved against the address of the original request.
+                    newRequest.RequestUri = response.Headers.Location != null && !response.Headers.Location.IsAbsoluteUri
+                        ? new Uri(response.RequestMessage!.RequestUri!, response.Headers.Location)
+                        : response.Headers.Location;
 
                     // Headers, including credentials, are only kept when the redirect stays on the same origin.
                     if (!IsSameOrigin(response.RequestMessage?.RequestUri, response.Headers.Location))
@@ -82,9 +83,20 @@ namespace SelveNor
 
                     base.SendAsync(newRequest, cancellationToken).ContinueWith(t2 =>
                     {
-                        // If the follow-up send throws, Result throws inside this continuation and
-                        // the returned task is never completed.
-                        tcs.SetResult(t2.Result);
+                        // A failed or cancelled follow-up send is turned into a 503, as for the first send.
+                        HttpResponseMessage response2;
+
+                        try
+                        {
+                            response2 = t2.Result;
+                        }
+                        catch (Exception ex)
+                        {
+                            response2 = new HttpResponseMessage(HttpStatusCode.ServiceUnavailable);
+                            response2.ReasonPhrase = ex.Message;
+                        }
+
+                        tcs.SetResult(response2);
                     });
 
                     return;
@@ -132,6 +144,11 @@ namespace SelveNor
                 // The copy reads the original content stream synchronously, so content that can
                 // only be read once is consumed here.
                 newrequest.Content = new StreamContent(oldRequest.Content.ReadAsStreamAsync().Result);
+
+                foreach (var header in oldRequest.Content.Headers)
+                {
+                    newrequest.Content.Headers.TryAddWithoutValidation(header.Key, header.Value);
+                }
             }
 
             return newrequest;
