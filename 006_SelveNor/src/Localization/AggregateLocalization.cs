@@ -31,28 +31,21 @@ namespace SelveNor.Localization
 		}
 
 		/// <summary>
-		/// Forwards to every element, including null ones; an element that is null here throws
-		/// NullReferenceException, unlike in the lookups.
+		/// Forwards to every element that is not null, the same elements the lookups search.
 		/// </summary>
 		public void SetPropertyProviders(object[] propertyProviders)
 		{
-			if (localizations != null)
+			foreach (ILocalization localization in AllElements)
 			{
-				foreach (ILocalization localization in localizations)
-				{
-					localization.SetPropertyProviders(propertyProviders);
-				}
+				localization.SetPropertyProviders(propertyProviders);
 			}
 		}
 
 		public void SetFilter(IBrandingFilter brandingFilter)
 		{
-			if (localizations != null)
+			foreach (ILocalization localization in AllElements)
 			{
-				foreach (ILocalization localization in localizations)
-				{
-					localization.SetFilter(brandingFilter);
-				}
+				localization.SetFilter(brandingFilter);
 			}
 		}
 
