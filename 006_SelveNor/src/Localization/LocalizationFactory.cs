@@ -131,10 +131,10 @@ namespace SelveNor.Localization {
 		public ILocalization GetLocalization(Type type, params object[] propertyProviders) {
 			TypeDefinition typeDef = GetTypeDefinition(type);
 			var localization = typeDef.ImplementedInstance;
-			// ImplementedInstance can be null when no source exists for the type; this call then
-			// throws a NullReferenceException rather than returning null.
-			localization.SetFilter(this.BrandingFilter);
-			localization.SetPropertyProviders(propertyProviders);
+			// ImplementedInstance can be null when no source exists for the type; this method then
+			// returns null.
+			localization?.SetFilter(this.BrandingFilter);
+			localization?.SetPropertyProviders(propertyProviders);
 			return localization;
 		}
 
