@@ -67,7 +67,7 @@ namespace SelveNor
 		static void SetPathInRegistry(string outlookLaunchPath)
 		{
 			var baseKey = Microsoft.Win32.Registry.CurrentUser;
-			using (var rk = baseKey.OpenSubKey(RegistryPath, false) ?? baseKey.CreateSubKey(RegistryPath))
+			using (var rk = baseKey.OpenSubKey(RegistryPath, true) ?? baseKey.CreateSubKey(RegistryPath))
 			{
 				rk.SetValue(OutlookLaunchPathRegistryValueName, outlookLaunchPath);
 			}
@@ -79,7 +79,16 @@ namespace SelveNor
 		/// </summary>
 		bool LaunchAndValidateOutlook(string shellExPath)
 		{
-			using (var proc = Process.Start(shellExPath))
+			Process started;
+			try
+			{
+				started = Process.Start(shellExPath);
+			}
+			catch (System.ComponentModel.Win32Exception)
+			{
+				return false;
+			}
+			using (var proc = started)
 			{
 				// Polling starts only after the new process has become input-idle.
 				proc.WaitForInputIdle();
