@@ -134,7 +134,7 @@ namespace SelveNor
             // adjustWidth depends on the current text and font.
             if (enableSendMessages || showPublishCommands)
             {
-                this.pnlTopContainer.Visible = true;
+                this.pnlTopContainer.Visible = !hideTopContainer;
                 adjustWidth(cmdConfigure);
                 adjustWidth(cmdFileLink);
                 adjustWidth(cmdResendFiles);
