@@ -587,6 +587,7 @@ namespace SelveNor
             // bgLookForFiles
             // 
             this.bgLookForFiles.WorkerReportsProgress = true;
+            this.bgLookForFiles.WorkerSupportsCancellation = true;
             this.bgLookForFiles.DoWork += new System.ComponentModel.DoWorkEventHandler(this.bgLookForFiles_DoWork);
             this.bgLookForFiles.ProgressChanged += new System.ComponentModel.ProgressChangedEventHandler(this.bgLookForFiles_ProgressChanged);
             this.bgLookForFiles.RunWorkerCompleted += new System.ComponentModel.RunWorkerCompletedEventHandler(this.bgLookForFiles_RunWorkerCompleted);
