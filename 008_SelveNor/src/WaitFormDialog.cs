@@ -17,11 +17,11 @@ namespace SelveNor
 
         /// <summary>
         /// Shows only for an owner with the same handle as the one recorded at creation. A null
-        /// owner matches only a null recorded owner.
+        /// owner always matches, since creation may record the foreground window in its place.
         /// </summary>
         private bool IsOkToShow(IWin32Window parentWindow)
         {
-            return _parentWindow?.Handle == parentWindow?.Handle;
+            return parentWindow == null || _parentWindow?.Handle == parentWindow.Handle;
         }
 
         public void Show(IWin32Window parentWindow)
