@@ -97,7 +97,10 @@ namespace SelveNor.FileLocalization
                     using (var fileStream = _folder.Open(fileName))
                     {
                         fileData = new byte[fileStream.Length];
-                        fileStream.Read(fileData, 0, fileData.Length);
+                        var totalRead = 0;
+                        int bytesRead;
+                        while (totalRead < fileData.Length && (bytesRead = fileStream.Read(fileData, totalRead, fileData.Length - totalRead)) > 0)
+                            totalRead += bytesRead;
                     }
 
                     var mimeMode = GetMimeModeFromExtension(fileExtension.TrimStart('.'));
