@@ -28,6 +28,7 @@ namespace SelveNor.Fta
 					// Content-Type is set only when a body is written; GET requests carry none.
 					request.ContentType = Services.ContentEncoder.RequestContentType;
 					request.WithRequestWriter(w => {
+						if (data.Tracer == null) { writer(w); w.Flush(); return; }
 						using (var writeTrace = data.Tracer.GetWriter(w))
 						{
 							writer(writeTrace);
