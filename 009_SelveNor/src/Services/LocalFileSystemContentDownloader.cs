@@ -49,6 +49,7 @@ namespace SelveNor.Services
 				}
 				else
 				{
+					address = uri.LocalPath;
 					useLocal = true;
 				}
 			}
