@@ -115,7 +115,17 @@ namespace SelveNor.Services.NetHttp
         /// Cancels only the send in flight; before any send, or after its token source is disposed,
         /// there is nothing to cancel.
         /// </summary>
-        public void Abort() => currentTokenSource?.Cancel();
+        public void Abort()
+        {
+            try
+            {
+                currentTokenSource?.Cancel();
+            }
+            catch (ObjectDisposedException)
+            {
+                // The send has already finished; there is nothing to cancel.
+            }
+        }
 
         public HttpResponseData? GetErrorResponse(Exception ex)
         {
@@ -137,7 +147,7 @@ namespace SelveNor.Services.NetHttp
                 var data = new HttpResponseData
                 {
                     Response = await response.Content.ReadAsStringAsync(),
-                    ContentType = response.Content.Headers.ContentType.MediaType,
+                    ContentType = response.Content.Headers.ContentType?.MediaType,
                     StatusCode = (int) response.StatusCode,
                     StatusDescription = response.ReasonPhrase,
                 };
@@ -264,7 +274,10 @@ namespace SelveNor.Services.NetHttp
                 throw new InvalidOperationException("content already created");
             }
 
-            content.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue(ContentType);
+            if (ContentType != null)
+            {
+                content.Headers.ContentType = System.Net.Http.Headers.MediaTypeHeaderValue.Parse(ContentType);
+            }
 
             if (contentLength != null)
             {
@@ -326,13 +339,16 @@ namespace SelveNor.Services.NetHttp
 
                 // ResponseHeadersRead returns once the headers arrive, so the body is streamed to
                 // the action instead of being buffered.
-                var response = await this.HttpClient.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, ct.Token);
+                using (var response = await this.HttpClient.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, ct.Token))
+                {
+                    // Error statuses throw here, before the action sees any data.
+                    response.EnsureSuccessStatusCode();
 
-                // Error statuses throw here, before the action sees any data.
-                response.EnsureSuccessStatusCode();
-
-                var responseStream = await response.Content.ReadAsStreamAsync();
-                await action(responseStream);
+                    using (var responseStream = await response.Content.ReadAsStreamAsync())
+                    {
+                        await action(responseStream);
+                    }
+                }
             }
         }
 
