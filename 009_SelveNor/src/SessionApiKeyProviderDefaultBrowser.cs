@@ -22,6 +22,7 @@ namespace SelveNor
     {
         readonly HttpListener listener = new HttpListener();
         readonly IEnvironmentInformation _environment;
+        string _allowedOrigin;
 
         /// <summary>
         /// The api key got after sucessful sign in. Note that this property has a non public setter.
@@ -102,6 +103,7 @@ namespace SelveNor
         public void SetUri(Uri uri)
         {
             if (uri == null) throw new ArgumentNullException("uri");
+            _allowedOrigin = uri.GetLeftPart(UriPartial.Authority);
             if (TcpPort == 0 || !IsPortAvailable(TcpPort)) TcpPort = FreeTcpPort();
             BrowserUri = uri + string.Format(CultureInfo.InvariantCulture,"?agent_port={0:0}&agent_name={1}&agent_version={2}", TcpPort,_environment.AppName,_environment.AppVersion);
         }
@@ -151,13 +153,20 @@ namespace SelveNor
 
                 if (string.Equals(ctx.Request.HttpMethod, "OPTIONS"))
                 {
-                    ctx.Response.Headers.Add("Access-Control-Allow-Origin", "*");
+                    ctx.Response.Headers.Add("Access-Control-Allow-Origin", _allowedOrigin);
                     ctx.Response.Headers.Add("Access-Control-Allow-Headers", "X-CSRF-Token, X-Requested-With");
                     ctx.Response.Headers.Add("Allow", "OPTIONS, GET, POST");
                 }
 
                 if (string.Equals(ctx.Request.HttpMethod, "POST", StringComparison.OrdinalIgnoreCase))
                 {
+                    if (_allowedOrigin == null || !string.Equals(ctx.Request.Headers["Origin"], _allowedOrigin, StringComparison.OrdinalIgnoreCase))
+                    {
+                        ctx.Response.StatusCode = 403;
+                        ctx.Response.OutputStream.Close();
+                        continue;
+                    }
+
                     try
                     {
                         using (var reader = new StreamReader(ctx.Request.InputStream))
