@@ -699,7 +699,7 @@ namespace SelveNor.Settings
                             // On the first load, missing settings still produce a fresh default
                             // instance. On a reload, a failed read keeps the old instance, and the
                             // timer is not restarted, so later reads try again.
-                            if (currentInstance == null || wrappedSettings != null)
+                            if (currentInstance == null || wrappedSettings?.Settings != null)
                             {
                                 // still locked and we have the lock_object
                                 // so essentially saving what we (or another reader) read in
