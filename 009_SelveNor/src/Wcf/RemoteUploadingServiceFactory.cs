@@ -483,7 +483,7 @@ namespace SelveNor.Wcf {
               PerformWait(sleepUntil);
             }
 
-            firstAttempt = true;
+            firstAttempt = false;
           }
         }
         catch (Exception ex) {
