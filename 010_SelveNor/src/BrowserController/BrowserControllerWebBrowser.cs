@@ -67,15 +67,15 @@ namespace SelveNor.BrowserController
     /// <inheritdoc />
     public void SetHtml(string html)
     {
-      // Before anything is loaded, DocumentText loads the HTML. After that, it is written into the
-      // current document.
+      // Before anything is loaded, DocumentText loads the HTML. After that, it is written into a
+      // newly opened document that replaces the current one.
       if (Browser.Document == null)
       {
         Browser.DocumentText = html;
       }
       else
       {
-        Browser.Document.Write(html);
+        Browser.Document.OpenNew(true).Write(html);
       }
     }
 
