@@ -83,7 +83,8 @@ namespace SelveNor {
                 }
                 {
                     var process = settingsWorker.Process;
-                    if(process != null) {
+                    // The streams are read to the end only once the process has exited, so reading never waits on it.
+                    if(process != null && process.HasExited) {
                         yield return standardErrorSource = standardErrorSource ?? new ReadErrorFromStreamAppend(process.StandardError) {
                             Source = "StandardError"
                         };
