@@ -103,11 +103,11 @@ namespace SelveNor {
                     : executableParametersMask;
             }
             set {
-                // This check reads the stored field, not the incoming value, and it tests the
-                // input marker twice.
-                if(executableParametersMask != null) {
-                    if(!executableParametersMask.Contains(ArgumentMarkerInput) ||
-                        !executableParametersMask.Contains(ArgumentMarkerInput))
+                // A null or empty value gives the default mask; any other must hold both the
+                // input and the output marker.
+                if(!string.IsNullOrEmpty(value)) {
+                    if(!value.Contains(ArgumentMarkerInput) ||
+                        !value.Contains(ArgumentMarkerOutput))
                         throw new ArgumentException(
                             String.Format(CultureInfo.CurrentCulture,
                                 "ExecutableParametersMask must contain format specifiers {0} for input file path and {1} for output file path; it also may contain {2} for log file path",
