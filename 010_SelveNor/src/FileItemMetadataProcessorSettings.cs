@@ -46,7 +46,7 @@ namespace SelveNor {
 				using (tf.CreateFile()) {
 					CurrentLogFilePath = tf.File.FullName;
 				}
-				str = str.Replace("%LOGFILE%", CurrentLogFilePath);
+				str = str.Replace("%LOGFILE%", ToArgument(CurrentLogFilePath));
 			}
 
 			return str;
