@@ -578,9 +578,9 @@ namespace SelveNor
 
                 var targetFilePath = tempFolder.FullName;
                 await FileDownloader.DownloadFileAsync(uri, targetFilePath, false);
-                // Several download tasks can reach this line at the same time, while the list is a
-                // plain List<T>.
-                files.Add(targetFilePath);
+                // Several download tasks can reach this line at the same time, so the add to the
+                // plain List<T> is locked.
+                lock (files) { files.Add(targetFilePath); }
                 return true;
             }
             return false;
