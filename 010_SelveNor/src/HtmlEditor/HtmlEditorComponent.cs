@@ -45,7 +45,15 @@ namespace SelveNor.HtmlEditor
 			AllowWebBrowserDrop = false;
 			ScriptErrorsSuppressed = true;
 			// Gives the browser a document with a body before design mode is switched on.
+			DocumentCompleted += OnFirstDocumentCompleted;
 			DocumentText = @"<html><body></body></html>";
+			SetDesignMode(true);
+		}
+
+
+		private void OnFirstDocumentCompleted(object sender, WebBrowserDocumentCompletedEventArgs e)
+		{
+			DocumentCompleted -= OnFirstDocumentCompleted;
 			SetDesignMode(true);
 		}
 
