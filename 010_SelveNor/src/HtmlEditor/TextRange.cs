@@ -75,7 +75,7 @@ namespace SelveNor.HtmlEditor
 
     public void InsertImage()
     {
-      // The second argument is showUI and is true only here, so the browser's own image dialog
+      // The second argument is showUI and is true, so the browser's own image dialog
       // collects the source.
       this.Range.execCommand("InsertImage", true, (object) null);
     }
@@ -168,7 +168,7 @@ namespace SelveNor.HtmlEditor
 
     public void InsertLink()
     {
-      this.Range.execCommand("CreateLink", false, (object) null);
+      this.Range.execCommand("CreateLink", true, (object) null);
     }
 
     public bool JustifyLeft
