@@ -86,7 +86,7 @@ namespace SelveNor
 
                 // Once the options dialog has asked for a retry, the login dialog opens with
                 // automatic logon turned off.
-                if (configEverShown)
+                if (configEverShown && request != null)
                 {
                     // hack to ensure automatic login window won't pop up on config
                     request.SuppressAutoLogOn = true;
