@@ -195,7 +195,7 @@ namespace SelveNor
 
         public CustomizeDialogResponse DisplayCustomizePreferences(CustomizeDialogRequest request)
         {
-            return ExecuteOnForegroundThread(() => DisplayCustomizePreferencesInner(request));
+            return ExecuteOnForegroundThread(new CustomizeDialogResponse { Success = false }, () => DisplayCustomizePreferencesInner(request));
         }
 
         private CustomizeDialogResponse DisplayCustomizePreferencesInner(CustomizeDialogRequest request)
@@ -251,7 +251,8 @@ namespace SelveNor
 
                 var wnd = UnwrapWcfWindowInfo(request.ParentWindow);
                 var loadingWnd = UnwrapWcfWindowInfo(request.LoadingWindow);
-                if (loadingWnd.Handle != IntPtr.Zero)
+                var loadingHandle = request.LoadingWindow?.Handle ?? 0;
+                if (loadingHandle != 0 && loadingHandle != -1 && loadingWnd.Handle == new IntPtr(loadingHandle))
                 {
                     // The caller's loading window is hidden so it does not sit above the modal
                     // dialog.
