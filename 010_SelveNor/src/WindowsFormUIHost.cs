@@ -14,7 +14,7 @@ namespace SelveNor
         where T : System.Windows.Forms.Control
     {
         /// <summary>
-        /// The control is created lazily, once, and reused; the form is recreated whenever the
+        /// The control is created lazily and reused until it is disposed; the form is recreated whenever the
         /// previous one has been disposed.
         /// </summary>
         private readonly Func<T> _controlConstructor;
@@ -29,7 +29,7 @@ namespace SelveNor
 
         private T EnsureVisualElement()
         {
-            return visualElement ?? (visualElement = _controlConstructor());
+            return visualElement != null && !visualElement.IsDisposed ? visualElement : (visualElement = _controlConstructor());
         }
 
         public object OptionHost
