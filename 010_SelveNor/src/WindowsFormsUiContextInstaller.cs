@@ -59,7 +59,7 @@ namespace SelveNor
             }
         }
 
-        private bool _installingContext = false;
+        private volatile bool _installingContext = false;
         private SynchronizationContext _synCtx = null;
         private SharedSettings _settings;
 
@@ -164,9 +164,9 @@ namespace SelveNor
                 if (_synCtx != null)
                 {
                     Utils.TraceInformation(String.Format("Waiting for {0} on thread {1:0}", typeof(WindowsFormsSynchronizationContext).Name, System.Threading.Thread.CurrentThread.ManagedThreadId));
-                    // wait to be released by the original caller thread
-                    Application.DoEvents();
                 }
+                // wait to be released by the original caller thread
+                Application.DoEvents();
             }
 
             // would install context on this thread if this is Local Windows
@@ -190,7 +190,7 @@ namespace SelveNor
                         var timerInterval = AutoCloseTimerInterval ?? SettingsHelper.GetIntPolicySetting(CurrentSettings, "AutoCloseTimer");
 
                         // 0 or negative values means suppress the timer event
-                        if (timerInterval != null && timerInterval >= 0)
+                        if (timerInterval != null && timerInterval > 0)
                         {
                             _contextInstallForm.SetAutoCloseTimerInterval(timerInterval.Value);
                         }
