@@ -303,7 +303,9 @@ namespace SelveNor
 			{
 				try
 				{
-					if (!e.Cancelled)
+					if (e.Error != null)
+						ShowEx(e.Error);
+					else if (!e.Cancelled)
 					{
 						var statusFile = (UploadStatusFile)e.Result;
 						if (statusFile != null)
