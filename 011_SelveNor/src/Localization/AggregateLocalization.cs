@@ -28,23 +28,17 @@ namespace SelveNor.Localization
 
 		public void SetPropertyProviders(object[] propertyProviders)
 		{
-			if (localizations != null)
+			foreach (var l in AllElements)
 			{
-				foreach (var l in localizations)
-				{
-					l.SetPropertyProviders(propertyProviders);
-				}
+				l.SetPropertyProviders(propertyProviders);
 			}
 		}
 
 		public void SetFilter(IBrandingFilter brandingFilter)
 		{
-			if (localizations != null)
+			foreach (var l in AllElements)
 			{
-				foreach (var l in localizations)
-				{
-					l.SetFilter(brandingFilter);
-				}
+				l.SetFilter(brandingFilter);
 			}
 		}
 
