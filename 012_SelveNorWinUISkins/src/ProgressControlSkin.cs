@@ -872,7 +872,6 @@ namespace SelveNor.WinUI.Skins {
                 SetCaptionAndTooltip(ResendFilesBox, ButtonCaptions.ResendFilesCaption, ButtonCaptions.ResendFilesScreenTip, ButtonCaptions.ResendFilesSuperTip);
                 SetCaptionAndTooltip(SecureAttachFolderBox, ButtonCaptions.AttachFolderCaption, ButtonCaptions.AttachFolderScreenTip, ButtonCaptions.AttachFolderSuperTip);
                 SetCaptionAndTooltip(SecureAttachbox, ButtonCaptions.SecureAttachCaption, ButtonCaptions.SecureAttachScreenTip, ButtonCaptions.SecureAttachSuperTip);
-                SetCaptionAndTooltip(chkPrivateMessage, ButtonCaptions.SecureSendCaption, ButtonCaptions.SecureSendScreenTip, ButtonCaptions.SecureAttachSuperTip);
                 this.SendBox.Text = ButtonCaptions.ButtonSendCaption;
 
                 // The control itself is localized last, and only then is the layout recalculated,
