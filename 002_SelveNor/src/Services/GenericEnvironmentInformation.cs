@@ -10,9 +10,9 @@ namespace SelveNor.Services
 
 		public GenericEnvironmentInformation()
 		{
-			// These defaults allow insecure HTTPS and stand-alone mode unless the host changes
-			// them.
-			AllowInsecureHttps = true;
+			// These defaults refuse insecure HTTPS and turn stand-alone mode on unless the host
+			// changes them.
+			AllowInsecureHttps = false;
 			IsStandAloneApplication = true;
 		}
 
