@@ -11,16 +11,16 @@ namespace SelveNor
         public ITraceWriter Trace { get; set; }
 
         /// <summary>
-        /// The sets are static, so every instance shares one registry and a shutdown through any
-        /// instance clears it for all.
+        /// The sets belong to the instance, so every factory keeps its own registry and a shutdown
+        /// clears only that one.
         /// </summary>
-        private static readonly HashSet<IDisposable> disposableServices = new HashSet<IDisposable>();
+        private readonly HashSet<IDisposable> disposableServices = new HashSet<IDisposable>();
         /// <summary>
         /// Services listed here are never disposed by DisposeService, even when they are also in
         /// disposableServices.
         /// </summary>
-        private static readonly HashSet<IDisposable> disposableServicesException = new HashSet<IDisposable>();
-        private static readonly HashSet<Action> disposableCallbacks = new HashSet<Action>();
+        private readonly HashSet<IDisposable> disposableServicesException = new HashSet<IDisposable>();
+        private readonly HashSet<Action> disposableCallbacks = new HashSet<Action>();
 
         private bool inShutDown;
 
