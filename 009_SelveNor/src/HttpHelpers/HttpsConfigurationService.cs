@@ -50,8 +50,10 @@ namespace SelveNor.HttpHelpers
 			using (var tcpclient = new TcpClient())
 			{
 				var tcpEndPoint = Dns.GetHostAddresses(uri.DnsSafeHost)[0];
+				var connectDone = new System.Threading.ManualResetEventSlim(false);
+				var connected = false;
 #pragma warning disable IDE0039 // Use local function
-				var result = tcpclient.BeginConnect(tcpEndPoint, 443, arx =>
+				tcpclient.BeginConnect(tcpEndPoint, 443, arx =>
 				{
 					try
 					{
@@ -59,6 +61,7 @@ namespace SelveNor.HttpHelpers
 						try
 						{
 							tcpclientx.EndConnect(arx);
+							connected = true;
 						}
 						catch
 						{ }
@@ -66,11 +69,10 @@ namespace SelveNor.HttpHelpers
 					}
 					catch
 					{ }
-
+					connectDone.Set();
 				}, tcpclient);
 #pragma warning restore IDE0039 // Use local function
-				result.AsyncWaitHandle.WaitOne(TimeSpan.FromSeconds(Timeout / 1000.0), false);
-				return result.IsCompleted;
+				return connectDone.Wait(TimeSpan.FromSeconds(Timeout / 1000.0)) && connected;
 			}
 		}
 
