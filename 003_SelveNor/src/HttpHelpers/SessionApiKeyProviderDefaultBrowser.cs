@@ -14,6 +14,7 @@ namespace SelveNor.HttpHelpers
         private readonly IEnvironmentInformation _environmentInformation;
         private HttpListener listener = new HttpListener();
         private int tcpPort = 0;
+        private string allowedOrigin;
 
         public SessionApiKeyProviderDefaultBrowser(IEnvironmentInformation environmentInformation) {
             _environmentInformation = environmentInformation;
@@ -49,6 +50,7 @@ namespace SelveNor.HttpHelpers
             {
                 this.tcpPort = FreeTcpPort();
             }
+            allowedOrigin = uri?.GetLeftPart(UriPartial.Authority);
             BrowserUri = uri + "?agent_port=" + this.tcpPort.ToString("0", CultureInfo.InvariantCulture) + $"&agent_name={_environmentInformation.AppName}&agent_version={_environmentInformation.AppVersion}";
         }
 
@@ -75,7 +77,7 @@ namespace SelveNor.HttpHelpers
 
                 if (string.Equals(ctx.Request.HttpMethod, "OPTIONS"))
                 {
-                    ctx.Response.Headers.Add("Access-Control-Allow-Origin", "*");
+                    ctx.Response.Headers.Add("Access-Control-Allow-Origin", allowedOrigin);
                     ctx.Response.Headers.Add("Access-Control-Allow-Headers", "X-CSRF-Token, X-Requested-With");
 
                     ctx.Response.Headers.Add("Allow", "OPTIONS, GET, POST");
@@ -83,6 +85,14 @@ namespace SelveNor.HttpHelpers
 
                 if (string.Equals(ctx.Request.HttpMethod, "POST", StringComparison.OrdinalIgnoreCase))
                 {
+                    // Only the sign-in page's own origin may hand over a key.
+                    if (allowedOrigin == null || !string.Equals(ctx.Request.Headers["Origin"], allowedOrigin, StringComparison.OrdinalIgnoreCase))
+                    {
+                        ctx.Response.StatusCode = 403;
+                        ctx.Response.OutputStream.Close();
+                        continue;
+                    }
+
                     try
                     {
                         using (var reader = new StreamReader(ctx.Request.InputStream))
