@@ -185,7 +185,11 @@ namespace SelveNor
 
                             // All is ok. quit loop
                             if (!string.IsNullOrEmpty(ApiKey))
+                            {
+                                ctx.Response.StatusCode = 200;
+                                ctx.Response.OutputStream.Close();
                                 break;
+                            }
                         }
                     }
                     catch
