@@ -509,6 +509,7 @@ namespace SelveNor.Services.NetHttp
         {
             private readonly HttpClientHandlerFactory _baseFactory;
             private static readonly TimeSpan maxTimeout = TimeSpan.FromHours(24);
+            private HttpMessageHandler handler;
 
             public Http2WindowsHandlerFactory(HttpClientHandlerFactory baseFactory)
             {
@@ -523,7 +524,10 @@ namespace SelveNor.Services.NetHttp
                     return _baseFactory.PickMessageHandler(request);
                 }
 
-                // Unlike the base factory, a new handler is built on every call.
+                if (handler != null)
+                    return handler;
+
+                // Like the base factory, the handler is built once and kept.
                 var ms = new Http2WindowsHandler();
 
                 try
@@ -553,7 +557,7 @@ namespace SelveNor.Services.NetHttp
                         ms.Proxy = proxy.ProxyObject;
                     }
 
-                    return ms;
+                    return handler = ms;
                 }
                 catch
                 {
