@@ -58,6 +58,7 @@ namespace SelveNor.Services
                 }
                 else
                 {
+                    address = uri.LocalPath;
                     tryInternet = true;
                 }
             }
@@ -66,8 +67,8 @@ namespace SelveNor.Services
                 tryInternet = true;
             }
 
-            // File URIs and relative or unparsable strings reach here; File.Exists returns false
-            // rather than throwing on invalid paths.
+            // File URIs, as their local path, and relative or unparsable strings reach here;
+            // File.Exists returns false rather than throwing on invalid paths.
             if (tryInternet && this.AllowLocalFileSystem && File.Exists(address))
             {
                 providerData = File.ReadAllLines(address);
