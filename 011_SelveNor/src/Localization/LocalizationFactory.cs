@@ -136,11 +136,11 @@ namespace SelveNor.Localization
 
 		public ILocalization GetLocalization(Type type, params object[] propertyProviders)
 		{
-			// Throws NullReferenceException when no registered source produces anything for the
-			// type, since ImplementedInstance is then null.
+			// Returns null when no registered source produces anything for the type, since
+			// ImplementedInstance is then null.
 			ILocalization result = GetTypeDefinition(type).ImplementedInstance;
-			result.SetFilter(BrandingFilter);
-			result.SetPropertyProviders(propertyProviders);
+			result?.SetFilter(BrandingFilter);
+			result?.SetPropertyProviders(propertyProviders);
 			return result;
 		}
 
