@@ -273,9 +273,11 @@ namespace SelveNor.OutlookSignatures
             {
                 case InjectTextPosition.EndOfBody:
                     idx = FindEndOfBody(strHtml);
+                    removeLength = 0;
                     break;
                 case InjectTextPosition.StartOfBody:
                     idx = FindStartOfBody(strHtml);
+                    removeLength = 0;
                     break;
             }
 
