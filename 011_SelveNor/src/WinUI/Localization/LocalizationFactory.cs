@@ -240,8 +240,8 @@ namespace SelveNor.WinUI.Localization
             var result = GetTypeDefinition(type).ImplementedInstance;
             // The filter and providers are pushed on every call and mutate the shared cached
             // instance for all callers.
-            result.SetFilter(BrandingFilter);
-            result.SetPropertyProviders(propertyProviders);
+            result?.SetFilter(BrandingFilter);
+            result?.SetPropertyProviders(propertyProviders);
             return result;
         }
 
