@@ -406,7 +406,7 @@ namespace SelveNor.Fta
 									if (checkUri != null)
 									{
 										var chunkExists = await DetectChunkExistsAsync(checkUri);
-										if (chunkExists ?? true)
+										if (chunkExists ?? false)
 										{
 											serverFoundChunks.Add(new ChunkInfoElement { Id = checkChunk.Element.Id, Size = checkChunk.Element.Size });
 										}
