@@ -485,7 +485,8 @@ namespace SelveNor.Services.NetHttp
 
             // ContentType must be set before calling WithRequestStream or WithRequestWriter,
             // because it is copied here.
-            content.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue(ContentType);
+            if (ContentType != null)
+                content.Headers.ContentType = System.Net.Http.Headers.MediaTypeHeaderValue.Parse(ContentType);
 
             if (contentLength.HasValue)
                 content.Headers.ContentLength = contentLength.Value;
