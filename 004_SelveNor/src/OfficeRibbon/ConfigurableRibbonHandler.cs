@@ -652,7 +652,9 @@ namespace SelveNor.OfficeRibbon
 							if (stream != null)
 							{
 								var arr = new byte[stream.Length];
-								stream.Read(arr, 0, arr.Length);
+								int offset = 0, read;
+								while (offset < arr.Length && (read = stream.Read(arr, offset, arr.Length - offset)) > 0)
+									offset += read;
 								element.RemoveAttribute("image");
 								// Stored under the id the control carries in the final markup.
 								customPictures[realId] = arr;
