@@ -602,12 +602,12 @@ namespace SelveNor.Settings
 
         /// <summary>
         /// Reloads unconditionally when the file exists and raises Saved. Nothing happens when the
-        /// file is absent.
+        /// file is absent or cannot be read.
         /// </summary>
         public void ReloadSettings()
         {
             var wrappedSettings = LoadFromFile();
-            if (wrappedSettings != null)
+            if (wrappedSettings?.Settings != null)
             {
                 InitializeSettings(wrappedSettings);
                 InvokeSaved();
