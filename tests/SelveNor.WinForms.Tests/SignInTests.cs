@@ -176,6 +176,12 @@ namespace SelveNor.WinForms.Tests
             // kept: the settings read again from the data folder hold the same key
             var stored = new SettingsProviderFile(CoreLogic.Instance.SettingsProviderWorker, ClassFactory.Instance).CurrentSettings;
             Assert.Equal(settings.ResolvedApiKey, stored.ResolvedApiKey);
+
+            // a settings file that cannot be read, as an interrupted save leaves it, keeps the agent signed in
+            File.WriteAllText(((SettingsProviderFile)provider).FileSettingsPath, "");
+            Thread.Sleep(1000);
+            Assert.Equal(stored.ResolvedApiKey, provider.CurrentSettings.ResolvedApiKey);
+            provider.Save();
         }
 
         [Fact]
