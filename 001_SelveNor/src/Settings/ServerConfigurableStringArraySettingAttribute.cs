@@ -3,7 +3,7 @@ namespace SelveNor.Settings
 	using System;
 
 	/// <summary>
-	/// An attribute class that specifies which settings in <see cref="SelveNorerviceSettingsData"/> should be
+	/// An attribute class that specifies which settings in <see cref="SharedSettings"/> should be
 	/// overridden by the ISelveNor server configuration.
 	/// </summary>
 	[AttributeUsage(AttributeTargets.Property,

@@ -32,7 +32,7 @@ namespace SelveNor.Settings
 		/// </summary>
 		/// <param name="settings"></param>
 		/// <returns></returns>
-		public bool IsSameAs(ISelveNorerviceRequestSettingsData settings)
+		public bool IsSameAs(ISelveNorServiceRequestSettingsData settings)
 		{
 			// Throws in the same cases as the constructor, including a null settings object or an
 			// unparsable host.
@@ -44,7 +44,7 @@ namespace SelveNor.Settings
 		/// </summary>
 		/// <param name="settings"></param>
 		/// <exception cref="InvalidOperationException">Thrown when the host of the <paramref name="settings"/> cannot be parsed.</exception>
-		public ServiceInfo(ISelveNorerviceRequestSettingsData settings)
+		public ServiceInfo(ISelveNorServiceRequestSettingsData settings)
 		{
 			if (settings == null)
 			{
@@ -62,7 +62,7 @@ namespace SelveNor.Settings
 		/// </summary>
 		/// <param name="settings"></param>
 		/// <returns></returns>
-		public static string GetServiceKey(ISelveNorerviceRequestSettingsData settings)
+		public static string GetServiceKey(ISelveNorServiceRequestSettingsData settings)
 		{
 			// A null settings object reaches the null-uri check and throws
 			// InvalidOperationException, not ArgumentNullException.

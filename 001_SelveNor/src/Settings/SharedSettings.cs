@@ -17,7 +17,7 @@ namespace SelveNor.Settings
     /// resolved getters. Many getters fall back to a default or a derived value when the stored
     /// field is null, zero or negative, so a stored value and the effective value can differ.
     /// </summary>
-    public sealed class SharedSettings : SharedSettingsData, ISelveNorerviceRequestSettings, ISelveNorerviceRequestSettingsData, IEmailInjectSettings
+    public sealed class SharedSettings : SharedSettingsData, ISelveNorServiceRequestSettings, ISelveNorServiceRequestSettingsData, IEmailInjectSettings
     {
         /// <summary>
         /// Holds a tri-state visibility override for one button. Null means no override. Once set,
@@ -234,9 +234,9 @@ namespace SelveNor.Settings
         {
         }
 
-        public ISelveNorerviceRequestSettings RequestSettings => this;
+        public ISelveNorServiceRequestSettings RequestSettings => this;
 
-        public void Import(ISelveNorerviceRequestSettingsData data)
+        public void Import(ISelveNorServiceRequestSettingsData data)
         {
             if (data == null)
             {

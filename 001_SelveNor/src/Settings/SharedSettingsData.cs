@@ -10,7 +10,7 @@ using System.Linq;
 namespace SelveNor.Settings {
 	
 	[SerializablePortable]
-	public class SharedSettingsData: ISelveNorerviceRequestSettingsData {
+	public class SharedSettingsData: ISelveNorServiceRequestSettingsData {
 		#region Settings
 		
 		private string defaultBaseUrl;

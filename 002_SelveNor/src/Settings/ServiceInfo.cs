@@ -25,12 +25,12 @@ namespace SelveNor.Settings
             return String.Equals(this.ServiceKey, other.ServiceKey) && String.Equals(this.APIKey, other.APIKey);
         }
 
-        public bool IsSameAs(ISelveNorerviceRequestSettingsData settings)
+        public bool IsSameAs(ISelveNorServiceRequestSettingsData settings)
         {
             return this.Equals(new ServiceInfo(settings));
         }
 
-        public ServiceInfo(ISelveNorerviceRequestSettingsData settings)
+        public ServiceInfo(ISelveNorServiceRequestSettingsData settings)
         {
             if(settings == null)
             {
@@ -45,7 +45,7 @@ namespace SelveNor.Settings
         /// Uses only the host of the base URI, so differing paths or ports on the same host give
         /// the same key. Throws when the settings or the URI are missing.
         /// </summary>
-        public static string GetServiceKey(ISelveNorerviceRequestSettingsData settings)
+        public static string GetServiceKey(ISelveNorServiceRequestSettingsData settings)
         {
             var uri = settings == null ? null : settings.GetUri("");
             if(uri == null)

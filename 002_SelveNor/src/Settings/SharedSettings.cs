@@ -8,23 +8,23 @@ using System.Xml.Serialization;
 
 namespace SelveNor.Settings
 {
-    public sealed class SharedSettings : SharedSettingsData, ISelveNorerviceRequestSettings, ISelveNorerviceRequestSettingsData, IEmailInjectSettings
+    public sealed class SharedSettings : SharedSettingsData, ISelveNorServiceRequestSettings, ISelveNorServiceRequestSettingsData, IEmailInjectSettings
     {
         public SharedSettings()
         {
         }
 
-        public ISelveNorerviceRequestSettings RequestSettings
+        public ISelveNorServiceRequestSettings RequestSettings
         {
             get { return this; }
         }
 
-        #region ISelveNorerviceRequestSettings members
+        #region ISelveNorServiceRequestSettings members
 
         /// <summary>
         /// Copies only the connection fields; a null source throws before anything changes.
         /// </summary>
-        public void Import(ISelveNorerviceRequestSettingsData data)
+        public void Import(ISelveNorServiceRequestSettingsData data)
         {
             if (data == null)
             {

@@ -10,7 +10,7 @@ using SelveNor.Services;
 namespace SelveNor.Settings
 {
 	[SerializablePortable]
-	public class SharedSettingsData : ISelveNorerviceRequestSettingsData
+	public class SharedSettingsData : ISelveNorServiceRequestSettingsData
 	{
 		private string defaultBaseUrl;
 		private bool _defaultBaseUrlForced;

@@ -175,7 +175,7 @@ namespace SelveNor.Fta
             return content;
         }
 
-        private async Task TryConnectAsync(Uri currentUrl, ISelveNorerviceRequestSettingsData requestSettings, string userPassword, bool lastAttempt)
+        private async Task TryConnectAsync(Uri currentUrl, ISelveNorServiceRequestSettingsData requestSettings, string userPassword, bool lastAttempt)
         {
             var request = Services.CreateRequest(currentUrl, "/login");
             _services.EnableSsl(request.RequestUri);
@@ -223,7 +223,7 @@ namespace SelveNor.Fta
             }
         }
 
-        public async Task CheckLogOnAsync(ISelveNorerviceRequestSettingsData requestSettings, string userPassword)
+        public async Task CheckLogOnAsync(ISelveNorServiceRequestSettingsData requestSettings, string userPassword)
         {
             if (requestSettings == null)
                 throw new ArgumentNullException("requestSettings");
@@ -291,7 +291,7 @@ namespace SelveNor.Fta
             } while (uriQueue.Count > 0);
         }
 
-        internal ISelveNorerviceRequestSettings RequestSettings
+        internal ISelveNorServiceRequestSettings RequestSettings
         {
             get
             {
@@ -373,7 +373,7 @@ namespace SelveNor.Fta
         /// chunk list unless the DisableCheckChunks policy is set. Any failure there falls back to
         /// probing each chunk. It returns null when nothing is confirmed.
         /// </summary>
-        internal async Task<ChunkInfoElement[]> GetServerChunksAsync(UploadAttachmentSession uploadSession, ISelveNorerviceRequestSettings set, ChunkInfo[] chunks)
+        internal async Task<ChunkInfoElement[]> GetServerChunksAsync(UploadAttachmentSession uploadSession, ISelveNorServiceRequestSettings set, ChunkInfo[] chunks)
         {
             ChunkInfoElement[] serverChunks = null;
             string fileAlias = uploadSession.FileAlias;
@@ -529,7 +529,7 @@ namespace SelveNor.Fta
 
         public async Task<HttpResponseData> SendToFileDropAsync(Uri uri, string from, string subject, string body, IEnumerable<string> sourceAttachments, IEnumerable<KeyValuePair<string, string>> requestParameters)
         {
-            ISelveNorerviceRequestSettings settings = await Services.ReadSettingsOnceAsync();
+            ISelveNorServiceRequestSettings settings = await Services.ReadSettingsOnceAsync();
             // Without an explicit URI, the drop box URL registered by GetFileDropInfoAsync is
             // used.
             IHttpRequestService request = Services.CreateRequest(uri ?? settings.GetUri(RelUrl_FileDrop));
@@ -567,7 +567,7 @@ namespace SelveNor.Fta
             return sourceAttachments;
         }
 
-        private SecureOption GetDefaultSecureOption(ISelveNorerviceRequestSettings requestSettings)
+        private SecureOption GetDefaultSecureOption(ISelveNorServiceRequestSettings requestSettings)
         {
             SharedSettings settings = requestSettings as SharedSettings ?? SettingsProvider.CurrentSettings;
             return settings != null ? settings.DefaultSecureOptions : SecureOption.Guests;

@@ -21,7 +21,7 @@ namespace SelveNor.Fta
         private string? keySettingsRead;
         private ServiceInfo? uploadStateCache;
         private IUploadAttachmentState? uploadStateFactory;
-        private ISelveNorerviceRequestSettings? overriddenSettings;
+        private ISelveNorServiceRequestSettings? overriddenSettings;
         private ISettingsProvider? settings;
         private IContentEncodingService? _xmlEncoder;
         private SettingsProviderWorker worker;
@@ -152,7 +152,7 @@ namespace SelveNor.Fta
             return false;
         }
 
-        internal async Task<ISelveNorerviceRequestSettings> ReadSettingsOnceAsync()
+        internal async Task<ISelveNorServiceRequestSettings> ReadSettingsOnceAsync()
         {
             var set = RequestSettings;
             // Non-updateable settings are never refreshed from the server.
@@ -178,7 +178,7 @@ namespace SelveNor.Fta
             return set;
         }
 
-        public async Task ReadSettingsAsync(ISelveNorerviceRequestSettingsData requestSettings)
+        public async Task ReadSettingsAsync(ISelveNorServiceRequestSettingsData requestSettings)
         {
             if (requestSettings is null)
             {
@@ -336,7 +336,7 @@ namespace SelveNor.Fta
             return factory.ErrorConverter.GetErrorInfo(ex);
         }
 
-        public ISelveNorerviceRequestSettings RequestSettings
+        public ISelveNorServiceRequestSettings RequestSettings
         {
             // Overridden settings win over the provider's current settings; setting null restores
             // the provider.

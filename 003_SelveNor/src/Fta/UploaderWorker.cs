@@ -408,7 +408,7 @@ namespace SelveNor.Fta
         /// Sends one chunk, or the whole file when chunkInfo is null, in its own request.
         /// </summary>
         private async Task<UploadAttachmentResult> UploadAttachmentChunkAsync(
-            ISelveNorerviceRequestSettings set, ChunkInfoElement? chunkInfo,
+            ISelveNorServiceRequestSettings set, ChunkInfoElement? chunkInfo,
             UploadAttachmentSession uploadSession,
             CancelUploadHandler cancelUploadDelegate)
         {
@@ -756,7 +756,7 @@ namespace SelveNor.Fta
         /// stored chunk progress. Chunks are calculated again at the end in either case.
         /// </summary>
         private async Task<ChunkInfo[]> CalculateChunksAsync(
-            UploadAttachmentSession uploadSession, ISelveNorerviceRequestSettings set)
+            UploadAttachmentSession uploadSession, ISelveNorServiceRequestSettings set)
         {
             var fileProvider = Services.FileProvider;
             var chunks = uploadSession.CalculateChunks(fileProvider);

@@ -125,7 +125,7 @@ namespace SelveNor.Windows
             factory.Register<ISettingsProvider>(settingsFile);
             // Read through the settings provider on every resolution, so callers see the current
             // settings rather than a copy taken at registration time.
-            factory.Register<ISelveNorerviceRequestSettings>(
+            factory.Register<ISelveNorServiceRequestSettings>(
                 f => f.CreatePolicy<ISettingsProvider>().CurrentSettings);
             factory.Register(new SettingsFileWatcher(settingsFile));
 

@@ -170,7 +170,7 @@ namespace SelveNor.Fta
 			return parser;
 		}
 
-		private async Task TryConnectAsync(Uri currentUrl, ISelveNorerviceRequestSettingsData requestSettings, string userPassword, bool lastAttempt)
+		private async Task TryConnectAsync(Uri currentUrl, ISelveNorServiceRequestSettingsData requestSettings, string userPassword, bool lastAttempt)
 		{
 			HttpResponseData response;
 			using (var request = Services.CreateRequest(currentUrl, "/login"))
@@ -223,7 +223,7 @@ namespace SelveNor.Fta
 			}
 		}
 
-		public async Task CheckLogOnAsync(ISelveNorerviceRequestSettingsData requestSettings, string userPassword)
+		public async Task CheckLogOnAsync(ISelveNorServiceRequestSettingsData requestSettings, string userPassword)
 		{
 			if (requestSettings == null) { throw new ArgumentNullException(nameof(requestSettings)); }
 			if (string.IsNullOrEmpty(userPassword))
@@ -322,7 +322,7 @@ namespace SelveNor.Fta
 			}
 		}
 
-		internal ISelveNorerviceRequestSettings RequestSettings => _services.RequestSettings;
+		internal ISelveNorServiceRequestSettings RequestSettings => _services.RequestSettings;
 
 		public Task InitAsync() => _services.ReadSettingsOnceAsync();
 
@@ -370,7 +370,7 @@ namespace SelveNor.Fta
 			return ExecuteRequestPostAsync("/requests", "request/url", writer => { using (var objectWriter = ContentEncoder.CreateContentSerializer("request", writer)) { objectWriter.WriteField("recipient", fileRequestParameters.Recipient); objectWriter.WriteField("subject", fileRequestParameters.Subject); objectWriter.WriteField("message", fileRequestParameters.Message); objectWriter.WriteField("send_email", fileRequestParameters.SendEmail); objectWriter.WriteField("expires_at", fileRequestParameters.ExpiresAt); objectWriter.WriteField("multiuse", fileRequestParameters.Multiuse); objectWriter.WriteField("bcc_myself", fileRequestParameters.BccMyself); } });
 		}
 
-		internal async Task<ChunkInfoElement[]> GetServerChunksAsync(UploadAttachmentSession uploadSession, ISelveNorerviceRequestSettings set, ChunkInfo[] chunks)
+		internal async Task<ChunkInfoElement[]> GetServerChunksAsync(UploadAttachmentSession uploadSession, ISelveNorServiceRequestSettings set, ChunkInfo[] chunks)
 		{
 			ChunkInfoElement[] serverChunks = null;
 			string fileAlias = uploadSession.FileAlias;
@@ -551,7 +551,7 @@ namespace SelveNor.Fta
 			return sourceAttachments;
 		}
 
-		private SecureOption GetDefaultSecureOption(ISelveNorerviceRequestSettings requestSettings)
+		private SecureOption GetDefaultSecureOption(ISelveNorServiceRequestSettings requestSettings)
 		{
 			// Falls back to the current settings when the request settings are not SharedSettings,
 			// and to AuthenticationNeeded when neither is available.

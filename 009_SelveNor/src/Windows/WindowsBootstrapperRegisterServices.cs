@@ -159,7 +159,7 @@ namespace SelveNor.Windows
 
       var settingsProvider = coreLogic.SettingsProviderFile;
       factory.Register<ISettingsProvider>(settingsProvider);
-      factory.Register<ISelveNorerviceRequestSettings>(f => f.CreatePolicy<ISettingsProvider>().CurrentSettings);
+      factory.Register<ISelveNorServiceRequestSettings>(f => f.CreatePolicy<ISettingsProvider>().CurrentSettings);
       factory.Register<SettingsFileWatcher>(new SettingsFileWatcher(settingsProvider));
 
       // since tokens accept values in constructors they cannot be singletons

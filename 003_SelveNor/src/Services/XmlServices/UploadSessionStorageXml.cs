@@ -24,7 +24,7 @@ namespace SelveNor.Services.XmlServices
 		public Action<UploadAttachmentSession> OnSessionStarted;
 
 		[DependencyInjection]
-		internal ISelveNorerviceRequestSettings Settings { get; set; }
+		internal ISelveNorServiceRequestSettings Settings { get; set; }
 
 		[DependencyInjection]
 		internal ILocalFileProvider FileProvider { get; set; }

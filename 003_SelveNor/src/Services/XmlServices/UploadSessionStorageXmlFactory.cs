@@ -15,7 +15,7 @@ namespace SelveNor.Services.XmlServices
 
         public Fta.IUploadAttachmentState Create()
         {
-            var settings = DependencyFactory.CreatePolicy<ISelveNorerviceRequestSettings>();
+            var settings = DependencyFactory.CreatePolicy<ISelveNorServiceRequestSettings>();
             var fileName = SettingsProviderFile.GetFileNameByHostName("uploadsessions_{0}.xml", ServiceInfo.GetServiceKey(settings));
 
             var serializer = DependencyFactory.CreatePolicy<ISerializer<UploadSessionStorageXml>>();

@@ -3,12 +3,12 @@ using System.Collections.Generic;
 
 namespace SelveNor.Settings
 {
-    public interface ISelveNorerviceRequestSettings : ISelveNorerviceRequestSettingsData
+    public interface ISelveNorServiceRequestSettings : ISelveNorServiceRequestSettingsData
     {
         /// <summary>
         /// Copies the fields of another settings data object into this one.
         /// </summary>
-        void Import(ISelveNorerviceRequestSettingsData data);
+        void Import(ISelveNorServiceRequestSettingsData data);
         ISharedSettingsValueProvider Settings { get; }
         /// <summary>
         /// Nullable; null means no chunk length is set.
@@ -17,7 +17,7 @@ namespace SelveNor.Settings
         bool IsFeatureEnabled(ServerFeature feature);
     }
 
-    public interface ISelveNorerviceRequestSettingsData
+    public interface ISelveNorServiceRequestSettingsData
     {
         string OnetimeApiKey { get; set; }
         string PersistedApiKey { get; set; }

@@ -6,7 +6,7 @@ namespace SelveNor.Settings
     /// <summary>
     /// describes injected userdata 
     /// </summary>
-    public interface ISelveNorerviceRequestSettingsData
+    public interface ISelveNorServiceRequestSettingsData
     {
         /// <summary>
         /// Gets or sets one-time API key used for server connection.

@@ -3,13 +3,13 @@ namespace SelveNor.Settings
     ///<summary>
     ///describes service that provides application settings
     ///</summary>
-    public interface ISelveNorerviceRequestSettings : ISelveNorerviceRequestSettingsData
+    public interface ISelveNorServiceRequestSettings : ISelveNorServiceRequestSettingsData
     {
         /// <summary>
         /// Imports user options from xml element
         /// </summary>
         /// <param name="data">user options data contract</param>
-        void Import(ISelveNorerviceRequestSettingsData data);
+        void Import(ISelveNorServiceRequestSettingsData data);
 
         ///<summary>
         ///  Returns instance of service configuration with callbacks.
