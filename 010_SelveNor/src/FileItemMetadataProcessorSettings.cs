@@ -1,127 +1,151 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Text.RegularExpressions;
+using System.Xml;
+
+using SelveNor.Settings;
+using SelveNor.Windows;
+
 namespace SelveNor {
-	using System.Diagnostics;
-	using System.Globalization;
-	using System.IO;
-	using System;
-	using SelveNor.Windows;
-	using SelveNor.Localization;
+    public class FileItemMetadataProcessorSettings {
+        public const string ArgumentMarkerInput = "%INPUT%";
+        public const string ArgumentMarkerOutput = "%OUTPUT%";
+        public const string ArgumentMarkerLogFile = "%LOGFILE%";
 
-	public static class MetadataExtensions {
-		public static bool HasFinished(this IFileItemMetadataProcessor processor) {
-			if (processor == null) {
-				throw new ArgumentNullException("processor");
-			}
-			return (
-				processor.State == ProcessingState.Error ||
-				processor.State == ProcessingState.Finished ||
-				processor.State == ProcessingState.Canceled
-			);
-		}
-	}
-	internal class FileItemMetadataProcessorSettingsWorker : IDisposable {
-		private readonly FileItemMetadataProcessorSettings _settings;
-		private Process process;
-		public string CurrentLogFilePath { get; set; }
+        private string outputLogFileName;
+        private string executableParametersMask;
+        
+        /// <summary>
+        /// Replaces the whole pattern list; a pattern that fails to compile is traced and skipped,
+        /// so the remaining ones still apply. Null input leaves the list empty, which makes IsValid
+        /// false.
+        /// </summary>
+        public void SetExtensionsToProcess(string[] extensionRegexes) {
+            processExtensions.Clear();
+            if(extensionRegexes != null) {
+                foreach(var extensionRegex in extensionRegexes) {
+                    try {
+                        processExtensions.Add(new Regex(extensionRegex, RegexOptions.IgnoreCase));
+                    } catch(Exception ex) {
+                        Utils.TraceError(String.Format("Unable to parse regular extension for extension: {0}", extensionRegex));
+                        Utils.Trace(ex);
+                    }
+                }
+            }
+        }
 
-		public FileItemMetadataProcessorSettings Settings {
-			get {
-				return _settings;
-			}
-		}
-		
+        public string OutputErrorXPath { get; set; }
+        public string OutputSuccessCaptureRegex { get; set; }
+        public MetadataCleanFailureAction MetadataCleanFailureAction { get; set; }
+        public string ErrorMessageMask { get; set; }
+        public string OutputErrorCaptureRegex { get; set; }
+        /// <summary>
+        /// Filters raw tool output into an error text. Null means no error was found; otherwise it
+        /// returns the XPath node text, the error-regex match, or the input unchanged.
+        /// </summary>
+        public string ProcessErrorMessage(string errorMessageCandidate) {
+            if(!String.IsNullOrEmpty(OutputErrorXPath)) {
+                // Output that is not well-formed XML keeps its raw text, so the regex steps below
+                // still see it.
+                try {
+                    var xdoc = new XmlDocument();
+                    xdoc.LoadXml(errorMessageCandidate);
+                    var node = xdoc.SelectSingleNode(OutputErrorXPath);
+                    // A missing XPath node yields null, which callers read as "no error".
+                    errorMessageCandidate = node == null ? null : node.InnerText;
+                } catch(Exception ex) {
+                    Utils.TraceError(
+                        String.Format(CultureInfo.CurrentCulture, "Unable to parse XML content:\r\n{0}", errorMessageCandidate));
+                    Utils.Trace(ex);
+                }
+            }
 
-		public FileItemMetadataProcessorSettingsWorker(FileItemMetadataProcessorSettings settings) {
-			_settings = settings;
-		}
+            if(String.IsNullOrWhiteSpace(errorMessageCandidate)) {
+                return errorMessageCandidate;
+            }
 
-		/// <summary>
-		/// Fills %INPUT% and %OUTPUT% with quoted paths. %LOGFILE% is replaced only when an output
-		/// handler exists; the log file is created before it is passed on.
-		/// </summary>
-		public string CreateArguments(string inputFilePath, string outputFilePath) {
-			var str = _settings.ExecutableParametersMask.Replace("%INPUT%", ToArgument(inputFilePath)).Replace("%OUTPUT%", ToArgument(outputFilePath));
-			CurrentLogFilePath = null;
-			if (_settings.OutputFileHandler != null && str.Contains("%LOGFILE%")) {
-				var tf = _settings.OutputFileHandler.GetFile(_settings.OutputLogFileName);
-				using (tf.CreateFile()) {
-					CurrentLogFilePath = tf.File.FullName;
-				}
-				str = str.Replace("%LOGFILE%", ToArgument(CurrentLogFilePath));
-			}
+            // A success match wins over any error pattern, even when the output also contains
+            // error text.
+            if(!String.IsNullOrWhiteSpace(OutputSuccessCaptureRegex)) {
+                if(Regex.IsMatch(errorMessageCandidate, OutputSuccessCaptureRegex)) {
+                    return null;
+                }
+            }
 
-			return str;
-		}
-		private static string ToArgument(string filePath) {
-			// Quotes are added around the path, but quotes inside the path are not escaped.
-			return "\"" + filePath + "\"";
-		}
-		protected virtual void Dispose(bool isDisposing) {
-			if (isDisposing) {
-				if (process != null) {
-					process.Dispose();
-					process = null;
-				}
-			}
-			// Runs from the finalizer too, so the log file is removed even without Dispose; delete
-			// errors are ignored.
-			if (!string.IsNullOrEmpty(CurrentLogFilePath)) {
-				try {
-					System.IO.File.Delete(CurrentLogFilePath);
-					CurrentLogFilePath = null;
-				} catch { }
-			}
-		}
-		public void Dispose() {
-			this.Dispose(true);
-			GC.SuppressFinalize(this);
-		}
+            // Once an error pattern is set, unmatched output counts as success rather than being
+            // passed through.
+            if(!string.IsNullOrEmpty(OutputErrorCaptureRegex)) {
+                Match m = Regex.Match(errorMessageCandidate, OutputErrorCaptureRegex);
+                if(m.Success) {
+                    return m.Value;
+                } else {
+                    return null;
+                }
+            }
 
-		~FileItemMetadataProcessorSettingsWorker() {
-			this.Dispose(false);
-		}
+            return errorMessageCandidate;
+        }
 
-		public Process Process {
-			get {
-				return process;
-			}
-		}
-		private static readonly ILocalization resourceLocalization = LocalizationFactory.Instance.GetLocalization(typeof(SelveNor.Properties.Resources));
+        public TempFolderWorker OutputFileHandler { get; set; }
+        public string ExecutablePath { get; set; }
+        public string OutputLogFileName {
+            // Null or empty falls back to "output.log".
+            get { return string.IsNullOrEmpty(outputLogFileName) ? "output.log" : outputLogFileName; }
+            set { outputLogFileName = value; }
+        }
 
-		/// <summary>
-		/// One process per worker; a second call throws. Output, error and input are redirected
-		/// with no window.
-		/// </summary>
-		public Process StartProcess(string sourceFilePath, string targetPath) {
-			if (process != null) {
-				throw new InvalidOperationException("Process already started");
-			}
+        public string ExecutableParametersMask {
+            get {
+                // Null or empty falls back to "%INPUT% %OUTPUT%".
+                return string.IsNullOrEmpty(executableParametersMask)
+                    ? string.Join(" ", new[] {ArgumentMarkerInput, ArgumentMarkerOutput})
+                    : executableParametersMask;
+            }
+            set {
+                // A null or empty value gives the default mask; any other must hold both the
+                // input and the output marker.
+                if(!string.IsNullOrEmpty(value)) {
+                    if(!value.Contains(ArgumentMarkerInput) ||
+                        !value.Contains(ArgumentMarkerOutput))
+                        throw new ArgumentException(
+                            String.Format(CultureInfo.CurrentCulture,
+                                "ExecutableParametersMask must contain format specifiers {0} for input file path and {1} for output file path; it also may contain {2} for log file path",
+                                ArgumentMarkerInput, ArgumentMarkerOutput, ArgumentMarkerLogFile));
+                }
+                executableParametersMask = value;
+            }
+        }
 
-			ProcessStartInfo psi = new ProcessStartInfo {
-				RedirectStandardError = true,
-				RedirectStandardOutput = true,
-				RedirectStandardInput = true,
-				UseShellExecute = false,
-				FileName = _settings.ExecutablePath,
-				Arguments = CreateArguments(sourceFilePath, targetPath),
-				CreateNoWindow = true
-			};
-			Utils.TraceInformation(string.Format(CultureInfo.InvariantCulture, "Running metadata scrubber:\r\n\"{0}\" {1}", psi.FileName, psi.Arguments));
+        private readonly List<Regex> processExtensions = new List<Regex>();
 
-			try {
-				process = Process.Start(psi);
-			} catch (Exception x) {
-				string more = "";
-				try {
-					// When the executable is missing, the error message also says it was not
-					// found.
-					if (!System.IO.File.Exists(psi.FileName)) {
-						more = resourceLocalization.GetString("CannotStartMetadataCleanupExeNotFound");
-					}
-				} catch { }
-				throw new InvalidOperationException(string.Format(CultureInfo.CurrentCulture, resourceLocalization.GetString("CannotStartMetadataCleanup"), psi.FileName, psi.Arguments, x.Message, more), x);
-			}
+        public TimeSpan DefaultTimeout { get; set; }
 
-			return process;
-		}
-	}
+        /// <summary>
+        /// Usable only with at least one extension pattern, an executable path and a temp folder
+        /// handler.
+        /// </summary>
+        public bool IsValid {
+            get {
+                return processExtensions.Count > 0 && !string.IsNullOrEmpty(ExecutablePath) &&
+                    OutputFileHandler != null;
+            }
+        }
+
+        public long MaxFileSize { get; set; }
+
+        /// <summary>
+        /// Takes the extension without its dot, for example "docx", and matches it
+        /// case-insensitively against any configured pattern.
+        /// </summary>
+        public bool IsMatch(string extension) {
+            if(processExtensions != null)
+                foreach(var regex in processExtensions) {
+                    if(regex.IsMatch(extension)) {
+                        return true;
+                    }
+                }
+            return false;
+        }
+    }
 }
