@@ -15,7 +15,7 @@ namespace SelveNor.OutlookPlugin.Tests
         }
 
         /// <summary>
-        /// P10: Attach File opens the agent's file dialog instead of Outlook's; pasted files (Paste, Ctrl+V) are attached
+        /// Attach File opens the agent's file dialog instead of Outlook's; pasted files (Paste, Ctrl+V) are attached
         /// by the add-in, a large one secured by the auto-upload rules.
         /// </summary>
         [Fact]
@@ -51,7 +51,7 @@ namespace SelveNor.OutlookPlugin.Tests
             }
         }
 
-        /// <summary>P11: files dropped on the compose window go to the add-in's drop callback: a large one is secured, a small one attached.</summary>
+        /// <summary>Files dropped on the compose window go to the add-in's drop callback: a large one is secured, a small one attached.</summary>
         [Fact]
         public void DroppedFilesGoToTheAddInsDropCallback()
         {

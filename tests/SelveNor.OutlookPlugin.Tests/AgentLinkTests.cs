@@ -15,7 +15,7 @@ namespace SelveNor.OutlookPlugin.Tests
             this.fixture = fixture;
         }
 
-        /// <summary>P12: "SelveNor.Agent.exe /outlookSend FILE" has the running Outlook's add-in open a mail with the file.</summary>
+        /// <summary>"SelveNor.Agent.exe /outlookSend FILE" has the running Outlook's add-in open a mail with the file.</summary>
         [Fact]
         public void OutlookSendFromTheAgentOpensAMailWithTheFiles()
         {
@@ -35,7 +35,7 @@ namespace SelveNor.OutlookPlugin.Tests
         }
 
         /// <summary>
-        /// P13: with CloseAgentOnQuitOutlook (1) the add-in keeps pinging the agent while Outlook runs; once Outlook
+        /// With CloseAgentOnQuitOutlook (1) the add-in keeps pinging the agent while Outlook runs; once Outlook
         /// has quit, the agent sees no operation for the policy's time and ends (it looks every 100 s).
         /// </summary>
         [Fact]

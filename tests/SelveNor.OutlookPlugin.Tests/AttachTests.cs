@@ -13,7 +13,7 @@ namespace SelveNor.OutlookPlugin.Tests
             this.fixture = fixture;
         }
 
-        /// <summary>P2: Secure Attach asks the agent for files; each becomes a .selvenor placeholder holding its upload state.</summary>
+        /// <summary>Secure Attach asks the agent for files; each becomes a .selvenor placeholder holding its upload state.</summary>
         [Fact]
         public void SecureAttachAddsPlaceholdersForTheFilesChosenInTheAgent()
         {
@@ -38,7 +38,7 @@ namespace SelveNor.OutlookPlugin.Tests
             }
         }
 
-        /// <summary>P2: Attach Folder asks the agent for a folder; each file in it becomes a placeholder.</summary>
+        /// <summary>Attach Folder asks the agent for a folder; each file in it becomes a placeholder.</summary>
         [Fact]
         public void AttachFolderAddsAPlaceholderForEachFileOfTheFolder()
         {
@@ -60,7 +60,7 @@ namespace SelveNor.OutlookPlugin.Tests
             }
         }
     
-        /// <summary>P3: Attach All lists the mail's attachments in the agent; the ones ticked there are replaced by placeholders.</summary>
+        /// <summary>Attach All lists the mail's attachments in the agent; the ones ticked there are replaced by placeholders.</summary>
         [Fact]
         public void AttachAllReplacesTheAttachmentsTickedInTheAgent()
         {

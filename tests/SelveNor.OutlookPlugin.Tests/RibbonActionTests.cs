@@ -14,7 +14,7 @@ namespace SelveNor.OutlookPlugin.Tests
             this.fixture = fixture;
         }
 
-        /// <summary>P4: Insert File Request asks the agent for a file request of the server and puts its link in the body.</summary>
+        /// <summary>Insert File Request asks the agent for a file request of the server and puts its link in the body.</summary>
         [Fact]
         public void InsertFileRequestPutsTheServersRequestLinkInTheBody()
         {
@@ -26,7 +26,7 @@ namespace SelveNor.OutlookPlugin.Tests
             }
         }
 
-        /// <summary>P7: Setup opens the agent's options for the signed-in user.</summary>
+        /// <summary>Setup opens the agent's options for the signed-in user.</summary>
         [Fact]
         public void SetupOpensTheAgentsOptions()
         {

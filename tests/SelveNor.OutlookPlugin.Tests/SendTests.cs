@@ -29,7 +29,7 @@ namespace SelveNor.OutlookPlugin.Tests
                 return client.DownloadData(url);
         }
 
-        /// <summary>P5: Secure Send (confirmed) makes the mail a private message; the body goes to the server, the mail keeps its note.</summary>
+        /// <summary>Secure Send (confirmed) makes the mail a private message; the body goes to the server, the mail keeps its note.</summary>
         [Fact]
         public void SecureSendSendsTheMailAsAPrivateMessage()
         {
@@ -45,7 +45,7 @@ namespace SelveNor.OutlookPlugin.Tests
             }
         }
 
-        /// <summary>P6: Secure Resend lists the earlier uploads in the agent; the one picked is sent again, not uploaded again.</summary>
+        /// <summary>Secure Resend lists the earlier uploads in the agent; the one picked is sent again, not uploaded again.</summary>
         [Fact]
         public void SecureResendSendsAnEarlierUploadAgain()
         {
@@ -72,7 +72,7 @@ namespace SelveNor.OutlookPlugin.Tests
         }
 
         /// <summary>
-        /// P8: the options picked on the ribbon are kept on the item and used at send: every attachment secured, expiry
+        /// The options picked on the ribbon are kept on the item and used at send: every attachment secured, expiry
         /// in 7 days, 4 downloads (custom, asked by the agent), no sign-in (require authentication unticked).
         /// </summary>
         [Fact]
@@ -99,7 +99,7 @@ namespace SelveNor.OutlookPlugin.Tests
         }
 
         /// <summary>
-        /// P9: a large attachment is secured by the rules when added; at send the files are uploaded, the server sends the
+        /// A large attachment is secured by the rules when added; at send the files are uploaded, the server sends the
         /// message, its links are put in the body and the placeholders are removed.
         /// </summary>
         [Fact]

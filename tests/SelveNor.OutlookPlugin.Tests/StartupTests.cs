@@ -13,7 +13,7 @@ namespace SelveNor.OutlookPlugin.Tests
             this.fixture = fixture;
         }
 
-        /// <summary>P1: Outlook loads the add-in; the compose ribbon takes the replacement markup from the shared folder.</summary>
+        /// <summary>Outlook loads the add-in; the compose ribbon takes the replacement markup from the shared folder.</summary>
         [Fact]
         public void StartupBuildsTheRibbonWithTheCustomRibbonXml()
         {
