@@ -29,19 +29,7 @@ namespace SelveNor
 
             base.SendAsync(request, cancellationToken).ContinueWith(t =>
             {
-                HttpResponseMessage response;
-
-                try
-                {
-                    // Reading Result rethrows a failed or cancelled send, which the catch turns
-                    // into a 503 whose reason phrase carries the error message.
-                    response = t.Result;
-                }
-                catch (Exception ex)
-                {
-                    response = new HttpResponseMessage(HttpStatusCode.ServiceUnavailable);
-                    response.ReasonPhrase = ex.Message;
-                }
+                HttpResponseMessage response = ResponseOf(t);
 
                 // Only one hop is followed: the follow-up response is passed on as is, even if it
                 // is another redirect.
@@ -81,23 +69,8 @@ namespace SelveNor
 
                     // Send the next request.
 
-                    base.SendAsync(newRequest, cancellationToken).ContinueWith(t2 =>
-                    {
-                        // A failed or cancelled follow-up send is turned into a 503, as for the first send.
-                        HttpResponseMessage response2;
-
-                        try
-                        {
-                            response2 = t2.Result;
-                        }
-                        catch (Exception ex)
-                        {
-                            response2 = new HttpResponseMessage(HttpStatusCode.ServiceUnavailable);
-                            response2.ReasonPhrase = ex.Message;
-                        }
-
-                        tcs.SetResult(response2);
-                    });
+                    // A failed or cancelled follow-up send is turned into a 503, as for the first send.
+                    base.SendAsync(newRequest, cancellationToken).ContinueWith(t2 => tcs.SetResult(ResponseOf(t2)));
 
                     return;
                 }
@@ -106,6 +79,22 @@ namespace SelveNor
             });
 
             return tcs.Task;
+        }
+
+        private static HttpResponseMessage ResponseOf(Task<HttpResponseMessage> send)
+        {
+            try
+            {
+                // Reading Result rethrows a failed or cancelled send, which the catch turns
+                // into a 503 whose reason phrase carries the error message.
+                return send.Result;
+            }
+            catch (Exception ex)
+            {
+                var response = new HttpResponseMessage(HttpStatusCode.ServiceUnavailable);
+                response.ReasonPhrase = ex.Message;
+                return response;
+            }
         }
 
         /// <summary>
