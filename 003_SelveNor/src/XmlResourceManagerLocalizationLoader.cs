@@ -207,8 +207,7 @@ namespace SelveNor
             {
                 if (resourceSets.TryGetValue(cultureSuffix, out var existing))
                 {
-                    var merged = new CachedResourceSet();
-                    merged.Import(existing);
+                    var merged = existing.Clone();
                     merged.Import(resourceSet);
                     resourceSet = merged;
                 }
