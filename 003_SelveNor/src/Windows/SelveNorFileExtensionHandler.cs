@@ -43,8 +43,17 @@ namespace SelveNor.Windows
                     {
                     }
 
-                    using (Process.Start(new ProcessStartInfo(filePathToOpen) { UseShellExecute = true }))
+                    // A type that PATHEXT names is a program or script, which the file does not start.
+                    var programExtensions = (Environment.GetEnvironmentVariable("PATHEXT") ?? "").Split(';');
+                    if (programExtensions.Contains(Path.GetExtension(filePathToOpen), StringComparer.OrdinalIgnoreCase))
                     {
+                        shouldWarn = true;
+                    }
+                    else
+                    {
+                        using (Process.Start(new ProcessStartInfo(filePathToOpen) { UseShellExecute = true }))
+                        {
+                        }
                     }
                 }
             }
