@@ -266,8 +266,8 @@ namespace SelveNor
     }
 
     /// <summary>
-    /// Turns the MB shown in the editor back into KB for saving. If the saved KB value still rounds
-    /// to the same MB, it is kept as it is, so a limit not given in whole MB survives an unchanged
+    /// Turns the MB shown in the editor back into KB for saving. If the saved KB value still shows
+    /// as the same MB, it is kept as it is, so a limit not given in whole MB survives an unchanged
     /// OK. Example: 1500 KB shows as 1 MB; saving 1 keeps 1500, saving 2 gives 2048. Returns 0 when
     /// "any size" is chosen, and 0 means no limit.
     /// </summary>
@@ -276,7 +276,7 @@ namespace SelveNor
       if (sizeSet)
       {
         int newValue = mbValue;
-        if ((int)Math.Round(currentKbValue / 1024M) == newValue)
+        if (Math.Max(1, currentKbValue / 1024) == newValue)
         {
           return currentKbValue;
         }
