@@ -72,6 +72,16 @@ namespace SelveNor.RemoteDisk.Tests
         }
 
         [Fact]
+        public async Task PurgeDeletesTheDisposableSharesWhoseNameHasThePrefix()
+        {
+            RemoteDiskParser admin = server.CreateParser(null);
+            string id = await admin.CreateShareAsync("disposable-purged");
+
+            Assert.Equal(new[] { id }, await admin.PurgeSharesAsync("disposable-purged"));
+            Assert.DoesNotContain(await admin.GetShareInfoAsync(), s => s.Id == id);
+        }
+
+        [Fact]
         public async Task WrongApiKeyFailsAtOnceWithoutRetries()
         {
             string shareId = await server.ShareIdAsync("folders");

@@ -43,7 +43,7 @@ namespace SelveNor.RemoteDisk.Tests
                 RedirectStandardOutput = true,
                 RedirectStandardError = true,
             };
-            foreach (string arg in new[] { Path.Combine(root, "stubs", "server", "bin", "SelveNor.ServerStandIn.dll"), "--port", "0", "--data", DataDir, "--user", "tester@example.com:secret" })
+            foreach (string arg in new[] { Path.Combine(root, "stubs", "server", "bin", "SelveNor.ServerStandIn.dll"), "--port", "0", "--data", DataDir, "--user", "tester@example.com:secret:admin" })
             {
                 start.ArgumentList.Add(arg);
             }

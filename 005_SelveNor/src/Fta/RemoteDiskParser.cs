@@ -575,7 +575,6 @@ namespace SelveNor.Fta
         {
             if (string.IsNullOrEmpty(shareId))
                 throw new ArgumentNullException(nameof(shareId));
-            VerifyDisposableShare(shareId);
 
             const string ApiUrlPrefix = "admin/shares";
             var uri = GetRequestUri(ApiUrlPrefix + "/" + shareId);
