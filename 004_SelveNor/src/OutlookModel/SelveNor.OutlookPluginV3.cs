@@ -496,9 +496,8 @@ namespace SelveNor.OutlookModel
 							if (string.IsNullOrEmpty(prAddr))
 							{
 								_parent.ShowException(ex, addressEntry);
+								prAddr = null;
 							}
-
-							prAddr = null;
 						}
 
 						if (!string.IsNullOrEmpty(prAddr))
