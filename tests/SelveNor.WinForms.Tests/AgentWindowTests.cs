@@ -443,6 +443,54 @@ namespace SelveNor.WinForms.Tests
         }
 
         [Fact]
+        public void OpenOfAPlaceholderForAProgramWarnsInsteadOfStartingIt()
+        {
+            // a program that leaves a mark when it starts, and its placeholder
+            string mark = Path.Combine(fixture.Folder, "started.txt");
+            string program = Path.Combine(fixture.Folder, "tool.exe");
+            Assert.False(new Microsoft.CSharp.CSharpCodeProvider().CompileAssemblyFromSource(
+                new System.CodeDom.Compiler.CompilerParameters { GenerateExecutable = true, OutputAssembly = program },
+                "class P { static void Main() { System.IO.File.WriteAllText(@\"" + mark + "\", \"started\"); } }").Errors.HasErrors);
+            string placeholder = program + ".selvenor";
+            File.WriteAllText(placeholder, "{\"SourcePath\":\"" + program.Replace("\\", "\\\\") + "\"}");
+
+            // PATHEXT as Windows sets it; the open is queued as the agent's /open queues it
+            Environment.SetEnvironmentVariable("PATHEXT", ".COM;.EXE;.BAT;.CMD");
+            try
+            {
+                ThreadPool.QueueUserWorkItem(_ => new SelveNor.Windows.SelveNorFileExtensionHandler().ExecuteOpen(placeholder));
+                var warning = WaitForForm(f => f.GetType().Name == "MessageBoxForm", "the warning");
+                UiThread.Invoke(() => { warning.Controls.OfType<Button>().Single().PerformClick(); return true; });
+                UiThread.WaitFor(() => !warning.Visible, "the warning to close");
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("PATHEXT", null);
+            }
+            Assert.False(File.Exists(mark));
+        }
+
+        [Fact]
+        public void SendSettingsKeepALimitNotInWholeMegabytesOnAnUnchangedOk()
+        {
+            var settings = new SharedSettings { AutoUploadWhenSendEmail = AutoUploadWhenSendEmail.AllowUpload, AutoUploadWhenSendThresholdAutoSendKb = 3000 };
+
+            // the send settings show 3000 KB as 2 MB; OK without an edit
+            UiThread.Invoke(() =>
+            {
+                using (var form = new frmAskUploadAttachmentsSettings())
+                {
+                    form.Init(settings);
+                    form.Show();
+                    UiThread.Find<Button>(form, "btnOk").PerformClick();
+                }
+                return true;
+            });
+
+            Assert.Equal(3000, settings.AutoUploadWhenSendThresholdAutoSendKb);
+        }
+
+        [Fact]
         public void ServiceDialogsOpenTheirFormsAndTheNotificationItsBalloon()
         {
             var request = new ManageAttachmentsRequest { UnsecuredAttachments = new[] { new AttachmentSourceInfo { FileName = "a.docx" } } };
