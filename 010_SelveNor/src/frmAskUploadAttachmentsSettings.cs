@@ -131,13 +131,21 @@ namespace SelveNor
     }
 
     /// <summary>
+    /// The whole MB that the editors show for a KB value: rounded down, never below 1.
+    /// </summary>
+    private static int ShownMb(int kbvalue)
+    {
+      return Math.Max(1, kbvalue / 1024);
+    }
+
+    /// <summary>
     /// Converts KB to whole MB, rounding down and never below 1, and widens the editor range when
     /// needed so a stored value outside the designer range can still be shown. Example: 500 KB
     /// shows as 1, and 3000 KB shows as 2.
     /// </summary>
     private static void SetValue(Infragistics.Win.UltraWinEditors.UltraNumericEditor editor, int kbvalue)
     {
-      int mbValue = Math.Max(1, kbvalue / 1024);
+      int mbValue = ShownMb(kbvalue);
       if ((int)editor.MinValue > mbValue)
       {
         editor.MinValue = mbValue;
@@ -154,7 +162,7 @@ namespace SelveNor
     /// </summary>
     private static void SetValue(NumericUpDown editor, int kbvalue)
     {
-      int mbValue = Math.Max(1, kbvalue / 1024);
+      int mbValue = ShownMb(kbvalue);
       if (editor.Minimum > mbValue)
       {
         editor.Minimum = mbValue;
@@ -276,7 +284,7 @@ namespace SelveNor
       if (sizeSet)
       {
         int newValue = mbValue;
-        if (Math.Max(1, currentKbValue / 1024) == newValue)
+        if (ShownMb(currentKbValue) == newValue)
         {
           return currentKbValue;
         }
